@@ -1,0 +1,117 @@
+namespace ChiselGraph.Core;
+
+public static class SymmetryControls
+{
+    /// <summary>
+    /// Follow orientation always gives FollowFace and a stored Inclined plan is kept. Otherwise the
+    /// normal's Y decides: near 0 is vertical, near ±1 is horizontal, anything else is inclined.
+    /// </summary>
+    public static MirrorPlan Plan(Overlay layer)
+    {
+        if (layer.Orientation == PlaneOrientation.Follow) return MirrorPlan.FollowFace;
+        if (layer.SymmetryPlan == MirrorPlan.Inclined) return MirrorPlan.Inclined;
+        var normal = SymmetryFrame.Normal(layer);
+        if (Math.Abs(normal.Y) < 1e-8) return MirrorPlan.Vertical;
+        return Math.Abs(normal.Y) > 0.99999999 ? MirrorPlan.Horizontal : MirrorPlan.Inclined;
+    }
+
+    public static SymmetryDirection[] Sources(Overlay layer)
+    {
+        // Off is offered only while it is the current value, so once a direction is set, SetSource
+        // rejects Off.
+        var sources = SymmetryLayout.IsVertical(layer) || layer.Symmetry == SymmetryDirection.Off
+            ? new[] { SymmetryDirection.LeftToRight, SymmetryDirection.RightToLeft }
+            : new[] { SymmetryDirection.BottomToTop, SymmetryDirection.TopToBottom };
+        return layer.Symmetry == SymmetryDirection.Off
+            ? [SymmetryDirection.Off, ..sources]
+            : sources;
+    }
+
+    public static string SourceLabel(Overlay layer, SymmetryDirection direction)
+    {
+        if (direction == SymmetryDirection.Off) return L10n.Get("direction-off");
+        // The label names the cardinal direction opposite the plane normal, falling back to the
+        // direction's own name.
+        var source = SymmetryFrame.Cardinal(SymmetryFrame.Normal(layer, direction) * -1);
+        return L10n.Get("symmetry-source-value",
+            L10n.Get(source != null ? $"cardinal-{source}" : $"source-{direction.ToString().ToLowerInvariant()}"));
+    }
+
+    public static void SetSource(Overlay layer, SymmetryDirection direction)
+    {
+        if (!Sources(layer).Contains(direction)) throw new ArgumentOutOfRangeException(nameof(direction));
+        layer.Symmetry = direction;
+    }
+
+    public static void SetPlan(Overlay layer, MirrorPlan plan, bool force = false)
+    {
+        if (!Enum.IsDefined(plan)) throw new ArgumentOutOfRangeException(nameof(plan));
+        // Inclined is reached only through SetAngle; force reapplies the current plan.
+        if (plan == MirrorPlan.Inclined || (!force && plan == Plan(layer))) return;
+        // All edits go to a copy, and the layer is written only after before.Validate() returns.
+        var before = layer.Copy();
+        var center = before.Anchor != null ? new SymmetryProjection(before).Center : new Point?();
+        var oldNormal = SymmetryFrame.Normal(before);
+        double oldWidth = SymmetryLayout.IsVertical(before) ? before.Width : before.Height;
+        double oldHeight = SymmetryLayout.IsVertical(before) ? before.Height : before.Width;
+        before.SymmetryPlacementTurn = 0;
+        before.SymmetryAngle = 0;
+        if (plan == MirrorPlan.Horizontal)
+        {
+            before.Orientation = PlaneOrientation.VerticalSouth;
+            before.Symmetry = oldNormal.Y < 0 ? SymmetryDirection.BottomToTop : SymmetryDirection.TopToBottom;
+            before.Width = oldHeight;
+            before.Height = oldWidth;
+        }
+        else
+        {
+            before.Orientation = plan == MirrorPlan.Vertical ? PlaneOrientation.Horizontal : PlaneOrientation.Follow;
+            before.Symmetry = SymmetryDirection.LeftToRight;
+            before.Width = oldWidth;
+            before.Height = oldHeight;
+            // The angle is read from the old normal in the XZ plane and skipped when the normal is
+            // near vertical; for example, normal (0, 0, -1) gives 90.
+            if (plan == MirrorPlan.Vertical && Math.Abs(oldNormal.Y) < 0.999999)
+                before.SymmetryAngle = Normalize(Math.Atan2(-oldNormal.Z, oldNormal.X) * 180 / Math.PI);
+        }
+        // Shifts U, V and N so the mirror centre stays at the same world point; N moves in
+        // sixteenths, so a normal offset of 0.1 becomes 2.
+        if (center is { } oldCenter)
+        {
+            var delta = oldCenter - new SymmetryProjection(before).Center;
+            var (right, up, normal) = Geometry.Basis(Geometry.EffectiveFace(before));
+            before.SymmetryCenterU += delta.Dot(right);
+            before.SymmetryCenterV += delta.Dot(up);
+            before.OffsetN += (int)Math.Round(delta.Dot(normal) * 16);
+        }
+        before.Validate();
+        layer.Orientation = before.Orientation;
+        layer.Symmetry = before.Symmetry;
+        layer.SymmetryAngle = before.SymmetryAngle;
+        layer.SymmetryPlacementTurn = 0;
+        layer.SymmetryPlan = plan;
+        layer.Width = before.Width;
+        layer.Height = before.Height;
+        layer.SymmetryCenterU = before.SymmetryCenterU;
+        layer.SymmetryCenterV = before.SymmetryCenterV;
+        layer.OffsetN = before.OffsetN;
+    }
+
+    public static void SetAngle(Overlay layer, double angle)
+    {
+        if (!double.IsFinite(angle) || Math.Abs(angle) > 36000) throw new ArgumentOutOfRangeException(nameof(angle));
+        var plan = Plan(layer);
+        // A vertical plan not yet on Horizontal orientation is rebuilt first, so the angle applies
+        // to that frame.
+        if (plan == MirrorPlan.Vertical && layer.Orientation != PlaneOrientation.Horizontal)
+            SetPlan(layer, MirrorPlan.Vertical, true);
+        layer.SymmetryAngle = Normalize(angle);
+        // Setting an angle on a vertical plan turns it into Inclined.
+        layer.SymmetryPlan = plan is MirrorPlan.Vertical or MirrorPlan.Inclined ? MirrorPlan.Inclined : plan;
+    }
+
+    /// <summary>
+    /// Maps any angle into [0, 360); for example, -90 gives 270 and 725 gives 5.
+    /// </summary>
+    public static double Normalize(double angle) => (angle % 360 + 360) % 360;
+}
