@@ -6,7 +6,7 @@ namespace ChiselGraph.Core;
 public static class ArchitecturalMesher
 {
     /// <summary>
-    /// Outline display returns an empty solid mesh. Grids over 4194304 cells, or more than 32768
+    /// Continuous display returns an empty solid mesh. Grids over 4194304 cells, or more than 32768
     /// merged quads, fall back to ThicknessMesher.Dense instead.
     /// </summary>
     public static ShapeMeshes Build(Overlay layer, CancellationToken token = default)
@@ -20,7 +20,7 @@ public static class ArchitecturalMesher
         var wire = volume && layer.SliceOnly
            ? exact.SliceWire(space, slice, token)
            : exact.Wire(token);
-        if (layer.Display == ShapeDisplay.Outline)
+        if (layer.Display == ShapeDisplay.Continuous)
            return new ShapeMeshes(wire, new PlanarMesh(Array.Empty<float>(),
               Array.Empty<float>(), Array.Empty<int>()), 0, null);
         int nx = space.Count.X, ny = space.Count.Y;

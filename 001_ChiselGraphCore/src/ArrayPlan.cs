@@ -54,7 +54,7 @@ public readonly record struct ArrayPlan(Point Origin, Point Direction, double Le
     {
         // An image pins a grid only when pixelated or gridded.
         LayerKind.Image => layer.Pixelate || layer.Grid ? layer.CellsPerBlock : 0,
-        _ => layer.Display == DisplayMode.Grid ? layer.ShapeCellsPerBlock : 0,
+        _ => layer.Display != ShapeDisplay.Continuous ? layer.ShapeCellsPerBlock : 0,
     };
 
     /// <summary>

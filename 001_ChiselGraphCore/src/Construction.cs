@@ -16,8 +16,8 @@ public readonly record struct ConstructionKey(
 	public static bool Active(Overlay layer) =>
 		layer.Construction &&
 		(layer.Anchor is not null || layer.Measure is { Repeat: true, Ready: true }) &&
-		layer.Kind is not (LayerKind.Triangles or LayerKind.Axes) &&
-		layer.Display is not DisplayForm.Blocks;
+		layer.Kind is not (LayerKind.Image or LayerKind.Axes) &&
+		layer.Display is not ShapeDisplay.Blocks;
 
 	/// <summary>Returns one repeated wedge's construction geometry frozen at edit start.</summary>
 	public static Overlay GeometryFor(Overlay layer) =>

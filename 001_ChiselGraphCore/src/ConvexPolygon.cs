@@ -102,7 +102,7 @@ public sealed class ConvexPolygon
         for (var i = 0; i < Planes.Length && polygon.Length >= 3; i++)
         {
             var plane = Planes[i];
-            plane.Limit = Planes[i].Limit - (i == openEdge ? 0 : thickness);
+            plane = plane with { Limit = Planes[i].Limit - (i == openEdge ? 0 : thickness) };
             polygon = Clip(polygon, plane);
         }
         return new ConvexPolygon(polygon.Length >= 3 ? polygon : Array.Empty<Point2>());
@@ -135,7 +135,7 @@ public sealed class ConvexPolygon
         return result.ToArray();
     }
 
-    public (double Start, double End)? Row(double y)
+    public (double Left, double Right)? Row(double y)
     {
         if (Planes.Length < 3)
             return null;

@@ -3,7 +3,7 @@ namespace ChiselGraph.Core;
 public static class DirectedMesher
 {
     /// <summary>
-    /// The edge mesh is always returned. Block faces are added only when Display is not Lines.
+    /// The edge mesh is always returned. Block faces are added only when Display is not Continuous.
     /// Hitting the face cap returns an empty block mesh with the volume-dense message.
     /// </summary>
     public static ShapeMeshes Build(Overlay layer, CancellationToken token = default)
@@ -35,7 +35,7 @@ public static class DirectedMesher
                     edges.Line(vertex - axis * radius, vertex + axis * radius, thickness * .7, true);
         }
         var edgeMesh = edges.Build();
-        if (layer.Display == ShapeDisplay.Lines)
+        if (layer.Display == ShapeDisplay.Continuous)
             return new ShapeMeshes(edgeMesh, new PlanarMesh([], [], []), 0);
 
         var scale = layer.ShapeCellsPerBlock;
@@ -89,7 +89,7 @@ public static class DirectedMesher
     {
         static double Component(Point value, int axis) => axis switch { 0 => value.X, 1 => value.Y, _ => value.Z };
         var voxelDirection = DirectedGeometry.Direction(layer) * layer.ShapeCellsPerBlock;
-        var basisZ = Geometry.Basis(layer.Anchor?.Face ?? Face.South).Z;
+        var basisZ = Geometry.Basis(layer.Anchor?.Face ?? Face.South).Normal;
         var cell = new int[3];
         var end = new int[3];
         var step = new int[3];

@@ -65,7 +65,7 @@ public static class Geometry
     /// <summary>Defines a right-handed basis with W equal to the inward normal.</summary>
     /// <param name="face">Face whose orientation is required.</param>
     /// <returns>World-axis unit vectors for U, V and inward W.</returns>
-    public static (Point U, Point V, Point W) Basis(Face face) => face switch
+    public static (Point Right, Point Up, Point Normal) Basis(Face face) => face switch
     {
         Face.North => (new(-1, 0, 0), new(0, 1, 0), new(0, 0, -1)),
         Face.East => (new(0, 0, -1), new(0, 1, 0), new(1, 0, 0)),

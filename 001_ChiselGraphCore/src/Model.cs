@@ -126,8 +126,8 @@ public static class ShapeAnchors
         var profile = ShapeDefinition.For(layer.Kind).Anchors;
         switch (profile)
         {
-            case AnchorProfile.None or AnchorProfile.Axes: return [];
-            case AnchorProfile.Surface:
+            case AnchorProfile.Points or AnchorProfile.Symmetry: return [];
+            case AnchorProfile.Frame:
                 string[] positions = ["bottom-left", "base", "bottom-right", "left", "center", "right", "top-left", "top", "top-right"];
                 // This fills a 3×3 grid row by row from the bottom. Index 5 gives (1, 0.5).
                 for (var index = 0; index < positions.Length; ++index) Add(positions[index], new(index % 3 / 2d, index / 3 / 2d, 0));
@@ -182,7 +182,7 @@ public static class ShapeAnchors
                     Add("left-foot", new(points[0].X, points[0].Y, 0)); Add("right-foot", new(points[^1].X, points[^1].Y, 0));
                     break;
                 }
-                var pointed = profile is AnchorProfile.Cone or AnchorProfile.Pyramid;
+                var pointed = profile is AnchorProfile.Taper;
                 Add("base", center, L10n.Get("anchor-shape-base-volume")); Add("center", center with { Z = .5 });
                 Add(pointed ? "apex" : "top", center with { Z = 1 });
                 if (footprint.Length > 0)
@@ -219,10 +219,10 @@ public static class ShapeAnchors
         ? L10n.EnumLabel("anchor", layer.AnchorPoint)
         : Choices(layer).First(a => a.Id == layer.AnchorId).Label;
     /// <summary>
-    /// Groups, lines, ramps and axes never carry an anchor id.
+    /// Lines, ramps and axes never carry an anchor id.
     /// </summary>
     public static void Reset(Overlay layer) => layer.AnchorId =
-        layer.Kind == LayerKind.Group || DirectedGeometry.IsKind(layer.Kind) || layer.Kind == LayerKind.Axes
+        DirectedGeometry.IsKind(layer.Kind) || layer.Kind == LayerKind.Axes
             ? null : ShapeDefinition.For(layer.Kind).DefaultAnchor;
     public static void Ensure(Overlay layer) { if (layer.AnchorId is not null && !Choices(layer).Any(a => a.Id == layer.AnchorId)) Reset(layer); }
 }

@@ -32,7 +32,7 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
         Key = SymmetryKey.From(layer);
         Projection = new(layer);
         exact = SymmetryFrame.Exact(layer);
-        discrete = SymmetryFrame.Display(layer) != SymmetryDisplay.Surface;
+        discrete = SymmetryFrame.Display(layer) != ShapeDisplay.Continuous;
         // An empty projection has nothing to scan and reports full progress at once.
         Scanned = CellCount == 0;
     }

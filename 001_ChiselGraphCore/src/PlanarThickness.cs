@@ -46,7 +46,7 @@ public static class PlanarThickness
             else foreach (var p in new[] { shape.Points[0], shape.Points[^1] }) Line(p, firstEdge.MinBy(o => Math.Pow(o.X - p.X, 2) + Math.Pow(o.Y - p.Y, 2)));
         }
         var outline = wire.Build();
-        if (layer.Display == DisplayMode.Outline) return new(outline, new([], [], []), 0);
+        if (layer.Display == ShapeDisplay.Continuous) return new(outline, new([], [], []), 0);
         var key = ShapeKey.From(layer);
         var cells = key.CellsPerBlock;
         var top = outer.Points.Min(p => p.Y); var bottom = outer.Points.Max(p => p.Y);

@@ -82,7 +82,7 @@ public static class ShapeRotation
 		? !layer.Pose.IsIdentity
 		: Math.Abs(layer.Angle) > 1e-10;
 
-	public static (Point U, Point V, Point N) Basis(Overlay layer)
+	public static (Point Right, Point Up, Point Normal) Basis(Overlay layer)
 	{
 		var (u, v, n) = Geometry.Basis(Geometry.EffectiveFace(layer));
 		return (u, v, layer.ReverseExtrusion && VolumeCatalog.IsVolume(layer.Kind) ? n * -1 : n);

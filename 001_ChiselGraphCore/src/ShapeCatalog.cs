@@ -6,7 +6,7 @@ public static partial class ShapeCatalog
 	{
 		if (validate)
 			layer.Validate();
-		if (layer.Kind == LayerKind.Axes && layer.Symmetry != SymmetryMode.None)
+		if (layer.Kind == LayerKind.Axes && layer.Symmetry != SymmetryDirection.Off)
 			return SymmetryLayout.Guide(layer);
 		// These are sizes in the shape's own orientation, since an odd Rotation swaps them.
 		var width = layer.Rotation % 2 == 0 ? layer.Width : layer.Height;

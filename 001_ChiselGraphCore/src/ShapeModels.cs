@@ -24,8 +24,8 @@ public readonly record struct ShapeKey(LayerKind Kind, ShapeDisplay Display,
             layer.Kind, layer.Display,
             layer.Width, layer.Height, layer.Sides, layer.Rotation, layer.Mirror, layer.Stroke,
             cellsPerBlock,
-            ShapeRasterizer.Fraction(offset.X * cellsPerBlock),
-            ShapeRasterizer.Fraction(offset.Y * cellsPerBlock),
+            ShapeRasterizer.Fraction(offset.PlaneU * cellsPerBlock),
+            ShapeRasterizer.Fraction(offset.PlaneV * cellsPerBlock),
             layer.Span,
             ShapeRasterizer.Fraction(Geometry.NormalOffset(layer) * cellsPerBlock),
             layer.SliceOnly, layer.SliceIndex, layer.Symmetry, SymmetryLayout.Axis(layer), null, false, Face.South, null,
@@ -89,7 +89,7 @@ public static class ShapeMeshBuilder {
         }
 
         var totalCells = 0;
-        if (layer.Display != ShapeDisplay.Outline
+        if (layer.Display != ShapeDisplay.Continuous
             && !(layer.Kind == LayerKind.Axes && layer.Symmetry != SymmetryDirection.Off)) {
             var cells = ShapeRasterizer.Cells(layer, paths);
             totalCells = cells.Count;

@@ -18,16 +18,16 @@ public static class SpiralMesher
         (double, double)? window = layer.SliceOnly ? ((slice - sampling.Phase.Z) * unit, (slice + 1 - sampling.Phase.Z) * unit) : null;
         PlanarMesh outline = stair.Wire(window, token);
         SpatialMesh solid = new(layer.Width, layer.Height);
-        if (layer.Display == DisplayMode.Outline) return new(outline, solid.Build());
+        if (layer.Display == ShapeDisplay.Continuous) return new(outline, solid.Build(), 0);
 
         int nx = sampling.Count.X, ny = sampling.Count.Y, nz = layer.SliceOnly ? 1 : sampling.Count.Z;
         // The product is taken in long so a huge grid cannot overflow int before the BitArray is
         // allocated. The limit of 4,194,304 equals, for example, 256 × 128 × 128.
         if ((long)nx * ny * nz > MaxSamples) return Dense(outline);
         int Index(int x, int y, int z) => (z * ny + y) * nx + x;
-        Point derivativeX = ShapeRotation.Apply(layer, new Point(1, 0, 0), spatial: true);
-        Point derivativeY = ShapeRotation.Apply(layer, new Point(0, 1, 0), spatial: true);
-        Point derivativeZ = ShapeRotation.Apply(layer, new Point(0, 0, 1), spatial: true);
+        Point derivativeX = ShapeRotation.Apply(layer, new Point(1, 0, 0), inverse: true);
+        Point derivativeY = ShapeRotation.Apply(layer, new Point(0, 1, 0), inverse: true);
+        Point derivativeZ = ShapeRotation.Apply(layer, new Point(0, 0, 1), inverse: true);
         // Half the Z extent of one rotated sample cell. Without rotation this is unit / 2.
         double threshold = (Math.Abs(derivativeX.Z) + Math.Abs(derivativeY.Z) + Math.Abs(derivativeZ.Z)) * unit / 2 - 1E-8;
         System.Collections.BitArray filled = new(nx * ny * nz);

@@ -8,7 +8,7 @@ public static class SymmetryControls
     /// </summary>
     public static MirrorPlan Plan(Overlay layer)
     {
-        if (layer.Orientation == PlaneOrientation.Follow) return MirrorPlan.FollowFace;
+        if (layer.Orientation == PlaneOrientation.SelectedFace) return MirrorPlan.FollowFace;
         if (layer.SymmetryPlan == MirrorPlan.Inclined) return MirrorPlan.Inclined;
         var normal = SymmetryFrame.Normal(layer);
         if (Math.Abs(normal.Y) < 1e-8) return MirrorPlan.Vertical;
@@ -65,7 +65,7 @@ public static class SymmetryControls
         }
         else
         {
-            before.Orientation = plan == MirrorPlan.Vertical ? PlaneOrientation.Horizontal : PlaneOrientation.Follow;
+            before.Orientation = plan == MirrorPlan.Vertical ? PlaneOrientation.Horizontal : PlaneOrientation.SelectedFace;
             before.Symmetry = SymmetryDirection.LeftToRight;
             before.Width = oldWidth;
             before.Height = oldHeight;

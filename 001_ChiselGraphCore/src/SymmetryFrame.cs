@@ -18,7 +18,7 @@ public static class SymmetryFrame
     public static ShapeDisplay Display(Overlay layer) => layer.SymmetryDisplay ??
         (layer.SymmetryDetails ? ShapeDisplay.Chiseled : ShapeDisplay.Blocks);
 
-    public static bool Exact(Overlay layer) => Display(layer) == ShapeDisplay.Wireframe ||
+    public static bool Exact(Overlay layer) => Display(layer) == ShapeDisplay.Continuous ||
         layer.SymmetryReference;
 
     public static int Grid(Overlay layer) =>
@@ -58,7 +58,7 @@ public static class SymmetryFrame
 
     public static void Follow(Overlay layer, Point view)
     {
-        if (layer.Orientation != OverlayOrientation.Attached || layer.Anchor == null) return;
+        if (layer.Orientation != PlaneOrientation.SelectedFace || layer.Anchor == null) return;
         var basis = Geometry.Basis(layer.Anchor.Face);
         int turn = 0;
         // Only a face with a vertical normal depends on the view; other faces keep turn 0.
@@ -82,7 +82,7 @@ public static class SymmetryFrame
     {
         var basis = Geometry.Basis(Geometry.EffectiveFace(layer));
         var source = direction ?? layer.Symmetry;
-        if (source == SymmetryDirection.None) source = SymmetryDirection.LeftToRight;
+        if (source == SymmetryDirection.Off) source = SymmetryDirection.LeftToRight;
         bool vertical = source is SymmetryDirection.LeftToRight or SymmetryDirection.RightToLeft;
         var angle = layer.SymmetryAngle * Math.PI / 180;
         // Both branches rotate by the same angle: a vertical mirror's normal starts on Right and a
@@ -112,7 +112,7 @@ public static class SymmetryFrame
 
     public static string DirectionLabel(Overlay layer, SymmetryDirection direction)
     {
-        if (direction == SymmetryDirection.None) return SymmetryLayout.Label(direction);
+        if (direction == SymmetryDirection.Off) return SymmetryLayout.Label(direction);
         var normal = Normal(layer, direction);
         string? toward = Cardinal(normal), from = Cardinal(normal * -1);
         return from == null ||
@@ -123,7 +123,7 @@ public static class SymmetryFrame
 
     public static string Description(Overlay layer)
     {
-        if (layer.Symmetry == SymmetryDirection.None)
+        if (layer.Symmetry == SymmetryDirection.Off)
             return L10n.Get("symmetry-choose-source");
         var normal = Normal(layer);
         string mirror = Math.Abs(normal.Y) > 0.99999999 ? "horizontal"

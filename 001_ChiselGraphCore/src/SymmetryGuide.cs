@@ -15,7 +15,7 @@ public static class SymmetryGuide
     public static bool Active(Overlay layer)
     {
         return layer.Kind == LayerKind.Axes && layer.SymmetryVolume &&
-            layer.Anchor != null && layer.Symmetry != SymmetryDirection.None;
+            layer.Anchor != null && layer.Symmetry != SymmetryDirection.Off;
     }
 
     public static ShapeMeshes Build(Overlay layer, CancellationToken token)

@@ -31,7 +31,7 @@ public sealed class SymmetryLayout
     /// <summary>The central plane's position, snapped to half voxels.</summary>
     public static double Axis(Overlay layer)
     {
-        if (layer.Symmetry == SymmetryDirection.None)
+        if (layer.Symmetry == SymmetryDirection.Off)
             return 0;
         var (offsetU, offsetV) = Geometry.PlaneOffset(layer);
         var local = IsVertical(layer) ? offsetU : offsetV;
@@ -67,7 +67,7 @@ public sealed class SymmetryLayout
         // This gives the first cell index whose centre (n + .5) is at or after start. The epsilon
         // keeps a centre lying exactly on start: 2.5 gives 2, and 2.6 gives 3.
         static int First(double start) => (int)Math.Ceiling(start - .5 - 1e-9);
-        if (layer.Kind != LayerKind.Axes || layer.Symmetry == SymmetryDirection.None)
+        if (layer.Kind != LayerKind.Axes || layer.Symmetry == SymmetryDirection.Off)
             throw new InvalidOperationException(L10n.Get("error-symmetry-source"));
         layer.Validate();
         Key = SymmetryKey.From(layer);

@@ -189,7 +189,7 @@ public sealed class SymmetryTracker : ISymmetryTracker
         var missing = new SpatialMesh(layer.Width, layer.Height);
         var excess = new SpatialMesh(layer.Width, layer.Height);
         var helpers = new SpatialMesh(layer.Width, layer.Height);
-        var vegetation = new SymmetryMeshSet(layer), snow = new SymmetryMeshSet(layer);
+        var vegetation = new SymmetryMeshSet(layer); var snow = new SymmetryMeshSet(layer);
         var reference = new SpatialMesh(layer.Width, layer.Height);
         var projection = layer.SymmetryReference ? new SymmetryProjection(layer) : null;
         int markers = 0, grid = SymmetryFrame.Grid(layer);

@@ -43,7 +43,7 @@ public static class ThickDirected
         contourMesh.Path(tip,true,layer.Stroke/16);
         for(int i=0;i<profile.Length;i++)contourMesh.Line(profile[i],tip[i],layer.Stroke/16,true);
         PlanarMesh outline=contourMesh.Build();
-        if(layer.Display==ShapeDisplay.Off)return new(outline,new PlanarMesh(Array.Empty<float>(),Array.Empty<float>(),Array.Empty<int>()),0);
+        if(layer.Display==ShapeDisplay.Continuous)return new(outline,new PlanarMesh(Array.Empty<float>(),Array.Empty<float>(),Array.Empty<int>()),0);
 
         Point centroid=outlinePoints.Aggregate(default(Point),(sum,p)=>sum+p)*(1.0/outlinePoints.Length);
         var planes=new List<(Point N,double D)>();
@@ -135,7 +135,7 @@ public static class ThicknessMesher
             outline.Append(ShapeRotation.Transform(layer,shapeContours.Build()));
         }
         PlanarMesh outlineMesh=outline.Build();
-        if(layer.Display==ShapeDisplay.Off)return new(outlineMesh,new(Array.Empty<float>(),Array.Empty<float>(),Array.Empty<int>()),0);
+        if(layer.Display==ShapeDisplay.Continuous)return new(outlineMesh,new(Array.Empty<float>(),Array.Empty<float>(),Array.Empty<int>()),0);
         int width=sampling.Count.X,height=sampling.Count.Y,length=layer.SliceOnly?1:sampling.Count.Z;
         if((long)width*height*length>4194304)return Dense(outlineMesh);
         BitArray solid=new(width*height*length);
@@ -154,7 +154,7 @@ public static class ThicknessMesher
             {
                 double d=sampling.CenterX(x);
                 // Cells outside the row's span stay false.
-                if(d<span.Value.Min-1e-8||d>span.Value.Max+1e-8)continue;
+                if(d<span.Value.Start-1e-8||d>span.Value.End+1e-8)continue;
                 Point p=origin+axisX*d;
                 bool inside=boundary.Depth(p)<=layer.Thickness+1e-8;
                 // A shell thinner than the spacing could fall between samples. A cell also counts

@@ -3,11 +3,11 @@ namespace ChiselGraph.Core;
 public static class VolumeCatalog
 {
     /// <summary>
-    /// Membership depends on enum declaration order, so a kind inserted inside either range becomes
+    /// Membership depends on enum declaration order, so a kind inserted inside any range becomes
     /// a volume.
     /// </summary>
     public static bool IsVolume(LayerKind kind) => kind is >= LayerKind.Cuboid and <= LayerKind.Dome
-        or >= LayerKind.Stair and <= LayerKind.SpiralStair;
+        or >= LayerKind.BarrelVault and <= LayerKind.SpiralStair or >= LayerKind.SegmentalVault and <= LayerKind.CloisterVault;
     public static bool HasSides(LayerKind kind) => kind is LayerKind.Pyramid or LayerKind.Prism;
 
     public static double? BaseRatio(Overlay layer) => ShapeCatalog.Ratio(layer);

@@ -141,7 +141,7 @@ public static class VolumeMesher
                 else minX = 1 - radius;
                 if (layer.Mirror) (minX, maxX) = (1 - maxX, 1 - minX);
             }
-            else if (layer.Kind is not (LayerKind.Cylinder or LayerKind.Hemisphere))
+            else if (layer.Kind is not (LayerKind.Cuboid or LayerKind.Cube))
             {
                 var value = 1 - Math.Pow((2 * u) - 1, 2);
                 if (layer.Kind is LayerKind.Dome or LayerKind.Ellipsoid) value -= Math.Pow((2 * v) - 1, 2);
@@ -172,8 +172,8 @@ public static class VolumeMesher
             : ShapeRotation.Transform(layer, VolumeCatalog.Wire(layer, layer.SliceOnly ? lattice.CenterZ(slice) : null, token));
         var mesh = new SpatialMesh(layer.Width, layer.Height);
         var cells = new HashSet<Cell3>();
-        // Wireframe skips the density limits and reports zero cells.
-        if (layer.Display == DisplayLevel.Wireframe)
+        // Continuous display skips the density limits and reports zero cells.
+        if (layer.Display == ShapeDisplay.Continuous)
             return new(solid, mesh.Build(), 0);
 
         try
@@ -431,7 +431,7 @@ public sealed class VolumeIntersection
                         (normal.X * slope.X) + (normal.Y * slope.Y) + (height * slope.Z)))
                     return null;
             }
-        else if (layer.Kind is not (LayerKind.Cylinder or LayerKind.Hemisphere))
+        else if (layer.Kind is not (LayerKind.Cuboid or LayerKind.Cube))
         {
             if (layer.Kind == LayerKind.BarrelVault)
             {

@@ -36,7 +36,7 @@ public sealed class ClientBlocks : IReadOnlyBlocks
         // logs also classify as vegetation.
         if (!(block is BlockMicroBlock)) return new BlockSnapshot(BlockVoxels.Solid(16), Classify(block))
         {
-            ConstructionMaterial = Classify(block) == BlockGroup.None || block.BlockMaterial == EnumBlockMaterial.Wood || block is BlockLog
+            ConstructionMaterial = Classify(block) == BlockGroup.Building || block.BlockMaterial == EnumBlockMaterial.Wood || block is BlockLog
         };
         if (!(access.GetBlockEntity(position) is BlockEntityMicroBlock micro)
             || micro.VoxelCuboids == null || micro.BlockIds == null) return null;
@@ -60,8 +60,8 @@ public sealed class ClientBlocks : IReadOnlyBlocks
         // Snow is checked before vegetation, so a block that is both snow and plant counts as
         // construction.
         if (!(block is BlockMicroBlock) && (block.BlockMaterial == EnumBlockMaterial.Snow
-            || block is BlockSnow || block is BlockSnowLayer)) return BlockGroup.Construction;
-        return IsVegetation(block) ? BlockGroup.Vegetation : BlockGroup.None;
+            || block is BlockSnow || block is BlockSnowLayer)) return BlockGroup.Snow;
+        return IsVegetation(block) ? BlockGroup.Vegetation : BlockGroup.Building;
     }
 
     public static BlockVoxels ReadMicroblock(BlockEntityMicroBlock micro)

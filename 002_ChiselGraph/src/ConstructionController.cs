@@ -194,7 +194,7 @@ public sealed class ConstructionController : IDisposable
                 }
                 // After an unlimited mesh the previous focus is kept, so turning the view alone
                 // does not rebuild.
-                if (state.Diagnostics?.Limited == false && state.View is { } stableView) view2.Focus = stableView.Focus;
+                if (state.Diagnostics?.Limited == false && state.View is { } stableView) view2 = view2 with { Focus = stableView.Focus };
                 // Only one mesh build per layer is in flight. The next starts after this one is
                 // consumed.
                 if (state.MeshWork == null && (state.Uploaded != state.Tracker.Revision || state.View != view2))

@@ -78,13 +78,13 @@ public sealed partial class OverlayDialog : GuiDialog
 
     private void BuildContent()
     {
-        if (Settings.Kind == LayerKind.Spiral) { BuildSpiral(); return; }
+        if (Settings.Kind == LayerKind.SpiralStair) { BuildSpiral(); return; }
         if (DirectedGeometry.IsKind(Settings.Kind))
         {
             if (Settings.Kind == LayerKind.Ramp) BuildRamp(); else BuildLine();
             return;
         }
-        if (Settings.Kind == LayerKind.Symmetry) { BuildSymmetry(); return; }
+        if (Settings.Kind == LayerKind.Axes) { BuildSymmetry(); return; }
         bool volume = VolumeCatalog.IsVolume(Settings.Kind);
         if (Settings.Kind == LayerKind.Image)
         {
@@ -222,7 +222,7 @@ public sealed partial class OverlayDialog : GuiDialog
                     else dw.Note(L10n.Get("error-stroke"));
                 });
             }
-            if (Settings.Display != ShapeDisplay.Solid)
+            if (Settings.Display != ShapeDisplay.Continuous)
                 Switch("reference", L10n.Get("reference"), 265, 521, () => Settings.Reference, on => { Settings.Reference = on; dw.Changed(); }, 275);
         }
         if (Settings.Kind != LayerKind.Image) { BuildRotation(); return; }
@@ -252,7 +252,7 @@ public sealed partial class OverlayDialog : GuiDialog
             if (Settings.Kind != LayerKind.Image && Settings.Display == ShapeDisplay.Chiseled)
                 return L10n.Get("resolution-chiseled", Settings.CellsPerBlock);
             if (Settings.Kind != LayerKind.Image)
-                return L10n.Get(Settings.Display == ShapeDisplay.Solid ? "resolution-outline" : "resolution-blocks");
+                return L10n.Get(Settings.Display == ShapeDisplay.Continuous ? "resolution-outline" : "resolution-blocks");
             var grid = VoxelGrid.From(Settings);
             return L10n.Get(Settings.Pixelate ? "resolution-image" : "resolution-grid", grid.Columns, grid.Rows) + (grid.PartialEdges ? L10n.Get("resolution-partial") : "");
         }, 12);
@@ -552,7 +552,7 @@ public sealed partial class OverlayDialog : GuiDialog
         bool empty = dw.Collection.Layers.Count == 0;
         // The construction switch row appears only for shape layers that are not drawn solid, on
         // the layers tab with a selection and the library closed. It adds 34 units of height.
-        bool compactConstruction = !performance && !empty && !adding && Settings.Kind is not (LayerKind.Image or LayerKind.Symmetry) && Settings.Display is not ShapeDisplay.Solid;
+        bool compactConstruction = !performance && !empty && !adding && Settings.Kind is not (LayerKind.Image or LayerKind.Axes) && Settings.Display is not ShapeDisplay.Continuous;
         int constructionHeight = compactConstruction ? 34 : 0;
         // The extra 38 applies only outside the performance tab, which stays at 514. Example: two
         // layers with the construction row give 690 + 34 − 62 + 38 = 700 logical units.
@@ -641,7 +641,7 @@ public sealed partial class OverlayDialog : GuiDialog
                 Settings.Color = hex.ToUpperInvariant();
                 dw.Changed();
             });
-            Button("tab-content", Settings.Kind == LayerKind.Image ? L10n.Get("tab-image") : VolumeCatalog.IsVolume(Settings.Kind) ? L10n.Get("tab-volume") : Settings.Kind == LayerKind.Symmetry ? L10n.Get("tab-symmetry") : L10n.Get("tab-shape"), 0, 324, 185,
+            Button("tab-content", Settings.Kind == LayerKind.Image ? L10n.Get("tab-image") : VolumeCatalog.IsVolume(Settings.Kind) ? L10n.Get("tab-volume") : Settings.Kind == LayerKind.Axes ? L10n.Get("tab-symmetry") : L10n.Get("tab-shape"), 0, 324, 185,
                 () => { placement = measures = false; Build(); }, true, !placement && !measures, true);
             Button("tab-placement", L10n.Get("tab-placement"), 195, 324, 185, () => { placement = true; measures = false; Build(); }, true, placement, true);
             Button("tab-measures", L10n.Get("tab-measures"), 390, 324, 190, () => { measures = true; placement = false; Build(); }, true, measures, true);
@@ -1049,7 +1049,7 @@ public sealed partial class OverlayDialog : GuiDialog
             int count = array.CentralBlocks().Length;
             return L10n.Get("measure-middle", middle.X, middle.Y, middle.Z) + (count == 1 ? L10n.Get("measure-one-middle") : count > 1 ? L10n.Get("measure-two-middle") : "");
         }, 12);
-        if (Settings.Kind != LayerKind.Symmetry)
+        if (Settings.Kind != LayerKind.Axes)
         {
             Switch("array-repeat", L10n.Get("array-repeat"), 0, 543, () => Settings.Measure.Repeat,
                 value => SetMeasure(Settings.Measure with { Repeat = value }), 128);
@@ -1090,7 +1090,7 @@ public sealed partial class OverlayDialog : GuiDialog
         });
         Label("array-summary", 0, 606, ContentWidth, () =>
         {
-            if (Settings.Kind == LayerKind.Symmetry || !Settings.Measure.Ready) return "";
+            if (Settings.Kind == LayerKind.Axes || !Settings.Measure.Ready) return "";
             var plan = ArrayPlan.From(Settings.Measure);
             string text = L10n.Get("array-summary", plan.Count, plan.Step, plan.Start);
             if (plan.Rounded(ArrayPlan.Grid(Settings))) text += L10n.Get("array-rounded", ArrayPlan.Grid(Settings));
@@ -1262,7 +1262,7 @@ public sealed partial class OverlayDialog : GuiDialog
         {
             string key = end ? "point-b" : "point-a";
             // The end point can be picked only once the start is anchored.
-            PointButton(key, L10n.Get(end ? "pick-destination" : "pick-origin"), 0, y, 125, end ? PickOperation.B : PickOperation.A, L10n.Get(end ? "pick-destination-hint" : "pick-origin-hint"), () => !end || Settings.Anchor is not null);
+            PointButton(key, L10n.Get(end ? "pick-destination" : "pick-origin"), 0, y, 125, end ? PickOperation.Destination : PickOperation.Origin, L10n.Get(end ? "pick-destination-hint" : "pick-origin-hint"), () => !end || Settings.Anchor is not null);
             Core.Point point() => DirectedGeometry.Origin(Settings) + (end ? DirectedGeometry.Direction(Settings) : default);
             for (int i = 0; i < 3; i++)
             {
@@ -1431,7 +1431,7 @@ public sealed partial class OverlayDialog : GuiDialog
         Step("spiral-turns-plus", "+", 161, 1);
         Switch("shape-ratio", L10n.Get("shape-ratio"), 210, 445, () => ShapeSizing.Locked(Settings), on => { ShapeSizing.Lock(Settings, on); dw.Changed(); }, 115);
         composer.AddHoverText(L10n.Get("shape-ratio-hint"), Font(12), 300, B(210, 442, 160), "shape-ratio-hint");
-        if (Settings.Display != ShapeDisplay.Solid)
+        if (Settings.Display != ShapeDisplay.Continuous)
             Switch("reference", L10n.Get("reference"), 400, 445, () => Settings.Reference, on => { Settings.Reference = on; dw.Changed(); }, 149);
         // The field shows the passage width but stores it as a share of half the smaller diameter.
         // Example: diameters 6 × 4 with passage 1 store 0.5.
@@ -1457,7 +1457,7 @@ public sealed partial class OverlayDialog : GuiDialog
         {
             var spiral = new SpiralStair(Settings);
             string text = L10n.Get("spiral-summary", spiral.Steps, Number(spiral.Rise), Number(spiral.Pitch), spiral.Headroom is { } headroom ? Number(headroom) : L10n.Get("spiral-open"));
-            return text + (Settings.Display != ShapeDisplay.Solid ? L10n.Get("spiral-grid-summary", Number(spiral.GridRise)) : "");
+            return text + (Settings.Display != ShapeDisplay.Continuous ? L10n.Get("spiral-grid-summary", Number(spiral.GridRise)) : "");
         }, L10n.Get("spiral-reverse"));
     }
 
@@ -1468,7 +1468,7 @@ public sealed partial class OverlayDialog : GuiDialog
             direction => { SymmetryControls.SetSource(Settings, direction); dw.Changed(); Build(); });
         composer.AddHoverText(L10n.Get("symmetry-source-hint"), Font(12), 330, B(270, 371, 310), "symmetry-source-hint");
         // With no source direction chosen, the plane is treated as vertical.
-        bool vertical = SymmetryLayout.IsVertical(Settings) || Settings.Symmetry == SymmetryDirection.None;
+        bool vertical = SymmetryLayout.IsVertical(Settings) || Settings.Symmetry == SymmetryDirection.Off;
         var basis = Geometry.Basis(Geometry.EffectiveFace(Settings));
         double up = basis.Item3.Y;
         var normal = SymmetryFrame.Normal(Settings);
@@ -1510,13 +1510,13 @@ public sealed partial class OverlayDialog : GuiDialog
         PlaneDepth("symmetry-back", L10n.Get(up > 0 ? "symmetry-below" : up < 0 ? "symmetry-above" : "symmetry-back"),
             290, 443, () => Settings.SymmetryBack, value => Settings.SymmetryBack = (int)value, 0, 128, true);
         composer.AddHoverText(L10n.Get("symmetry-depth-hint", 128), Font(12), 320, B(0, 443, ContentWidth), "symmetry-depth-hint");
-        Drop("symmetry-display", Enum.GetValues<ShapeDisplay>(), display => display == ShapeDisplay.Solid ? L10n.Get("symmetry-exact") : ShapeCatalog.ModeLabel(display),
+        Drop("symmetry-display", Enum.GetValues<ShapeDisplay>(), display => display == ShapeDisplay.Continuous ? L10n.Get("symmetry-exact") : ShapeCatalog.ModeLabel(display),
             SymmetryFrame.Display(Settings), 0, 479, 195,
             display =>
             {
                 Settings.SymmetryDisplay = display;
-                // Details are drawn for every display mode except outline.
-                Settings.SymmetryDetails = display != ShapeDisplay.Outline;
+                // Details are drawn for every display mode except blocks.
+                Settings.SymmetryDetails = display != ShapeDisplay.Blocks;
                 dw.Changed();
                 Build();
             });
@@ -1551,6 +1551,6 @@ public sealed partial class OverlayDialog : GuiDialog
         composer.AddHoverText(L10n.Get("snow-hint"), Font(12), 340, B(326, 581, 254), "snow-hint");
         composer.AddHoverText(L10n.Get("symmetry-legend"), Font(12), 300, B(0, 513, ContentWidth), "symmetry-legend-hint");
         Label("resolution", 0, 613, ContentWidth, () =>
-            Settings.Symmetry == SymmetryDirection.None ? L10n.Get("symmetry-choose-source") : dw.Symmetry.Status(Settings.Id), 11);
+            Settings.Symmetry == SymmetryDirection.Off ? L10n.Get("symmetry-choose-source") : dw.Symmetry.Status(Settings.Id), 11);
     }
 }

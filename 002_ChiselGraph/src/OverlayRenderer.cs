@@ -219,7 +219,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
   public bool UpdateShape(Overlay geometry = null)
   {
     var source = geometry ?? overlay;
-    if (disposed || source.Kind == LayerKind.Plane) return false;
+    if (disposed || source.Kind == LayerKind.Image) return false;
     var key = ShapeKey.From(source);
     // An equal key means the meshes are already on the GPU and nothing is rebuilt.
     if (uploadedShape == key) return true;
@@ -299,7 +299,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
 
     try {
       RenderMeasure();
-      if (overlay.Kind != LayerKind.Symmetry) {
+      if (overlay.Kind != LayerKind.Axes) {
         var measured = overlay.Measure;
         // A ready repeat draws the template copies instead of the plain layer. A plan with zero
         // copies draws no layer but still shows construction status.
@@ -320,7 +320,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
 
   private void RenderLayer(Overlay overlay, ArrayPlan? array)
   {
-    bool plane = overlay.Kind == LayerKind.Plane, symmetry = overlay.Kind == LayerKind.Symmetry;
+    bool plane = overlay.Kind == LayerKind.Image, symmetry = overlay.Kind == LayerKind.Axes;
     // Zero opacity still renders a plane or symmetry layer whose grid is visible.
     if (disposed || failed || resources.Failed || !visible() || !overlay.Visible ||
         overlay.Opacity <= 0 && (!(plane || symmetry) || !overlay.Grid || overlay.GridOpacity <= 0) ||
@@ -352,7 +352,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
             Math.Clamp(local.Z, bounds.Value.Min.Z, bounds.Value.Max.Z));
           return outsideVector.Dot(outsideVector);
         }
-        if (symmetry && overlay.Symmetry != SymmetryDirection.None) return SymmetryFrame.DistanceSquared(overlay, eye);
+        if (symmetry && overlay.Symmetry != SymmetryDirection.Off) return SymmetryFrame.DistanceSquared(overlay, eye);
         return volume ? plane0.DistanceSquared(eye, overlay.Span) : plane0.DistanceSquared(eye);
       }
       // Find only repeat translations that can affect this frame. A ten-million-cell array
@@ -415,7 +415,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
           shader.Uniform("opacity", (float)overlay.Opacity);
           shader.Uniform("layerColor", tint);
           shader.Uniform("renderKind", plane ? 0 : 1);
-          shader.Uniform("voxelSize", new Vec2f(voxelGrid.Width, voxelGrid.Height));
+          shader.Uniform("voxelSize", new Vec2f((float)voxelGrid.Width, (float)voxelGrid.Height));
           shader.Uniform("gridPhase", new Vec2f((float)voxelGrid.PhaseU, (float)voxelGrid.PhaseV));
           if (plane) api.Render.RenderMesh(mesh);
           else {
@@ -441,25 +441,25 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
             }
             // Cells are hidden while a construction check is active, because RenderConstruction
             // draws that status itself.
-            if (overlay.Display != ShapeDisplay.None && shapeCells != null && !ConstructionKey.Active(overlay)) {
+            if (overlay.Display != ShapeDisplay.Continuous && shapeCells != null && !ConstructionKey.Active(overlay)) {
               // uploadedShape is set here because UpdateShape returned true above.
               var data = uploadedShape!.Value; int cell = data.CellsPerBlock;
               shader.Uniform("renderKind", 2);
               shader.Uniform("voxelSize", volume ? new Vec2f(1, 1) : new Vec2f((float)overlay.Width * cell, (float)overlay.Height * cell));
               // Integer phase removes the denominator from the cell pattern itself.
-              shader.Uniform("gridPhase", volume ? new Vec2f(0, 0) : new Vec2f(data.PhaseX, data.PhaseY));
+              shader.Uniform("gridPhase", volume ? new Vec2f(0, 0) : new Vec2f((float)data.PhaseX, (float)data.PhaseY));
               api.Render.RenderMesh(shapeCells);
             }
-            if (symmetry || overlay.Display == ShapeDisplay.None || overlay.Reference || GeometryNotice != null) {
+            if (symmetry || overlay.Display == ShapeDisplay.Continuous || overlay.Reference || GeometryNotice != null) {
               if (shapeOutline != null) {
                 shader.Uniform("renderKind", 1);
                 // While cells are displayed the outline is white to stand out from them. The tint
                 // is set again at the top of each copy.
-                if (overlay.Display != ShapeDisplay.None) shader.Uniform("layerColor", new Vec3f(1f, 1f, 1f));
+                if (overlay.Display != ShapeDisplay.Continuous) shader.Uniform("layerColor", new Vec3f(1f, 1f, 1f));
                 api.Render.RenderMesh(shapeOutline);
               }
             }
-            if (symmetry && overlay.SymmetryMarkers && overlay.Symmetry != SymmetryDirection.None) {
+            if (symmetry && overlay.SymmetryMarkers && overlay.Symmetry != SymmetryDirection.Off) {
               // Auxiliary geometry is in absolute voxel coordinates, independent of source cells.
               shader.Uniform("voxelSize", new Vec2f(1, 1)); shader.Uniform("gridPhase", new Vec2f(0, 0));
               RenderSymmetry(color, 0, 1);
@@ -485,7 +485,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
   {
     // A zero or negative group opacity skips the whole group.
     if (opacity <= 0) return;
-    bool reveal = SymmetryFrame.Display(overlay) == ShapeDisplay.None;
+    bool reveal = SymmetryFrame.Display(overlay) == ShapeDisplay.Continuous;
     void draw(int index, int kind, Vec3f tint, double alpha)
     {
       var content = symmetryMeshes[start + index]; if (content == null) return;

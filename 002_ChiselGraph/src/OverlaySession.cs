@@ -94,13 +94,13 @@ namespace ChiselGraph
         {
             if (!Collection.Layers.Any(l => l.Id == id)) return;
             // Picking only stops when the selection really changes. Unknown ids are ignored.
-            if (id != Collection.SelectedId) Picking.Cancel(restoreOpacity: false);
+            if (id != Collection.SelectedId) Picking.Cancel(notify: false);
             Collection.SelectedId = id;
             Changed();
         }
         public void Add(LayerKind kind)
         {
-            Picking.Cancel(restoreOpacity: false);
+            Picking.Cancel(notify: false);
             var layer = Collection.Add(kind);
             Register(layer);
             Changed();
@@ -108,7 +108,7 @@ namespace ChiselGraph
         }
         public void Duplicate()
         {
-            Picking.Cancel(restoreOpacity: false);
+            Picking.Cancel(notify: false);
             var copy = Collection.Duplicate();
             Register(copy);
             if (copy.Kind == LayerKind.Image && copy.Image.Length > 0)
@@ -118,7 +118,7 @@ namespace ChiselGraph
         }
         public void Remove(string id)
         {
-            Picking.Cancel(restoreOpacity: false);
+            Picking.Cancel(notify: false);
             if (!Collection.Layers.Any(l => l.Id == id)) return;
             // Collection.Remove drops the selected layer, so the target is selected first. The
             // earlier selection is put back afterwards if it still exists.
@@ -195,7 +195,7 @@ namespace ChiselGraph
         }
         public void ToggleDialog()
         {
-            Picking.Cancel(restoreOpacity: false);
+            Picking.Cancel(notify: false);
             dialog ??= new OverlayDialog(this);
             if (dialog.IsOpened()) dialog.TryClose();
             else dialog.Open();
@@ -276,7 +276,7 @@ namespace ChiselGraph
             Overlay.OffsetV = 0;
             Overlay.OffsetN = 0;
             Overlay.Depth = 0;
-            if (Overlay.Kind == LayerKind.Symmetry)
+            if (Overlay.Kind == LayerKind.Axes)
             {
                 // 0.5 on both axes puts the symmetry center in the middle of the face.
                 Overlay.SymmetryCenterU = Overlay.SymmetryCenterV = .5;
@@ -286,13 +286,13 @@ namespace ChiselGraph
             Overlay.Visible = true;
             Collection.Visible = true;
             Changed();
-            Note(Overlay.Kind == LayerKind.Symmetry ? L10n.Get("axis-placed") : L10n.Get("layer-placed", OverlayDialog.AnchorLabel(Overlay.AnchorPoint)));
+            Note(Overlay.Kind == LayerKind.Axes ? L10n.Get("axis-placed") : L10n.Get("layer-placed", OverlayDialog.AnchorLabel(Overlay.AnchorPoint)));
             Api.ShowChatMessage("[ChiselGraph] " + Status);
             dialog?.RefreshList();
         }
         public void OrientSymmetry()
         {
-            if (Overlay.Kind != LayerKind.Symmetry) return;
+            if (Overlay.Kind != LayerKind.Axes) return;
             var view = EntityPos.GetViewVector(0, (float)Api.Input.MouseYaw);
             SymmetryFrame.Follow(Overlay, new Point(view.X, view.Y, view.Z));
             Changed();

@@ -86,7 +86,7 @@ public sealed class SymmetryController : IDisposable
         // anchors.
         var camera = new Point(point.X, point.Y - player.Pos.DimensionYAdjustment, point.Z);
         var active = collection.Layers.Where(l => collection.Visible && l.Visible && l.Opacity > 0 &&
-                l.Kind == LayerKind.Clone && l.SymmetryMarkers && l.Symmetry != SymmetryDirection.Automatic &&
+                l.Kind == LayerKind.Axes && l.SymmetryMarkers && l.Symmetry != SymmetryDirection.Off &&
                 l.Anchor?.Dimension == player.Pos.Dimension &&
                 SymmetryFrame.DistanceSquared(l, camera) <= 97 * 97)
             .ToArray();
@@ -150,7 +150,7 @@ public sealed class SymmetryController : IDisposable
                         state.Tracker.Progress, state.Tracker.MissingCount, state.Tracker.ExcessCount)
                     : state.Tracker.CellCount == 0 ? L10n.Get("symmetry-narrow")
                     : L10n.Get("symmetry-result", state.Tracker.MissingCount, state.Tracker.ExcessCount, state.Tracker.CompleteCount);
-                if (SymmetryFrame.Display(layer) == ShapeDisplay.Surface)
+                if (SymmetryFrame.Display(layer) == ShapeDisplay.Continuous)
                     state.Status = L10n.Get("symmetry-exact-status", state.Tracker.Progress);
                 if (state.Limited || state.Tracker.CapacityReached) state.Status += L10n.Get("symmetry-limit", state.Displayed);
             }

@@ -38,7 +38,7 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
         // Any running pick is torn down first, silently and without reopening the editor.
         Cancel(false);
         if (disposed || session.Collection.Layers.Count == 0 ||
-            (session.Overlay.Kind == LayerKind.Measure &&
+            (session.Overlay.Kind == LayerKind.Axes &&
                 nextOperation is not (PickOperation.Array or PickOperation.ArrayA or PickOperation.ArrayB))) return;
         // Destination and depth are placed relative to an existing anchor.
         if (nextOperation is PickOperation.Destination or PickOperation.Depth &&
@@ -64,11 +64,11 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
             preview.Opacity = .55;
             // Preview the final construct, but never the source's display choices.
             preview.Display = default;
-            if (preview.Kind == LayerKind.Plane) preview.Kind = LayerKind.PointCloud;
+            if (preview.Kind == LayerKind.Image) preview.Kind = LayerKind.Rectangle;
             previewRenderer = new OverlayRenderer(Api, preview, session.PickingError, shader);
             // The marker is a 1/8-block line. Its origin is set 1/16 to the left of the target so
             // that it is centred there.
-            marker = new Overlay { Kind = LayerKind.DirectedLine,
+            marker = new Overlay { Kind = LayerKind.Line,
                 LineVector = new Point(1D / 8D, 0, 0),
                 Stroke = 1, Opacity = .95, Color = "D6CDB4" };
             markerRenderer = new OverlayRenderer(Api, marker, session.PickingError, shader);
@@ -100,7 +100,7 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
         var hit = selection.HitPosition;
         // When DidOffset is set, stepping back along the face's outward vector undoes the offset
         // before snapping.
-        var outward = selection.DidOffset ? Geometry.Basis(face).Outward : default;
+        var outward = selection.DidOffset ? Geometry.Basis(face).Normal : default;
         // Block centre example: block (3, 64, -2) gives (3.5, 64.5, -1.5).
         var target = blockCenter ? new Point(block.X + .5, block.Y + .5, block.Z + .5) - outward
             : PointPlacement.Snap(new Point(block.X + hit.X, block.Y + hit.Y, block.Z + hit.Z)
@@ -147,7 +147,7 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
         var target = Target();
         var noun = Measuring ? Stage == PickStage.Origin ? "measure-pick-a" : "measure-pick-b"
             : Stage switch { PickStage.Origin => "pick-origin", PickStage.Destination => "pick-destination",
-                _ => source.Kind == LayerKind.HeightField ? "line-width" : "pick-depth" };
+                _ => source.Kind == LayerKind.Ramp ? "line-width" : "pick-depth" };
         var action = L10n.Get(noun);
         Hint = L10n.Get(Stage == PickStage.Depth && operation == PickOperation.Measure ? "pick-hud-depth"
             : "pick-hud", action, session.PlaceKey);
@@ -193,7 +193,7 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
         var direction = DirectedGeometry.Direction(layer);
         var run = DirectedGeometry.Run(layer);
         // Slope is given as a percentage of rise over run: run 4 and rise 1 give 25.
-        if (layer.Kind == LayerKind.HeightField)
+        if (layer.Kind == LayerKind.Ramp)
             return L10n.Get("ramp-slope", run, direction.Y, layer.Span, 100 * direction.Y / run);
         // A run under 1e-9 counts as vertical, which avoids dividing by zero.
         return run < 1e-9 ? L10n.Get("line-vertical", Math.Abs(direction.Y))
@@ -224,6 +224,27 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
                 if (finish) Commit(draft!); else Cancel();
             }), "chiselgraph-points");
         }
+    }
+
+    /// <summary>
+    /// Takes the aimed point for the current stage. A measure keeps its start, then makes the draft
+    /// from its end and commits with the depth; an array keeps A and commits with B; the other picks
+    /// commit at once.
+    /// </summary>
+    public void Confirm()
+    {
+        if (!Active) return;
+        if (Target() is not { } point)
+        {
+            session.Note(L10n.Get("place-target-first"));
+            Api.ShowChatMessage("[ChiselGraph] " + session.Status);
+            return;
+        }
+        var next = Candidate(point);
+        if (operation is PickOperation.Measure or PickOperation.Array && Stage == PickStage.Origin) first = point;
+        else if (operation == PickOperation.Measure && Stage == PickStage.Destination) draft = next;
+        else { Commit(next); return; }
+        Stage++; lastTarget = null; Update();
     }
 
     private void Commit(Overlay next)
