@@ -113,7 +113,7 @@ public sealed class Overlay
 
     public void Validate()
     {
-        static void Check(bool valid, string key) { if (!valid) throw new InvalidDataException(L10n.Get(key)); }
+        static void Check(bool valid, string key, params object[] args) { if (!valid) throw new InvalidDataException(L10n.Get(key, args)); }
         Check(!string.IsNullOrEmpty(Id) && Name is not null && Image is not null && Measure is not null && Enum.IsDefined(Kind) && Enum.IsDefined(Display)
             && Enum.IsDefined(Orientation) && Enum.IsDefined(AnchorPoint) && Enum.IsDefined(Granularity) && Enum.IsDefined(RotationAxis)
             && Enum.IsDefined(Symmetry) && Enum.IsDefined(SymmetryPlan) && (SymmetryDisplay is null || Enum.IsDefined(SymmetryDisplay.Value))
@@ -123,7 +123,7 @@ public sealed class Overlay
         Check(double.IsFinite(Opacity) && Opacity is >= 0 and <= 1 && GridOpacity is >= 0 and <= 1
             && VegetationOpacity is >= 0 and <= 1 && SnowOpacity is >= 0 and <= 1, "error-collection");
         Check(Stroke is >= .25 and <= 16, "error-stroke");
-        Check(ValidSize(Width, MaximumSize) && ValidSize(Height, MaximumSize), "error-shape-size-range");
+        Check(ValidSize(Width, MaximumSize) && ValidSize(Height, MaximumSize), "error-shape-size-range", MaximumSize);
         Check(!VolumeCatalog.IsVolume(Kind) || ValidSize(Span), "error-volume-size");
         Check(Thickness is >= 0 and <= 256, "error-collection");
         Check(Sides is >= 3 and <= 64, "error-sides");

@@ -14,6 +14,73 @@ public static class VoxelContours
         return merged.Build();
     }
 
+    /// <summary>
+    /// Turns quads on the 1/16 lattice, such as ChiselCubes.Surface with its shared faces, into
+    /// silhouette edges whose mask has a bit for every exposed axis direction. With merge set,
+    /// pieces with equal masks join into one segment. truncated tells that maxSegments cut the
+    /// output short.
+    /// </summary>
+    public static PlanarMesh Build(PlanarMesh surface, out bool truncated, int maxSegments, bool merge)
+    {
+        var buffer = new SegmentBuffer { xyz = surface.Positions, indices = [], maxSegments = maxSegments, positions = [], uv = [] };
+        var lines = new Dictionary<Line, List<Event>>();
+        // Face is 2 × direction + side, where side 1 means the face lies toward the higher
+        // coordinate across the line. Face ^ 2 is the opposite direction on the same half-plane.
+        void Add(Line line, int from, int to, int face)
+        {
+            if (!lines.TryGetValue(line, out var events)) lines[line] = events = [];
+            events.Add(new(from, face, 1)); events.Add(new(to, face, -1));
+        }
+        for (int i = 0; i < surface.Indices.Length; i += 6)
+        {
+            Cell3 a = ToCell(surface.Indices[i], ref buffer), b = ToCell(surface.Indices[i + 1], ref buffer),
+                c = ToCell(surface.Indices[i + 2], ref buffer);
+            // The normal axis n is the one on which opposite corners a and c agree.
+            int n = Coordinate(a, 0) == Coordinate(c, 0) ? 0 : Coordinate(a, 1) == Coordinate(c, 1) ? 1 : 2, u = (n + 1) % 3, v = (n + 2) % 3;
+            int plane = Coordinate(a, n), u0 = Math.Min(Coordinate(a, u), Coordinate(c, u)),
+                u1 = Math.Max(Coordinate(a, u), Coordinate(c, u)), v0 = Math.Min(Coordinate(a, v), Coordinate(c, v)), v1 = Math.Max(Coordinate(a, v), Coordinate(c, v));
+            // Quads wind counterclockwise about their outward normal, so a positive turn from a→b to
+            // b→c faces toward +n, direction 2n + 1.
+            var d = 2 * n + ((Coordinate(b, u) - Coordinate(a, u)) * (Coordinate(c, v) - Coordinate(b, v)) >
+                (Coordinate(b, v) - Coordinate(a, v)) * (Coordinate(c, u) - Coordinate(b, u)) ? 1 : 0);
+            // Inner lattice lines get the face on both sides, so a large face still cancels the
+            // small faces that meet it partway.
+            for (int t = v0; t <= v1; t++)
+            {
+                if (t < v1) Add(new(u, t, plane), u0, u1, 2 * d + 1);
+                if (t > v0) Add(new(u, t, plane), u0, u1, 2 * d);
+            }
+            for (int t = u0; t <= u1; t++)
+            {
+                if (t < u1) Add(new(v, plane, t), v0, v1, 2 * d + 1);
+                if (t > u0) Add(new(v, plane, t), v0, v1, 2 * d);
+            }
+        }
+        truncated = false;
+        var counts = new int[12];
+        foreach (var (line, events) in lines)
+        {
+            events.Sort((x, y) => x.Position.CompareTo(y.Position));
+            Array.Clear(counts);
+            int start = 0, mask = 0;
+            for (int k = 0; k < events.Count && !truncated;)
+            {
+                int position = events[k].Position, next = 0;
+                for (; k < events.Count && events[k].Position == position; k++) counts[events[k].Face] += events[k].Delta;
+                // A face is exposed unless the opposite face shares its half-plane, as between two
+                // touching cubes.
+                for (int face = 0; face < 12; face++) if (counts[face] > 0 && counts[face ^ 2] == 0) next |= 1 << face / 2;
+                // Exposed faces across only one axis are a flat seam; an edge bends across both.
+                if ((next >> 2 * ((line.Axis + 1) % 3) & 3) == 0 || (next >> 2 * ((line.Axis + 2) % 3) & 3) == 0) next = 0;
+                if (merge && next == mask) continue;
+                if (mask != 0) truncated = !AddSegment(line, start, position, mask, ref buffer);
+                (start, mask) = (position, next);
+            }
+            if (truncated) break;
+        }
+        return new([.. buffer.positions], [.. buffer.uv], [.. buffer.indices]);
+    }
+
     readonly record struct Line(int Axis, int U, int V);
     readonly record struct Event(int Position, int Face, int Delta);
 
