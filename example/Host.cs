@@ -46,16 +46,14 @@ public sealed class Host
         throw new KeyNotFoundException("no element " + key);
     }
 
+    static int Busy() { ThreadPool.GetMaxThreads(out var max, out _); ThreadPool.GetAvailableThreads(out var available, out _); return max - available; }
+    /// <summary>Pool threads busy before the mod started: the caller's own, a test runner's.</summary>
+    readonly int idle = Busy();
+
     /// <summary>Waits until background work on the thread pool (mesh and template builds) is done.</summary>
-    static void Settle()
+    void Settle()
     {
-        var own = Thread.CurrentThread.IsThreadPoolThread ? 1 : 0;
-        for (var waited = 0; waited < 10000; waited += 2)
-        {
-            ThreadPool.GetMaxThreads(out var max, out _); ThreadPool.GetAvailableThreads(out var available, out _);
-            if (max - available <= own && ThreadPool.PendingWorkItemCount == 0) return;
-            Thread.Sleep(2);
-        }
+        for (var waited = 0; waited < 5000 && (Busy() > idle || ThreadPool.PendingWorkItemCount > 0); waited += 2) Thread.Sleep(2);
     }
 
     public void Execute(string line)
