@@ -108,7 +108,7 @@ public sealed class Host
                         : new Vec3d(.5 + normal.X / 2, .5 + normal.Y / 2, .5 + normal.Z / 2)
                 };
                 break;
-            case "click": { var (composer, element) = Find(words[1]); composer.Click(element, words.Length > 2 ? D(words[2]) : .5); break; }
+            case "click": { var (composer, element) = Find(words[1]); if (!composer.Click(element, words.Length > 2 ? D(words[2]) : .5)) output.WriteLine("? missed " + words[1]); break; }
             case "type": { var (composer, element) = Find(words[1]); composer.Type(element, rest[words[1].Length..].Trim()); break; }
             case "choose": { var (composer, element) = Find(words[1]); composer.Choose(element, rest[words[1].Length..].Trim()); break; }
             case "wheel": { var (composer, element) = Find(words[1]); composer.Wheel(element, (float)D(words[2])); break; }

@@ -46,7 +46,7 @@ public sealed class Game : IDisposable
     public Game Add(LayerKind kind)
     {
         if (!GuiDialog.Opened.OfType<OverlayDialog>().Any()) Run("key chiselgraph-settings");
-        Run($"click add\nclick kind-{kind}");
+        Run($"click add\ntype library-search {ShapeCatalog.Label(kind)}\nclick kind-{kind}");
         return this;
     }
 
