@@ -17,7 +17,7 @@ public readonly record struct ConstructionKey(
 		layer.Construction &&
 		(layer.Anchor is not null || layer.Measure is { Repeat: true, Ready: true }) &&
 		layer.Kind is not (LayerKind.Image or LayerKind.Axes) &&
-		layer.Display is not ShapeDisplay.Blocks;
+		layer.Display is not ShapeDisplay.Continuous;
 
 	/// <summary>Returns one repeated wedge's construction geometry frozen at edit start.</summary>
 	public static Overlay GeometryFor(Overlay layer) =>

@@ -15,6 +15,8 @@ public readonly record struct Rotation3(double X, double Y, double Z, double W)
 	[JsonIgnore] public bool IsIdentity => Math.Abs(X) + Math.Abs(Y) + Math.Abs(Z) < 1e-10;
 	[JsonIgnore] public Rotation3 Inverse => new(-X, -Y, -Z, W);
 	[JsonIgnore] public bool Valid => double.IsFinite(X + Y + Z + W) && Math.Abs(X * X + Y * Y + Z * Z + W * W - 1) < 1e-8;
+	// The generated ToString would print Inverse, itself a Rotation3, without end.
+	private bool PrintMembers(System.Text.StringBuilder builder) { builder.Append($"X = {X}, Y = {Y}, Z = {Z}, W = {W}"); return true; }
 
 	public Point Apply(Point p)
 	{

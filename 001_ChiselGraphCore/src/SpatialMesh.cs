@@ -79,7 +79,7 @@ public sealed class SpatialMesh
         }
     }
 
-    /// <summary>Outer face of a voxel.</summary>
+    /// <summary>Outer face of a voxel: face 0 to 5 is -X, +X, -Y, +Y, -Z, +Z, as the meshers number them.</summary>
     public void VoxelFace(Point origin, double size, int face)
     {
         double x = origin.X, y = origin.Y, z = origin.Z;
@@ -87,11 +87,11 @@ public sealed class SpatialMesh
         Point p001 = new(x, y, z + size), p101 = new(x + size, y, z + size), p111 = new(x + size, y + size, z + size), p011 = new(x, y + size, z + size);
         switch (face)
         {
-            case (int)Face.West: Quad(p000, p001, p011, p010); break;
-            case (int)Face.East: Quad(p100, p110, p111, p101); break;
-            case (int)Face.Down: Quad(p000, p100, p101, p001); break;
-            case (int)Face.Up: Quad(p010, p011, p111, p110); break;
-            case (int)Face.North: Quad(p000, p010, p110, p100); break;
+            case 0: Quad(p000, p001, p011, p010); break;
+            case 1: Quad(p100, p110, p111, p101); break;
+            case 2: Quad(p000, p100, p101, p001); break;
+            case 3: Quad(p010, p011, p111, p110); break;
+            case 4: Quad(p000, p010, p110, p100); break;
             // Any face value not listed above is drawn as the far +Z face.
             default: Quad(p001, p101, p111, p011); break;
         }

@@ -577,9 +577,6 @@ public sealed partial class OverlayDialog : GuiDialog
         // Bumping the generation makes Later drop any action queued by a control of the previous
         // composer.
         generation++;
-        // Forces UpdateStatus to write into the new composer's status text even when the status
-        // string has not changed.
-        displayedStatus = null;
         try
         {
         composer.AddShadedDialogBG(content, true, 1, 0.95f);
@@ -720,6 +717,9 @@ public sealed partial class OverlayDialog : GuiDialog
         var previous = SingleComposer;
         SingleComposer = composer;
         previous?.Dispose();
+        // Forces UpdateStatus to write into the new composer's status text even when the status
+        // string has not changed (a status set during the build went to the old composer).
+        displayedStatus = null;
         RefreshState();
         }
         catch

@@ -30,8 +30,7 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
     public string Hint { get; private set; } = "";
     public bool Active => source != null;
     private ICoreClientAPI Api => session.Api;
-    private bool Measuring => operation is PickOperation.Measure or PickOperation.Array
-        or PickOperation.ArrayA or PickOperation.ArrayB;
+    private bool Measuring => operation is PickOperation.Array or PickOperation.ArrayA or PickOperation.ArrayB;
 
     public void Begin(PickOperation nextOperation, bool openEditor = true)
     {
