@@ -182,6 +182,12 @@ public class LifecycleTests
                 var count = Regex.Matches(value.Replace("{{", ""), @"\{(\d+)").Select(m => int.Parse(m.Groups[1].Value) + 1).DefaultIfEmpty(0).Max();
                 Assert.DoesNotMatch(@"\{\d", L10n.Get(key, Enumerable.Repeat<object>(7, count).ToArray()));
             }
+        // Every literal key the sources ask for is in the English file.
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "001_ChiselGraphCore"))) root = Path.GetDirectoryName(root)!;
+        foreach (var file in Directory.EnumerateFiles(root, "*.cs", SearchOption.AllDirectories).Where(f => f.Contains("/src/")))
+            foreach (Match call in Regex.Matches(File.ReadAllText(file), @"L10n\.Get\(""([^""]+)""\s*[,)]"))
+                Assert.NotEmpty(L10n.Get(call.Groups[1].Value, new object[9]));
         static void Labels<T>(string group) where T : struct, Enum { foreach (var value in Enum.GetValues<T>()) Assert.NotEmpty(L10n.EnumLabel(group, value)); }
         Labels<LayerKind>("shape"); Labels<ShapeDisplay>("mode"); Labels<LayerFamily>("family"); Labels<AnchorPoint>("anchor");
         Labels<SymmetryDirection>("direction"); Labels<PlaneOrientation>("plane"); Labels<ArrayMode>("array-mode");
