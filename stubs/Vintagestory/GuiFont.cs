@@ -6,7 +6,9 @@ namespace Vintagestory.API.Client;
 /// <summary>Cairo toy-text font; sizes are unscaled and scaled by the GUI scale when set up.</summary>
 public class CairoFont
 {
-    static readonly Context measure = new(new ImageSurface(Format.Argb32, 1, 1));
+    static CairoFont() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { measure.Dispose(); measureSurface.Dispose(); };
+    static readonly ImageSurface measureSurface = new(Format.Argb32, 1, 1);
+    static readonly Context measure = new(measureSurface);
     public double UnscaledFontsize = 14;
     public double[] Color = [1, 1, 1, 1];
     public EnumTextOrientation Orientation;
