@@ -9,9 +9,7 @@ public class ContentTests
 {
     static Game New(LayerKind kind, Game? game = null)
     {
-        game ??= new Game();
-        if (!GuiDialog.Opened.OfType<OverlayDialog>().Any()) game.Run("key chiselgraph-settings");
-        game.Run($"click add\ntype library-search {ShapeCatalog.Label(kind)}\nclick kind-{kind}");
+        game = (game ?? new Game()).Add(kind);
         Assert.Equal(kind, game.Layer.Kind);
         return game;
     }

@@ -14,9 +14,9 @@ public class PlacementTests
     // Adds a kind by library search beside stone at (0, 64, 0), places a shape, then runs more.
     static Game New(LayerKind kind, string then = "")
     {
-        var game = new Game();
-        game.Run($"at 0.5 65 -5\nblock 0 64 0 stone\nkey chiselgraph-settings\nclick add\ntype library-search {kind}\nclick kind-{kind}\n"
-            + (DirectedGeometry.IsKind(kind) ? "" : "aim 0 64 0 up\nkey chiselgraph-place\ntick 100\n") + then);
+        var game = new Game().Add(kind);
+        if (DirectedGeometry.IsKind(kind)) game.Run("at 0.5 65 -5\nblock 0 64 0 stone"); else game.Place();
+        game.Run(then);
         return game;
     }
 
