@@ -21,3 +21,5 @@ while (input.ReadLine() is { } line)
     catch (Exception error) when (error is ArgumentException or FormatException or KeyNotFoundException or IndexOutOfRangeException)
     { Console.WriteLine("? " + error.Message); }
 }
+host.Api.Event.FireLeaveWorld();
+host.System.Dispose();
