@@ -144,7 +144,7 @@ public static class VolumeMesher
             else if (layer.Kind is not (LayerKind.Cuboid or LayerKind.Cube))
             {
                 var value = 1 - Math.Pow((2 * u) - 1, 2);
-                if (layer.Kind is LayerKind.Dome or LayerKind.Ellipsoid) value -= Math.Pow((2 * v) - 1, 2);
+                if (layer.Kind is LayerKind.Sphere or LayerKind.Ellipsoid) value -= Math.Pow((2 * v) - 1, 2);
                 if (layer.Kind == LayerKind.Dome) value -= v * v;
                 if (layer.Kind == LayerKind.Cone) value = ((1 - v) * (1 - v)) - Math.Pow((2 * u) - 1, 2);
                 if (value < 0) return (0, -1);
@@ -446,7 +446,7 @@ public sealed class VolumeIntersection
             {
                 value = new((2 * value.X) - 1, (2 * value.Y) - 1, value.Z);
                 slope = new(2 * slope.X, 2 * slope.Y, slope.Z);
-                if (layer.Kind is LayerKind.Dome or LayerKind.Ellipsoid) { value.Z = (2 * value.Z) - 1; slope.Z = 2 * slope.Z; }
+                if (layer.Kind is LayerKind.Sphere or LayerKind.Ellipsoid) { value.Z = (2 * value.Z) - 1; slope.Z = 2 * slope.Z; }
                 else if (layer.Kind == LayerKind.Cone) { value.Z = 1 - value.Z; slope.Z = -slope.Z; }
                 else if (layer.Kind == LayerKind.Cylinder) { value.Z = 0; slope.Z = 0; }
             }

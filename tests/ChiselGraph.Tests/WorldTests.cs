@@ -114,6 +114,22 @@ public class WorldTests
     }
 
     [Fact]
+    public void SphereIsRoundAndDomeShrinksFromItsBase()
+    {
+        int Cells(LayerKind kind, int slice = -1)
+        {
+            var layer = new LayerCollection().Add(kind);
+            (layer.Width, layer.Height, layer.Span, layer.Thickness, layer.Display) = (8, 8, kind == LayerKind.Dome ? 4 : 8, 0, ShapeDisplay.Blocks);
+            (layer.SliceOnly, layer.SliceIndex) = (slice >= 0, Math.Max(slice, 0));
+            return ShapeMeshBuilder.Build(layer).Cells.Positions.Length;
+        }
+        Assert.Equal(Cells(LayerKind.Ellipsoid), Cells(LayerKind.Sphere));
+        var dome = Enumerable.Range(0, 4).Select(i => Cells(LayerKind.Dome, i)).ToArray();
+        Assert.True(dome[0] > dome[3] && dome[3] > 0);
+        Assert.Equal(dome.OrderDescending(), dome);
+    }
+
+    [Fact]
     public void SolidVolumeCellsOnlyShowOuterFaces()
     {
         var layer = new LayerCollection().Add(LayerKind.Cuboid);
