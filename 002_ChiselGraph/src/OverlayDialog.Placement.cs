@@ -33,6 +33,10 @@ public sealed partial class OverlayDialog
                     }));
                 }, B(80, 371, 210), Font(), "anchor");
             Text(L10n.Get("anchor"), 0, 375, 75, 12);
+            PointButton("point-origin", L10n.Get("pick-origin"), 0, 529, 185, PickOperation.Origin, L10n.Get("pick-origin-hint"));
+            // A flat shape has no destination of its own: its far corner comes from the measuring
+            // pick, which sizes the layer between two points.
+            PointButton("pick-measure", L10n.Get("pick-measure"), 195, 529, 185, PickOperation.Measure, L10n.Get("pick-points-hint", PlaceKey));
         }
         Text(L10n.Get("orientation"), 300, 375, 95, 12);
         Drop("orientation", Enum.GetValues<PlaneOrientation>(), OrientationLabel, Settings.Orientation, 400, 371, 180,
@@ -62,10 +66,6 @@ public sealed partial class OverlayDialog
         // Only volumes extrude, so only they can turn to the other side of the face.
         if (VolumeCatalog.IsVolume(Settings.Kind))
             Switch("reverse-depth", L10n.Get("line-other-side"), 310, 492, () => Settings.ReverseExtrusion, on => EditPlacement(layer => layer.ReverseExtrusion = on), 240);
-        PointButton("point-origin", L10n.Get("pick-origin"), 0, 529, 185, PickOperation.Origin, L10n.Get("pick-origin-hint"));
-        // A flat shape has no destination of its own: its far corner comes from the measuring
-        // pick, which sizes the layer between two points.
-        PointButton("pick-measure", L10n.Get("pick-measure"), 195, 529, 185, PickOperation.Measure, L10n.Get("pick-points-hint", PlaceKey));
         if (PointPlacement.HasDepth(Settings))
             PointButton("pick-depth", L10n.Get("pick-depth"), 390, 529, 190, PickOperation.Depth, L10n.Get("pick-depth-hint"), () => Settings.Anchor is not null);
     }

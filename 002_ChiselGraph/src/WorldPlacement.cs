@@ -226,9 +226,9 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
     }
 
     /// <summary>
-    /// Takes the aimed point for the current stage. A measure keeps its start, then makes the draft
-    /// from its end and commits with the depth; an array keeps A and commits with B; the other picks
-    /// commit at once.
+    /// Takes the aimed point for the current stage. A measure keeps its start, then commits at its
+    /// end, or, for a layer with a depth, makes the draft from its end and commits with the depth;
+    /// an array keeps A and commits with B; the other picks commit at once.
     /// </summary>
     public void Confirm()
     {
@@ -241,7 +241,7 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
         }
         var next = Candidate(point);
         if (operation is PickOperation.Measure or PickOperation.Array && Stage == PickStage.Origin) first = point;
-        else if (operation == PickOperation.Measure && Stage == PickStage.Destination) draft = next;
+        else if (operation == PickOperation.Measure && Stage == PickStage.Destination && PointPlacement.HasDepth(next)) draft = next;
         else { Commit(next); return; }
         Stage++; lastTarget = null; Update();
     }

@@ -20,7 +20,7 @@ public class PlacementTests
         return game;
     }
 
-    // Start and end picked by the place hotkey; the depth stage follows.
+    // Start and end picked by the place hotkey; only a ramp's width stage follows.
     static Game Line(LayerKind kind = LayerKind.Line) =>
         New(kind, "key chiselgraph-settings\naim 0 64 0 up\nkey chiselgraph-place\naim 4 66 0 up\nkey chiselgraph-place\ntick 100");
 
@@ -54,7 +54,8 @@ public class PlacementTests
     public void PlacementTabOfALineTypesAndPicksItsEnd()
     {
         using var game = Line();
-        game.Run("press Enter\nkey chiselgraph-settings\nclick tab-placement\ntype point-b2 3");
+        Assert.Equal((new Point(4, 2, 0), L("pick-complete")), (game.Layer.LineVector, game.Status));
+        game.Run("key chiselgraph-settings\nclick tab-placement\ntype point-b2 3");
         Assert.Equal(new Point(4, 2, 2.5), game.Layer.LineVector);
         game.Run("click point-b\naim 0 70 0 up\nkey chiselgraph-place\ntick 100");
         Assert.Equal(new Point(0, 6, 0), game.Layer.LineVector);
@@ -167,11 +168,11 @@ public class PlacementTests
             game.Run("click point-origin\npress Escape\ntick 100");
             Assert.Contains(L("pick-cancelled"), game.Text("status"));
         }
-        using var line = Line();
-        Assert.Contains(L("pick-hud-depth", L("pick-depth"), "Shift + W"), line.Run("show"));
-        line.Run("press Enter\ntick 100");
-        Assert.Equal((new Point(.5, 65, .5), new Point(4, 2, 0)), (line.Layer.WorldOrigin, line.Layer.LineVector));
-        Assert.Equal(L("pick-complete"), line.Status);
+        using var cuboid = New(LayerKind.Cuboid, "click tab-placement\nclick pick-measure\naim 0 64 0 up\nkey chiselgraph-place\naim 3 64 2 up\nkey chiselgraph-place\ntick 100");
+        Assert.Contains(L("pick-hud-depth", L("pick-depth"), "Shift + W"), cuboid.Run("show"));
+        cuboid.Run("press Enter\ntick 100");
+        Assert.Equal((3.0, 2.0), (cuboid.Layer.Width, cuboid.Layer.Height));
+        Assert.Equal(L("pick-complete"), cuboid.Status);
     }
 
     [Fact]
@@ -200,6 +201,7 @@ public class PlacementTests
         axes.Run("key chiselgraph-place");
         Assert.Equal((.5, .5), (axes.Layer.SymmetryCenterU, axes.Layer.SymmetryCenterV));
         Assert.Contains(L("axis-placed"), axes.Chat);
+        Assert.DoesNotContain("pick-measure", axes.Run("click tab-placement\nshow"));
     }
 
     [Fact]
