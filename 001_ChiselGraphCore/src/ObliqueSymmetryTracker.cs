@@ -132,7 +132,7 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
 
                 // Half the L1 norm of the normal is the farthest a plane distance can move from a
                 // cell's centre to its corner, so only cells lying wholly behind the plane are
-                // skipped; surface display skips comparison entirely.
+                // skipped; Continuous display skips comparison entirely.
                 if (discrete && !(Projection.SignedDistance(SymmetryProjection.Position(cell) + new Point(.5, .5, .5))
                     + (Math.Abs(Projection.Normal.X) + Math.Abs(Projection.Normal.Y) + Math.Abs(Projection.Normal.Z)) / 2 < Epsilon))
                 {
@@ -340,7 +340,7 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
             var group = focused?.Group ?? BlockGroup.Building;
             if (focused == null && reflectedFocus is { } reflected
                 && targets.TryGetValue(reflected, out var comparison))
-                group = comparison.Masks[4].Empty ? comparison.Masks[5].Empty ? BlockGroup.Building : BlockGroup.Vegetation : BlockGroup.Snow;
+                group = comparison.Masks[4].Empty ? comparison.Masks[5].Empty ? BlockGroup.Building : BlockGroup.Snow : BlockGroup.Vegetation;
             var mesh = Target(group).Focus;
             const double itemScale = 1.0 / 24.0;
             var point = SymmetryProjection.Position(f2) + new Point(.5, .5, .5);

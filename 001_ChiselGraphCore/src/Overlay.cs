@@ -105,8 +105,12 @@ public sealed class Overlay
     public static double StepSize(double value, int direction, bool fine, double maximum) =>
         Math.Clamp(value + direction * (fine ? 1d / 16 : 1), 1d / 16, maximum);
 
-    /// <summary>The height that keeps an image's aspect ratio at the current Width.</summary>
-    public double HeightForImage(int imageWidth, int imageHeight) => Width * imageHeight / imageWidth;
+    /// <summary>
+    /// The height that keeps an image's aspect ratio at the current Width, with its sides swapped by
+    /// an odd quarter turn; without an image the Height stays.
+    /// </summary>
+    public double HeightForImage(int imageWidth, int imageHeight) => imageWidth == 0 || imageHeight == 0 ? Height
+        : Rotation % 2 == 0 ? Width * imageHeight / imageWidth : Width * imageWidth / imageHeight;
 
     /// <summary>Every member is a value, a string or an immutable record, so a shallow copy is independent.</summary>
     public Overlay Copy() => (Overlay)MemberwiseClone();

@@ -3,7 +3,7 @@ namespace ChiselGraph.Core;
 public static class SymmetryControls
 {
     /// <summary>
-    /// Follow orientation always gives FollowFace and a stored Inclined plan is kept. Otherwise the
+    /// SelectedFace orientation always gives FollowFace and a stored Inclined plan is kept. Otherwise the
     /// normal's Y decides: near 0 is vertical, near ±1 is horizontal, anything else is inclined.
     /// </summary>
     public static MirrorPlan Plan(Overlay layer)

@@ -58,7 +58,7 @@ public sealed class ClientBlocks : IReadOnlyBlocks
     public static BlockGroup Classify(Block block)
     {
         // Snow is checked before vegetation, so a block that is both snow and plant counts as
-        // construction.
+        // snow.
         if (!(block is BlockMicroBlock) && (block.BlockMaterial == EnumBlockMaterial.Snow
             || block is BlockSnow || block is BlockSnowLayer)) return BlockGroup.Snow;
         return IsVegetation(block) ? BlockGroup.Vegetation : BlockGroup.Building;

@@ -550,7 +550,7 @@ public sealed partial class OverlayDialog : GuiDialog
         listGap = performance ? 0 : (4 - Math.Min(4, dw.Collection.Layers.Count)) * 31;
         contentOffset = 0;
         bool empty = dw.Collection.Layers.Count == 0;
-        // The construction switch row appears only for shape layers that are not drawn solid, on
+        // The construction switch row appears only for shape layers that are not drawn Continuous, on
         // the layers tab with a selection and the library closed. It adds 34 units of height.
         bool compactConstruction = !performance && !empty && !adding && Settings.Kind is not (LayerKind.Image or LayerKind.Axes) && Settings.Display is not ShapeDisplay.Continuous;
         int constructionHeight = compactConstruction ? 34 : 0;

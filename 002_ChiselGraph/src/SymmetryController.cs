@@ -10,7 +10,7 @@ using Vintagestory.API.MathTools;
 
 namespace ChiselGraph;
 
-/// <summary>Incrementally scans nearby visible clone layers and rebuilds changed symmetry markers.</summary>
+/// <summary>Incrementally scans nearby visible symmetry axes and rebuilds changed symmetry markers.</summary>
 public sealed class SymmetryController : IDisposable
 {
     sealed class State

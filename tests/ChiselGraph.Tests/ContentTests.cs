@@ -124,6 +124,8 @@ public class ContentTests
     public void ImageChooseAndReload()
     {
         using var game = new Game();
+        game.Run("key chiselgraph-settings\nclick ratio");
+        Assert.Equal(8, game.Layer.Height);
         Png(game, "a.png", 4, 2);
         Png(game, "B.png", 2, 2);
         Assert.Equal("a.png", New(LayerKind.Image, game).Layer.Image);
@@ -141,7 +143,7 @@ public class ContentTests
     {
         using var game = new Game();
         Png(game, "a.png", 4, 2);
-        New(LayerKind.Image, game).Run("click ratio\nclick rotate\nclick smooth\nclick pixelate\nclick grid\nclick grid-opacity 0.2\nchoose granularity Four");
+        New(LayerKind.Image, game).Run("click ratio\nclick rotate\nclick ratio\nclick smooth\nclick pixelate\nclick grid\nclick grid-opacity 0.2\nchoose granularity Four");
         var layer = game.Layer;
         Assert.Equal((1, 4d, 8d), (layer.Rotation, layer.Width, layer.Height));
         Assert.Equal((false, true, true, ChiselGrid.Four), (layer.Smooth, layer.Pixelate, layer.Grid, layer.Granularity));

@@ -195,6 +195,12 @@ public class WorldTests
         Assert.Contains(Meshes(game), d => new Vec3f(1, .62f, .22f).Equals(d.Uniforms["layerColor"]));
         game.Run("block -3 65 0 stone\ntick 300");
         Assert.Equal(L10n.Get("symmetry-result", 0, 1, 1), Status());
+        // On a turned axis the distance marker of unmirrored leaves follows the vegetation slider.
+        var focus = new Vec3f(1, .94f, .78f);
+        game.Run("click rotate\nclick symmetry-distances\nclick snow-opacity 0\nblock 0 65 3 leaves\ntick 600\naim 0 65 3 up\ntick 300");
+        Assert.Contains(Meshes(game), d => focus.Equals(d.Uniforms["layerColor"]));
+        game.Run("click snow-opacity 1\nclick vegetation-opacity 0\ntick 300");
+        Assert.DoesNotContain(Meshes(game), d => focus.Equals(d.Uniforms["layerColor"]));
     }
 
     [Fact]
