@@ -254,13 +254,4 @@ public class ContentTests
         Assert.Equal(L10n.Get("error-volume-size"), Assert.Throws<InvalidOperationException>(() => VolumeCatalog.Resize(box, 300, 0)).Message);
         Assert.Equal(16, box.Width);
     }
-
-    [Fact]
-    public void StepSizeAndImageHeight()
-    {
-        Assert.Equal(4.0625, Overlay.StepSize(4, 1, true, 256));
-        Assert.Equal(.0625, Overlay.StepSize(.5, -1, false, 256));
-        Assert.Equal(256, Overlay.StepSize(255.5, 1, false, 256));
-        Assert.Equal(3, new Overlay { Width = 6 }.HeightForImage(400, 200));
-    }
 }

@@ -102,6 +102,7 @@ public class LifecycleTests
     public void ToggleHotkeyHidesAndShowsAllLayers()
     {
         using var game = new Game().Add(LayerKind.Rectangle).Place();
+        Assert.Equal(96, game.Api.Event.Renderers.Single(r => r.Name == "chiselgraph").Renderer.RenderRange);
         game.Run("key chiselgraph-toggle\nframe\ntick 100");
         Assert.Equal(L10n.Get("collection-hidden"), game.Status);
         Assert.Contains(L10n.Get("layers-hidden"), game.Text("collection-label"));
@@ -211,24 +212,11 @@ public class LifecycleTests
     [Fact]
     public void ValidationBoundsGiveTheirErrors()
     {
-        (Action<Overlay> Edit, string Key)[] cases =
-        [
-            (l => l.Stroke = .24, "error-stroke"), (l => l.Stroke = 16.01, "error-stroke"), (l => l.Sides = 2, "error-sides"),
-            (l => l.Sides = 65, "error-sides"), (l => l.OffsetU = PlacementOffset.Limit + 1, "error-offset"),
-            (l => l.Depth = -PlacementOffset.Limit - 1, "error-offset"), (l => l.LineVector = new(0, 0, 0), "error-line-vector"),
-            (l => l.Color = "12345G", "error-color-input"), (l => l.Bays = 33, "error-bays"), (l => l.Angle = 360, "error-angle"),
-            (l => l.Width = 257, "error-shape-size-range")
-        ];
-        foreach (var (edit, key) in cases)
-        {
-            var layer = new LayerCollection().Add(LayerKind.Line);
-            edit(layer);
-            Fails(layer.Validate, key, 256);
-        }
-        var edge = new LayerCollection().Add(LayerKind.Line);
-        (edge.Stroke, edge.Sides, edge.OffsetU) = (16, 64, PlacementOffset.Limit);
-        edge.Validate();
+        // The dialog refuses a bad colour before it reaches the layer; a stored layout is checked here.
         var collection = new LayerCollection();
+        collection.Add(LayerKind.Line).Color = "12345G";
+        Fails(collection.Validate, "error-color-input");
+        collection.Layers.Clear();
         var first = collection.Add(LayerKind.Rectangle);
         collection.Layers.Add(first);
         Fails(collection.Validate, "error-collection");

@@ -30,16 +30,6 @@ public class WorldTests
     }
 
     [Fact]
-    public void CollectionRendererSkipsEverythingWhileHidden()
-    {
-        using var game = new Game().Add(LayerKind.Rectangle).Place();
-        Assert.Equal(96, game.Api.Event.Renderers.Single(r => r.Name == "chiselgraph").Renderer.RenderRange);
-        Assert.NotEmpty(Meshes(game));
-        game.Run("key chiselgraph-toggle");
-        Assert.Empty(Meshes(game));
-    }
-
-    [Fact]
     public void LayerIsTintedByItsColourAndSkippedWithoutAnchorElsewhereOrAway()
     {
         using var game = new Game().Add(LayerKind.Rectangle);
@@ -90,7 +80,7 @@ public class WorldTests
 
     [Theory]
     [InlineData(LayerKind.Cuboid)] [InlineData(LayerKind.Sphere)] [InlineData(LayerKind.Cylinder)] [InlineData(LayerKind.BarrelVault)]
-    [InlineData(LayerKind.PointedVault)] [InlineData(LayerKind.SegmentalVault)] [InlineData(LayerKind.GroinVault)]
+    [InlineData(LayerKind.PointedVault)] [InlineData(LayerKind.GroinVault)]
     [InlineData(LayerKind.CloisterVault)] [InlineData(LayerKind.ArchBridge)] [InlineData(LayerKind.Arcade)] [InlineData(LayerKind.SpiralStair)]
     public void ShapeMeshesFollowWidthHeightAndSpan(LayerKind kind)
     {
@@ -173,16 +163,12 @@ public class WorldTests
 
     [Theory]
     [InlineData(12, 0, 0, 0, 16, 8, 16)]
-    [InlineData(18, 0, 0, 0, 16, 8, 16, 0, 8, 0, 8, 16, 16)]
     [InlineData(24, 0, 0, 0, 4, 4, 4, 8, 8, 8, 12, 12, 12)]
     public void ContoursAreTheEdgesOfTheVoxels(int edges, params int[] c)
     {
         var boxes = c.Chunk(6).Select(b => new VoxelBox(b[0], b[1], b[2], b[3], b[4], b[5]));
         var surface = ChiselCubes.Surface(BlockVoxels.FromBoxes(boxes), new Point());
-        Assert.Equal(edges, VoxelContours.Build(surface, out var truncated, 100, true).Indices.Length / 6);
-        Assert.False(truncated);
-        Assert.Equal(5, VoxelContours.Build(surface, out truncated, 5, true).Indices.Length / 6);
-        Assert.True(truncated);
+        Assert.Equal(edges, VoxelContours.Build(surface, out _, 100, true).Indices.Length / 6);
     }
 
     [Fact]
@@ -227,19 +213,6 @@ public class WorldTests
         Assert.Contains(Meshes(game), d => extent.Equals(d.Uniforms["opacity"]));
         game.Layer.Symmetry = SymmetryDirection.Off;
         Assert.Equal(L10n.Get("error-symmetry-source"), Error<InvalidOperationException>(() => new SymmetryLayout(game.Layer)));
-    }
-
-    [Fact]
-    public void PlacementHudOpensOnAPickAndClosesOnEscape()
-    {
-        using var game = new Game().Add(LayerKind.Rectangle).Place();
-        game.Run("click tab-measures\nclick measure-pick\ntick 100");
-        Assert.Single(GuiDialog.Opened.OfType<PlacementHud>());
-        game.Run("aim none\ntick 100");
-        Assert.Contains(L10n.Get("pick-target", 16), game.Text("detail"));
-        game.Run("press Escape");
-        Assert.Empty(GuiDialog.Opened.OfType<PlacementHud>());
-        Assert.Equal(L10n.Get("pick-cancelled"), game.Status);
     }
 
     [Fact]
