@@ -122,9 +122,10 @@ public static class PointPlacement
             result.OffsetU = result.OffsetV = result.OffsetN = result.Depth = 0;
         }
         // The signed distance along the normal sets both the size (at most 256) and the extrusion
-        // direction.
+        // direction. A length within 1e-8 of zero is rounding noise (a slanted ramp's end point),
+        // which would leave no slice, so it is refused as a zero length is.
         var length = (target.Position - origin).Dot(normal);
-        if (!Overlay.ValidSize(Math.Abs(length), 256)) throw new InvalidOperationException(L10n.Get("error-pick-depth"));
+        if (!Overlay.ValidSize(Math.Abs(length), 256) || Math.Abs(length) <= 1e-8) throw new InvalidOperationException(L10n.Get("error-pick-depth"));
         result.ReverseExtrusion = length < 0;
         VolumeCatalog.Resize(result, Math.Abs(length), 2); result.Validate();
         return result;

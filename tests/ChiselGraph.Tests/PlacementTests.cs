@@ -178,9 +178,19 @@ public class PlacementTests
     [Fact]
     public void RampTakesStartEndAndWidthFromThreePoints()
     {
-        using var game = Line(LayerKind.Ramp);
-        game.Run("aim 0 64 2 up\nkey chiselgraph-place\ntick 100");
-        Assert.Equal((new Point(4, 2, 0), 2.0), (game.Layer.LineVector, game.Layer.Span));
+        using (var game = Line(LayerKind.Ramp))
+        {
+            game.Run("aim 0 64 2 up\nkey chiselgraph-place\ntick 100");
+            Assert.Equal((new Point(4, 2, 0), 2.0), (game.Layer.LineVector, game.Layer.Span));
+        }
+        // A slanted end leaves only rounding noise as the width while the aim rests on it.
+        using var slanted = New(LayerKind.Ramp, "key chiselgraph-settings\naim 0 64 0 up\nkey chiselgraph-place\naim 5 65 2 up\nkey chiselgraph-place\ntick 100");
+        var hud = slanted.Run("show");
+        Assert.Contains(L("pick-hud-depth", L("line-width"), "Shift + W"), hud);
+        Assert.Contains(L("error-pick-depth"), hud);
+        Assert.Equal("", slanted.Chat);
+        slanted.Run("aim 5 65 4 up\nkey chiselgraph-place\ntick 100");
+        Assert.Equal(L("pick-complete"), slanted.Status);
     }
 
     [Fact]
