@@ -102,10 +102,12 @@ public static class DirectedMesher
             step[axis] = Math.Sign(amount);
             // The start is nudged along the travel direction and the end pulled back, so an
             // endpoint exactly on a cell boundary does not claim the next cell. Axes that don't
-            // move use the anchor face's Z basis, so ties fall on a consistent side.
+            // move use the anchor face's Z basis, so ties fall on a consistent side. A move shorter
+            // than the nudge keeps its end in the start cell rather than behind it.
             var tieBias = step[axis] == 0 ? Component(basisZ, axis) * 1e-7 : step[axis] * 1e-7;
             cell[axis] = (int)Math.Floor(boundary + tieBias);
             end[axis] = (int)Math.Floor(boundary + amount + (step[axis] == 0 ? tieBias : -tieBias));
+            if ((end[axis] - cell[axis]) * step[axis] < 0) end[axis] = cell[axis];
             delta[axis] = step[axis] == 0 ? double.PositiveInfinity : Math.Abs(1 / amount);
             next[axis] = step[axis] == 0 ? double.PositiveInfinity
                 : (cell[axis] + (step[axis] > 0 ? 1 : 0) - boundary) / amount;

@@ -27,6 +27,7 @@ public sealed class SpatialMesh
         float encoded = axis + 1 + 4 * mask;
         uv.AddRange([-encoded, direction, -encoded, -direction, encoded, -direction, encoded, direction]);
         indices.AddRange([start, start + 1, start + 2, start, start + 2, start + 3]);
+        faceGroups?.Add(0);
     }
 
     public void Append(PlanarMesh mesh)

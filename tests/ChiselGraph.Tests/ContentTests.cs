@@ -165,6 +165,9 @@ public class ContentTests
         Says(game, "type line-length 0", "error-line-vector");
         Says(game, "type line-x 300", "error-line-vector");
         Assert.Equal(new Point(0, -5, 0), game.Layer.LineVector);
+        game.Run("type thickness 0\nchoose display Blocks\ntype line-x 0.00000005");
+        var meshes = ShapeMeshBuilder.Build(game.Layer);
+        Assert.Equal((null, 5), (meshes.Notice, meshes.CellCount));
     }
 
     [Fact]
