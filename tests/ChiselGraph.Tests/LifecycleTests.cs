@@ -185,7 +185,7 @@ public class LifecycleTests
             }
         // Every literal key the sources ask for is in the English file.
         var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "001_ChiselGraphCore"))) root = Path.GetDirectoryName(root)!;
+        while (!Directory.Exists(Path.Combine(root, "ChiselGraphCore"))) root = Path.GetDirectoryName(root)!;
         foreach (var file in Directory.EnumerateFiles(root, "*.cs", SearchOption.AllDirectories).Where(f => f.Contains("/src/")))
             foreach (Match call in Regex.Matches(File.ReadAllText(file), @"L10n\.Get\(""([^""]+)""\s*[,)]"))
                 Assert.NotEmpty(L10n.Get(call.Groups[1].Value, new object[9]));
