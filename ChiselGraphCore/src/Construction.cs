@@ -12,18 +12,18 @@ public readonly record struct ConstructionKey(
 		int Dimension,
 		MeasureArray Measure)
 {
-	/// <summary>Accepts only lossless amounts, replicated transformed wedges, and irreducible volumes.</summary>
+	/// <summary>Whether the layer takes part in construction: construction is on, it has an anchor or a ready repeat array, and it is not an image, axes or continuous layer.</summary>
 	public static bool Active(Overlay layer) =>
 		layer.Construction &&
 		(layer.Anchor is not null || layer.Measure is { Repeat: true, Ready: true }) &&
 		layer.Kind is not (LayerKind.Image or LayerKind.Axes) &&
 		layer.Display is not ShapeDisplay.Continuous;
 
-	/// <summary>Returns one repeated wedge's construction geometry frozen at edit start.</summary>
+	/// <summary>Returns the layer itself, or the layer placed at its first copy when it has a ready repeat array.</summary>
 	public static Overlay GeometryFor(Overlay layer) =>
 		layer.Measure is not { Repeat: true, Ready: true } ?
 			layer :
-		ArrayPlan.From(layer.Measure!).Template(layer);
+		ArrayPlan.From(layer.Measure).Template(layer);
 
 	public static ConstructionKey From(Overlay layer)
 	{
@@ -32,10 +32,10 @@ public readonly record struct ConstructionKey(
 	}
 }
 
-/// <summary>Rejects a collapsed generator instead of emitting a singular array transform.</summary>
+/// <summary>Thrown when the shape has no usable mesh or needs more blocks or crossings than a construction allows.</summary>
 public sealed class ConstructionCapacityException : Exception;
 
-/// <summary>Integer engine and problem blocks in one candidate block.</summary>
+/// <summary>The voxels the shape wants in one block, and the voxels where surplus material counts.</summary>
 public sealed record ConstructionCell(BlockVoxels Desired, BlockVoxels Domain);
 
 /// <summary>A rotation-independent translatable construction source.</summary>
@@ -44,23 +44,22 @@ public sealed class ConstructionTemplate
 	public const int MaxBlocks = 32_768;
 	const int MaxEvents = MaxBlocks * 64;
 
-	/// <summary>Builds the candidate union in grid space, then samples each intersection block once.</summary>
+	/// <summary>Collects candidate blocks in grid space, then samples each candidate block once.</summary>
 	public static ConstructionTemplate Build(Overlay layer, ShapeMeshes mesh, IReadOnlyList<Point>? translations = null,
-			System.Threading.CancellationToken token = default)
+			CancellationToken token = default)
 	{
 		if (mesh.Notice is not null || mesh.Cells.Indices.Length == 0)
 			throw new ConstructionCapacityException();
 		var plane = Geometry.Create(layer);
 		int scale = layer.ShapeCellsPerBlock;
 		bool directed = DirectedGeometry.IsDirected(layer);
-		bool volume = !directed && !VolumeCatalog.IsVolume(layer.Kind);
-		bool slice = !directed && !volume && layer.SliceOnly;
-		bool clipped = volume || slice;
-		bool envelope = !volume && layer.Thickness is 0 && layer.Kind is not LayerKind.SpiralStair;
+		bool flat = !directed && !VolumeCatalog.IsVolume(layer.Kind);
+		bool slice = !directed && !flat && layer.SliceOnly;
+		bool clipped = flat || slice;
+		bool envelope = !flat && layer.Thickness is 0 && layer.Kind is not LayerKind.SpiralStair;
 		// Match Geometry.TransformPoint's floating association: an absolute model
 		// coordinate can cross a grid line before the relative mesh is translated.
-		Point add = plane.Origin + (translations is { Count: > 0 } ? translations[0] : default);
-		Point absolute = add;
+		Point absolute = plane.Origin + (translations is { Count: > 0 } ? translations[0] : default);
 		var origin = new Point(Math.Floor(absolute.X), Math.Floor(absolute.Y), Math.Floor(absolute.Z));
 		Point face = Geometry.Basis(Geometry.EffectiveFace(layer)).Normal;
 		Point offset = directed ? default : face * -0.002;
@@ -131,10 +130,10 @@ public sealed class ConstructionTemplate
 		// A duplicate translation would add every crossing twice.
 		foreach (var translation in (translations ?? [default]).Distinct())
 		{
-		int face_ = 0;
+		int faceStart = 0;
 		Point P(int index)
 		{
-			int o = indices[face_ + index] * 3;
+			int o = indices[faceStart + index] * 3;
 			return plane.Origin - origin + offset + translation +
 				plane.Right * (vertices[o] * plane.Width) +
 				plane.Up * (vertices[o + 1] * plane.Height) +
@@ -144,7 +143,7 @@ public sealed class ConstructionTemplate
 		// touched it.
 		instanceCells.Clear();
 		slab.Clear();
-		while (face_ < indices.Length)
+		while (faceStart < indices.Length)
 		{
 		token.ThrowIfCancellationRequested();
 		// Each face is six indices, two triangles; these four indices are taken as its corners.
@@ -174,13 +173,13 @@ public sealed class ConstructionTemplate
 			if (low[i] == high[i]) planar = i;
 		if (planar < 0)
 			throw new InvalidDataException("Construction grid face is not axis aligned.");
-		if (volume)
+		if (flat)
 		{
-			int campos = Math.Sign(Value(face, planar));
-			double plain = Value(points[0], planar) * scale;
-			// This thickens the face to one sub-cell, placed behind the face normal. With plain 8
-			// and campos 1 the slab is 7..8; with campos -1 it is 8..9.
-			low[planar] = (int)Math.Floor(plain - campos * 0.0001);
+			int normalSign = Math.Sign(Value(face, planar));
+			double faceLevel = Value(points[0], planar) * scale;
+			// This thickens the face to one sub-cell, placed behind the face normal. With faceLevel 8
+			// and normalSign 1 the slab is 7..8; with normalSign -1 it is 8..9.
+			low[planar] = (int)Math.Floor(faceLevel - normalSign * 0.0001);
 			high[planar] = low[planar] + 1;
 			slab.Add((planar, low[planar]));
 			AddSurface(low, high);
@@ -193,7 +192,7 @@ public sealed class ConstructionTemplate
 			AddFace(planar, low[planar], low[u], high[u], low[v], high[v],
 				Math.Sign(Value(normal, planar)));
 		}
-		face_ += 6;
+		faceStart += 6;
 		} // faces
 		if (clipped)
 			foreach (var cell in instanceCells)
@@ -232,7 +231,7 @@ public sealed class ConstructionTemplate
 				runs[(y, z)] = output.ToArray();
 		}
 
-		// Returns whether the absolute sub-block coordinate lies inside any engine body.
+		// Returns whether the grid sub-cell lies inside any run of the shape.
 		bool LookupRun(int x, int y, int z)
 		{
 			if (!runs.TryGetValue((y, z), out var row)) return false;
@@ -253,17 +252,17 @@ public sealed class ConstructionTemplate
 			BlockVoxels[] masks = BlockVoxels.SampleMasks(scale, clipped ? 2 : 1, (x, y, z) =>
 			{
 				x += cell.X * scale; y += cell.Y * scale; z += cell.Z * scale;
-				bool result = LookupRun(x, y, z);
+				bool inside = LookupRun(x, y, z);
 				// Envelope mode keeps only sub-cells with at least one of their six neighbours
 				// outside every run, which gives a one-sub-cell shell.
-				if (result && envelope)
-					result = !(LookupRun(x - 1, y, z) && LookupRun(x + 1, y, z) &&
+				if (inside && envelope)
+					inside = !(LookupRun(x - 1, y, z) && LookupRun(x + 1, y, z) &&
 						LookupRun(x, y - 1, z) && LookupRun(x, y + 1, z) &&
 						LookupRun(x, y, z - 1) && LookupRun(x, y, z + 1));
 				bool isSlab = cellSlab is not null && (cellSlab.Contains((0, x)) || cellSlab.Contains((1, y)) || cellSlab.Contains((2, z)));
 				// Bit 0 feeds the desired mask and bit 1 the domain mask; only clipped sampling
 				// reads the second.
-				return (result ? 1 : 0) | (isSlab ? 2 : 0);
+				return (inside ? 1 : 0) | (isSlab ? 2 : 0);
 			});
 			var desired = masks[0].Expand(16);
 			var domain = clipped ? masks[1].Expand(16) : BlockVoxels.Solid(16);
@@ -289,7 +288,7 @@ public sealed class ConstructionTemplate
 		(Origin, Cells) = (origin, cells);
 }
 
-/// <summary>Whole-block residuals and the proposed repeated quads.</summary>
+/// <summary>Missing and excess outlines of detailed cells, and box outlines of approximate cells.</summary>
 public sealed record ConstructionMeshes(
 		Point Origin,
 		PlanarMesh Missing,
@@ -298,6 +297,6 @@ public sealed record ConstructionMeshes(
 		ConstructionDiagnostics Diagnostics)
 {
 
-	/// <summary>Whether the bounded mutation subset omitted absent or protected residuals.</summary>
+	/// <summary>Whether some cells were drawn only as box outlines instead of in detail.</summary>
 	public bool Limited => Diagnostics.Limited;
 }
