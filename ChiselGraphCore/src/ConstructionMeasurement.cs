@@ -39,22 +39,22 @@ public sealed class ConstructionTracker
         if (template.Cells.ContainsKey(cell) && queued.Add(cell)) pending.Enqueue(cell);
     }
 
-    /// Samples a member of the partition. A second target from the queue is
-    /// considered in alternation, but the fair scan still receives budget.
+    /// Reads up to budget template cells, taking notified cells and the fair
+    /// scan in turn, and returns how many were read.
     public int Update(IReadOnlyBlocks blocks, int budget)
     {
-        var changed = new HashSet<BlockCell>();
-        int parsed = 0;
+        var seen = new HashSet<BlockCell>();
+        int processed = 0;
         // A cell met twice is skipped without spending budget. Stopping once every template cell
         // has been handled in this call keeps the loop finite, since pending cells always belong
         // to the template.
-        while (parsed < budget &&
-               order.Length > 0 && changed.Count < order.Length)
+        while (processed < budget &&
+               order.Length > 0 && seen.Count < order.Length)
         {
             BlockCell cell;
             // Even counts take a notified cell first and odd counts advance the fair scan, so a
             // steady stream of notifications cannot starve the scan.
-            if (parsed % 2 == 0 && pending.TryDequeue(out var immediate))
+            if (processed % 2 == 0 && pending.TryDequeue(out var immediate))
             { cell = immediate; queued.Remove(cell); }
             else
             {
@@ -64,8 +64,8 @@ public sealed class ConstructionTracker
                 // there.
                 visited = Math.Min(order.Length, visited + 1);
             }
-            if (!changed.Add(cell)) continue;
-            parsed++;
+            if (!seen.Add(cell)) continue;
+            processed++;
 
             var snapshot = blocks.Snapshot(cell, true);
             var model = template.Cells[cell];
@@ -100,7 +100,7 @@ public sealed class ConstructionTracker
             }
             Revision++;
         }
-        return parsed;
+        return processed;
     }
 
     /// <summary>
@@ -112,8 +112,8 @@ public sealed class ConstructionTracker
     public int ExcessCount { get; private set; }
     public int Progress => order.Length == 0 ? 100 : Math.Min(100, visited * 100 / order.Length);
 
-    /// Integer occupancy examines only aggregate cells, not every 16³ voxel.
-    /// Empty space is not work and no material source is selected.
+    /// Returns the centre of the nearest cell with work that the ray hits
+    /// within range, or fallback when it hits none.
     public Point RayFocus(Point eye, Point direction, double range, Point fallback)
     {
         double best = range; var result = fallback;
@@ -157,12 +157,10 @@ public sealed class ConstructionTracker
     ConstructionMeshes BuildMeshes(ConstructionView view,
         Dictionary<BlockCell, Delta> snapshot, CancellationToken token)
     {
-        // First retain every work occupant in its aggregate envelope. All
-        // occupants, wherever the camera happens to be, contribute to the
-        // completeness and every-edge-on outline diagnostics; draw eligibility
-        // is only a method of drawing them.
+        // Collects the work cells within the render radius with their squared
+        // distance to the focus, and counts the work cells outside it.
         var ordered = new List<(BlockCell Cell, Delta State, double Distance)>();
-        int range = 0;
+        int outside = 0;
         foreach (var (cell, state) in snapshot)
         {
             if (!state.Work) continue;
@@ -173,7 +171,7 @@ public sealed class ConstructionTracker
                 Math.Clamp(view.Camera.Z, cell.Z, cell.Z + 1));
             // Squaring in double avoids int overflow. The default radius int.MaxValue squared is
             // about 4.6e18.
-            if (offset.Dot(offset) > view.RenderRadius * (double)view.RenderRadius) { range++; continue; }
+            if (offset.Dot(offset) > view.RenderRadius * (double)view.RenderRadius) { outside++; continue; }
             ordered.Add((cell, state, Distance(cell, view.Focus)));
         }
         // Ties are broken by X, Y and Z so the result never depends on dictionary order.
@@ -181,7 +179,7 @@ public sealed class ConstructionTracker
             if (r != 0) return r; r = a.Cell.X.CompareTo(b.Cell.X);
             if (r != 0) return r; r = a.Cell.Y.CompareTo(b.Cell.Y);
             return r != 0 ? r : a.Cell.Z.CompareTo(b.Cell.Z); });
-        int requested = 0, chosen = 0;
+        int required = 0, chosen = 0;
         foreach (var item in ordered)
         {
             token.ThrowIfCancellationRequested();
@@ -191,27 +189,24 @@ public sealed class ConstructionTracker
             {
                 var (m, e) = Contours(item.Cell, snapshot, token);
                 item.State.Segments = (m.Indices.Length + e.Indices.Length) / 6;
-                // An unfinished delta's silhouette remains drawable when the
-                // point cloud is out of budget. Its memory is bounded by template
-                // alignments, so caching is safe for unchanged deltas in both the
-                // wide outline and exact focused point-cloud ranges.
+                // The meshes are cached only when the cell still fits in the
+                // detail budget.
                 if (chosen + item.State.Segments <= view.DetailBudget)
                     meshes[item.Cell] = (item.State, m, e);
             }
-            requested += item.State.Segments;
+            required += item.State.Segments;
             // Cells that do not fit are skipped, but later, smaller ones can still fit.
             if (chosen + item.State.Segments <= view.DetailBudget)
                 chosen += item.State.Segments;
         }
-        // A seam cannot promote or demote another delta adjacent to the focal
-        // boundary: membership depends only on range, budget, and the distance
-        // to an unchanged work envelope. Changing revisions merely makes the
-        // per-cell cache stale.
-        bool wide = requested > view.DetailBudget;
-        var set = new HashSet<BlockCell>();
+        // When all cells together need more segments than the budget, only
+        // cells within the focus radius are drawn in detail. A cell that is
+        // not drawn in detail gets a box outline instead.
+        bool wide = required > view.DetailBudget;
+        var detailed = new HashSet<BlockCell>();
         var missing = new List<PlanarMesh>(); var excess = new List<PlanarMesh>();
         var outlines = new ContourMesh();
-        int segments = 0, points = 0, visibleOutlines = 0;
+        int segments = 0, approximate = 0, focusLimited = 0;
         foreach (var item in ordered)
         {
             token.ThrowIfCancellationRequested();
@@ -219,19 +214,19 @@ public sealed class ConstructionTracker
             bool focused = item.Distance <= (double)view.FocusRadius *
                 view.FocusRadius;
             if (!((!wide || focused) && segments + item.State.Segments <= view.DetailBudget))
-            { points++; if (focused) visibleOutlines++;
+            { approximate++; if (focused) focusLimited++;
               outlines.Block(new Point(item.Cell.X, item.Cell.Y, item.Cell.Z) - template.Origin); continue; }
             var (m, e) = Contours(item.Cell, snapshot, token);
             meshes[item.Cell] = (item.State, m, e);
-            set.Add(item.Cell);
+            detailed.Add(item.Cell);
             missing.Add(m); excess.Add(e); segments += item.State.Segments;
         }
         // Drops cached meshes for cells that were not detailed this time.
-        foreach (var key in meshes.Keys.Where(c => !set.Contains(c)).ToArray()) meshes.Remove(key);
+        foreach (var key in meshes.Keys.Where(c => !detailed.Contains(c)).ToArray()) meshes.Remove(key);
         var detailedMissing = VoxelContours.Merge(missing); var detailedExcess = VoxelContours.Merge(excess);
         return new(template.Origin, detailedMissing, detailedExcess, outlines.Build(),
-            new ConstructionDiagnostics(set.Count, points, range, (detailedMissing.Indices.Length +
-            detailedExcess.Indices.Length) / 6, requested, visibleOutlines));
+            new ConstructionDiagnostics(detailed.Count, approximate, outside, (detailedMissing.Indices.Length +
+            detailedExcess.Indices.Length) / 6, required, focusLimited));
     }
 
     (PlanarMesh Missing, PlanarMesh Excess) Contours(BlockCell cell,
@@ -252,14 +247,9 @@ public sealed class ConstructionTracker
     { public int Segments = -1; public bool Work => !Missing.Empty || !Excess.Empty; }
 }
 
-/// Topological silhouette of the exact focal cloud, without rotating 4096³
-/// point quads. Empty interior slots are canonical, confined to the work
-/// aggregate, and merged along shared box edges; one occupied box owns each
-/// boundary edge exactly once. Each edge stores a bit for every exposed axis
-/// direction, allowing box-renderer's per-pixel point count to split the line
-/// into its differently bright point-coverage bands without overwriting the
-/// coincident parallel edges of neighbouring 16³ aggregates. It is deliberately
-/// a method of drawing the same positions, not a second finer blueprint domain.
+/// Collects box edges, each with a bit for every exposed face direction.
+/// Coincident edges merge their bits, and Build turns the edges into one
+/// contour mesh.
 public sealed class ContourMesh
 {
     readonly Dictionary<Edge, int> edges = new();
