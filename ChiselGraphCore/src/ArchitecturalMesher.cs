@@ -27,7 +27,7 @@ public static class ArchitecturalMesher
         int nz = volume && !layer.SliceOnly ? space.Count.Z : 1;
         // The product is taken in long so that large sample counts cannot overflow int before the
         // comparison.
-        if ((long)nx * ny * nz > 4194304L) return ThicknessMesher.Dense(wire);
+        if ((long)nx * ny * nz > SpiralMesher.MaxSamples) return ThicknessMesher.Dense(wire);
         // The depth is at least one sample step (1/Scale), so a zero-thickness layer still covers
         // one row of cells.
         double depth = Math.Max(layer.Thickness,1/space.Scale);
@@ -74,11 +74,11 @@ public static class ArchitecturalMesher
            // A null surface means the voxel mesher gave up, and the dense thickness mesh is used
            // instead.
            if (solid is not { } surface) return ThicknessMesher.Dense(wire);
-           return new ShapeMeshes(wire,surface.Item1,surface.Item2);
+           return new ShapeMeshes(wire,surface.Mesh,surface.Cells);
         }
-        var solidB = new ShapeMeshBuilder.Builder(
+        var cells = new ShapeMeshBuilder.Builder(
            layer.Width,layer.Height);
-        int areaCount = 0,faces = 0;
+        int cellCount = 0,faces = 0;
         for (int y = 0; y < ny; y++)
         {
            token.ThrowIfCancellationRequested();
@@ -87,17 +87,17 @@ public static class ArchitecturalMesher
               if (!inside[y*nx+x]) continue;
               int x0 = x;
               while (x+1 < nx && inside[y*nx+x+1]) x++;
-              if (++faces > 32768)
+              if (++faces > VolumeMesher.MaxFaces)
                  return ThicknessMesher.Dense(wire);
-              areaCount += x-x0+1;
+              cellCount += x-x0+1;
               double x1=(x0-space.Phase.X)/space.Scale;
               double x2=(x+1-space.Phase.X)/space.Scale;
-              double z1=(y-space.Phase.Y)/space.Scale;
-              double z2=z1+1/space.Scale;
-              solidB.Quad(new Point2(x1,z1),new Point2(x2,z1),
-                 new Point2(x2,z2),new Point2(x1,z2));
+              double y1=(y-space.Phase.Y)/space.Scale;
+              double y2=y1+1/space.Scale;
+              cells.Quad(new Point2(x1,y1),new Point2(x2,y1),
+                 new Point2(x2,y2),new Point2(x1,y2));
            }
         }
-        return new ShapeMeshes(wire,solidB.Build(),areaCount);
+        return new ShapeMeshes(wire,cells.Build(),cellCount);
     }
 }

@@ -49,7 +49,7 @@ public static class DirectedMesher
         void Emit(Cell3 cell, int face)
         {
             token.ThrowIfCancellationRequested();
-            if (mesh.Faces >= 32768)
+            if (mesh.Faces >= VolumeMesher.MaxFaces)
                 throw new DensityLimit();
             emitted.Add(cell);
             mesh.VoxelFace((new Point(cell.X, cell.Y, cell.Z) - phase) * (1d / scale), 1d / scale, face);
@@ -157,7 +157,7 @@ public static class DirectedMesher
         int x0 = (int)Math.Floor(min.X * scale + phase.X + 1e-8), x1 = (int)Math.Ceiling(max.X * scale + phase.X - 1e-8) - 1,
             y0 = (int)Math.Floor(min.Y * scale + phase.Y + 1e-8), y1 = (int)Math.Ceiling(max.Y * scale + phase.Y - 1e-8) - 1,
             z0 = (int)Math.Floor(min.Z * scale + phase.Z + 1e-8), z1 = (int)Math.Ceiling(max.Z * scale + phase.Z - 1e-8) - 1;
-        if ((long)(y1 - y0 + 1) * (z1 - z0 + 1) > 131072) throw new DensityLimit();
+        if ((long)(y1 - y0 + 1) * (z1 - z0 + 1) > VolumeMesher.MaxRows) throw new DensityLimit();
         // Midpoint of the cell clamped to the shape bounds, so a partial edge cell is sampled
         // inside the shape.
         double Center(int index, double offset, double low, double high)
