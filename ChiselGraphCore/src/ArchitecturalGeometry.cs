@@ -12,9 +12,9 @@ public sealed class ArchitecturalGeometry
     private readonly bool volume;
     private readonly double w, h, thickness, cap;
     // Bays: the lower edge of the wall, piers and arches, from (0, 0) to (w, 0). Vaults: the arch
-    // across x, and for cross vaults b is the arch across y. Every profile runs with x never
+    // across x, and for cross vaults crossProfile is the arch across y. Every profile runs with x never
     // decreasing.
-    private readonly Point2[] a, b = [];
+    private readonly Point2[] profile, crossProfile = [];
     private readonly bool[] edges = [];
 
     public ArchitecturalGeometry(Overlay layer) : this(layer, layer.Thickness) { }
@@ -32,10 +32,10 @@ public sealed class ArchitecturalGeometry
         if (HasBays(layer.Kind))
         {
             var bottom = Bottom(w, h, layer.Bays);
-            (a, edges) = (bottom.Select(e => e.P).ToArray(), bottom.Select(e => e.Edge).ToArray());
+            (profile, edges) = (bottom.Select(e => e.P).ToArray(), bottom.Select(e => e.Edge).ToArray());
         }
-        else if (CrossVault(layer.Kind)) (a, b) = (Curve(layer, w, layer.Span), Curve(layer, h, layer.Span));
-        else a = Curve(layer, w, h);
+        else if (CrossVault(layer.Kind)) (profile, crossProfile) = (Curve(layer, w, layer.Span), Curve(layer, h, layer.Span));
+        else profile = Curve(layer, w, h);
     }
 
     public static bool HasBays(LayerKind kind) => kind is LayerKind.Arcade or LayerKind.ArchBridge;
@@ -112,14 +112,14 @@ public sealed class ArchitecturalGeometry
         var (x, y) = Own(p);
         double box = Math.Max(-p.Z, p.Z - layer.Span);
         if (layer.Kind == LayerKind.GroinVault)
-            return Math.Max(Shell(Math.Min(Arch(a, x, p.Z, exact), Arch(b, y, p.Z, exact))),
+            return Math.Max(Shell(Math.Min(Arch(profile, x, p.Z, exact), Arch(crossProfile, y, p.Z, exact))),
                 Math.Max(Math.Max(-x, x - w), Math.Max(-y, y - h)));
-        if (layer.Kind == LayerKind.CloisterVault) return Shell(Math.Max(Arch(a, x, p.Z, exact), Arch(b, y, p.Z, exact)));
-        if (!HasBays(layer.Kind)) return Math.Max(Shell(Arch(a, x, y, exact)), box);
-        bool inside = x >= 0 && x <= w && y <= h && y >= Height(a, x);
+        if (layer.Kind == LayerKind.CloisterVault) return Shell(Math.Max(Arch(profile, x, p.Z, exact), Arch(crossProfile, y, p.Z, exact)));
+        if (!HasBays(layer.Kind)) return Math.Max(Shell(Arch(profile, x, y, exact)), box);
+        bool inside = x >= 0 && x <= w && y <= h && y >= Height(profile, x);
         if (!inside && !exact) return cap;
         // The wall's edges are its bottom profile, the top and both ends.
-        double d = Math.Min(Distance(a, x, y), Math.Min(Segment(new(w, 0), new(w, h), x, y),
+        double d = Math.Min(Distance(profile, x, y), Math.Min(Segment(new(w, 0), new(w, h), x, y),
             Math.Min(Segment(new(w, h), new(0, h), x, y), Segment(new(0, h), new(0, 0), x, y))));
         double wall = inside ? -d : d;
         return Shell(volume ? Math.Max(wall, box) : wall);
@@ -188,25 +188,25 @@ public sealed class ArchitecturalGeometry
         double span = layer.Span;
         if (CrossVault(layer.Kind))
         {
-            Path(a.Select(q => new Point(q.X, q.X * h / w, q.Y)), false);
-            Path(a.Select(q => new Point(q.X, h - q.X * h / w, q.Y)), false);
+            Path(profile.Select(q => new Point(q.X, q.X * h / w, q.Y)), false);
+            Path(profile.Select(q => new Point(q.X, h - q.X * h / w, q.Y)), false);
             if (layer.Kind == LayerKind.GroinVault)
             {
-                foreach (var y in new[] { 0, h }) Path(a.Select(q => new Point(q.X, y, q.Y)), false);
-                foreach (var x in new[] { 0, w }) Path(b.Select(q => new Point(x, q.X, q.Y)), false);
+                foreach (var y in new[] { 0, h }) Path(profile.Select(q => new Point(q.X, y, q.Y)), false);
+                foreach (var x in new[] { 0, w }) Path(crossProfile.Select(q => new Point(x, q.X, q.Y)), false);
                 Path([new(w / 2, 0, span), new(w / 2, h, span)], false);
                 Path([new(0, h / 2, span), new(w, h / 2, span)], false);
             }
             else
             {
                 Path([new(0, 0, 0), new(w, 0, 0), new(w, h, 0), new(0, h, 0)], true);
-                Path(a.Select(q => new Point(q.X, h / 2, q.Y)), false);
-                Path(b.Select(q => new Point(w / 2, q.X, q.Y)), false);
+                Path(profile.Select(q => new Point(q.X, h / 2, q.Y)), false);
+                Path(crossProfile.Select(q => new Point(w / 2, q.X, q.Y)), false);
             }
         }
         else
         {
-            var outline = HasBays(layer.Kind) ? a.Append(new(w, h)).Append(new(0, h)).ToArray() : a;
+            var outline = HasBays(layer.Kind) ? profile.Append(new(w, h)).Append(new(0, h)).ToArray() : profile;
             var joined = HasBays(layer.Kind) ? edges.Append(true).Append(true).ToArray()
                 : outline.Select((_, i) => i % Math.Max(1, outline.Length / 8) == 0 || i == outline.Length - 1).ToArray();
             foreach (var z in volume ? new[] { 0, span } : new[] { 0.0 })

@@ -101,8 +101,7 @@ public sealed class ConvexPolygon
         var polygon = Points;
         for (var i = 0; i < Planes.Length && polygon.Length >= 3; i++)
         {
-            var plane = Planes[i];
-            plane = plane with { Limit = Planes[i].Limit - (i == openEdge ? 0 : thickness) };
+            var plane = Planes[i] with { Limit = Planes[i].Limit - (i == openEdge ? 0 : thickness) };
             polygon = Clip(polygon, plane);
         }
         return new ConvexPolygon(polygon.Length >= 3 ? polygon : Array.Empty<Point2>());

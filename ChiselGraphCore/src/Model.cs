@@ -15,8 +15,8 @@ public static class DirectedGeometry
     /// </summary>
     public static bool ValidDirection(Point vector, bool ramp) =>
         double.IsFinite(vector.X) && double.IsFinite(vector.Y) && double.IsFinite(vector.Z) &&
-        System.Math.Abs(vector.X) <= 256 && System.Math.Abs(vector.Y) <= 256 && System.Math.Abs(vector.Z) <= 256 &&
-        vector.Dot(vector) >= 1d / 256 && (!ramp || System.Math.Abs(vector.Y) >= 1d / 16 && vector.X * vector.X + vector.Z * vector.Z >= 1d / 256);
+        Math.Abs(vector.X) <= 256 && Math.Abs(vector.Y) <= 256 && Math.Abs(vector.Z) <= 256 &&
+        vector.Dot(vector) >= 1d / 256 && (!ramp || Math.Abs(vector.Y) >= 1d / 16 && vector.X * vector.X + vector.Z * vector.Z >= 1d / 256);
 
     public static Point Direction(Overlay layer)
     {
@@ -34,18 +34,18 @@ public static class DirectedGeometry
         if (IsDirected(layer) && layer.Anchor is null) return new(0, 0, 0);
         // The copy keeps the layer itself unchanged. As a plain rectangle it is placed by
         // Geometry.Create without any direction.
-        var cell = layer.Copy();
-        cell.Anchor ??= new Anchor(0, 0, 0, 0, Face.South);
-        cell.Kind = LayerKind.Rectangle; cell.LineVector = null; cell.AnchorId = null;
-        var plane = Geometry.Create(cell);
+        var rectangle = layer.Copy();
+        rectangle.Anchor ??= new Anchor(0, 0, 0, 0, Face.South);
+        rectangle.Kind = LayerKind.Rectangle; rectangle.LineVector = null; rectangle.AnchorId = null;
+        var plane = Geometry.Create(rectangle);
         if (layer.Kind == LayerKind.Line && layer.LineVector is null) return plane.Origin;
         // Ramps and vector lines start at the first path point, offset along the plane's axes.
         var point = ShapeCatalog.Paths(layer, true, true)[0].Points[0]; return plane.Origin + plane.Right * point.X + plane.Up * point.Y;
     }
 
     public static Plane Plane(Overlay layer) => new(Origin(layer), new(1, 0, 0), new(0, 1, 0), new(0, 0, 1), 1, 1);
-    public static double Length(Overlay layer) { var direction = Direction(layer); return System.Math.Sqrt(direction.Dot(direction)); }
-    public static double Run(Overlay layer) { var direction = Direction(layer); return System.Math.Sqrt(direction.X * direction.X + direction.Z * direction.Z); }
+    public static double Length(Overlay layer) { var direction = Direction(layer); return Math.Sqrt(direction.Dot(direction)); }
+    public static double Run(Overlay layer) { var direction = Direction(layer); return Math.Sqrt(direction.X * direction.X + direction.Z * direction.Z); }
     /// <summary>
     /// This is the unit horizontal perpendicular (-z, x) / run. For (3, 2, 4), run is 5 and the
     /// result is (-0.8, 0, 0.6).
@@ -62,9 +62,9 @@ public static class DirectedGeometry
         var side = Side(layer) * (layer.ReverseExtrusion ? -1 : 1);
         // The slice offset is the clamped index over cells per block. Index 3 with 4 cells per
         // block gives 0.75.
-        var slices = VolumeCatalog.SliceCount(layer); var slice = layer.SliceOnly ? (double)System.Math.Clamp(layer.SliceIndex, 0, slices - 1) / layer.ShapeCellsPerBlock : 0;
+        var slices = VolumeCatalog.SliceCount(layer); var slice = layer.SliceOnly ? (double)Math.Clamp(layer.SliceIndex, 0, slices - 1) / layer.ShapeCellsPerBlock : 0;
         // The slice ends one cell further on, capped at Span: 0.75 + 0.25 = 1.
-        var end = layer.SliceOnly ? System.Math.Min(layer.Span, slice + 1d / layer.ShapeCellsPerBlock) : layer.Span;
+        var end = layer.SliceOnly ? Math.Min(layer.Span, slice + 1d / layer.ShapeCellsPerBlock) : layer.Span;
         // The three start-face points (origin, foot, top) come first, then the same three on the
         // end face.
         return [side * slice, bottom + side * slice, top + side * slice, side * end, bottom + side * end, top + side * end];
@@ -73,9 +73,9 @@ public static class DirectedGeometry
     public static (Point Minimum, Point Maximum) Bounds(Overlay layer)
     {
         // Lines grow by half their thickness on every axis. Ramps get no padding.
-        var points = Vertices(layer); var width = layer.Kind == LayerKind.Line ? layer.Thickness / 2 : 0;
-        return (new(points.Min(p => p.X) - width, points.Min(p => p.Y) - width, points.Min(p => p.Z) - width),
-            new(points.Max(p => p.X) + width, points.Max(p => p.Y) + width, points.Max(p => p.Z) + width));
+        var points = Vertices(layer); var padding = layer.Kind == LayerKind.Line ? layer.Thickness / 2 : 0;
+        return (new(points.Min(p => p.X) - padding, points.Min(p => p.Y) - padding, points.Min(p => p.Z) - padding),
+            new(points.Max(p => p.X) + padding, points.Max(p => p.Y) + padding, points.Max(p => p.Z) + padding));
     }
 
     public static double DistanceSquared(Overlay layer, Point camera)
@@ -83,28 +83,28 @@ public static class DirectedGeometry
         // Bounds are relative to the origin, so the camera is made local first.
         var local = camera - Origin(layer); var (min, max) = Bounds(layer);
         // Clamping gives the nearest point of the box, so the result is zero inside it.
-        var delta = local - new Point(System.Math.Clamp(local.X, min.X, max.X), System.Math.Clamp(local.Y, min.Y, max.Y), System.Math.Clamp(local.Z, min.Z, max.Z));
+        var delta = local - new Point(Math.Clamp(local.X, min.X, max.X), Math.Clamp(local.Y, min.Y, max.Y), Math.Clamp(local.Z, min.Z, max.Z));
         return delta.Dot(delta);
     }
 }
 
 public static class RampDimensions
 {
-    public static double Heading(Overlay layer) { var d = DirectedGeometry.Direction(layer); return SymmetryControls.Normalize(System.Math.Atan2(d.Z, d.X) * 180 / System.Math.PI); }
+    public static double Heading(Overlay layer) { var d = DirectedGeometry.Direction(layer); return SymmetryControls.Normalize(Math.Atan2(d.Z, d.X) * 180 / Math.PI); }
     /// <summary>
     /// X and Z are scaled by the same ratio, which keeps heading and rise. (3, 1, 4) at run 10
     /// becomes (6, 1, 8).
     /// </summary>
-    public static Point WithRun(Overlay layer, double run) { var value = DirectedGeometry.Direction(layer); var ratio = run / DirectedGeometry.Run(layer); return new(value.X * ratio, value.Y, value.Z * ratio); }
+    public static Point WithRun(Overlay layer, double run) { var direction = DirectedGeometry.Direction(layer); var ratio = run / DirectedGeometry.Run(layer); return new(direction.X * ratio, direction.Y, direction.Z * ratio); }
     /// <summary>
     /// The sign of Y is kept, so a falling ramp stays falling and the sign of rise is ignored.
     /// </summary>
-    public static Point WithRise(Overlay layer, double rise) { var value = DirectedGeometry.Direction(layer); value.Y = System.Math.CopySign(rise, value.Y); return value; }
+    public static Point WithRise(Overlay layer, double rise) { var direction = DirectedGeometry.Direction(layer); direction.Y = Math.CopySign(rise, direction.Y); return direction; }
     public static Point WithHeading(Overlay layer, double angle)
     {
-        var run = DirectedGeometry.Run(layer); var radians = angle * System.Math.PI / 180; var x = System.Math.Cos(radians) * run; var z = System.Math.Sin(radians) * run;
+        var run = DirectedGeometry.Run(layer); var radians = angle * Math.PI / 180; var x = Math.Cos(radians) * run; var z = Math.Sin(radians) * run;
         // Snapping tiny values gives an exact 0 where cos(90°) would leave a residue.
-        return new(System.Math.Abs(x) < 1e-10 ? 0 : x, DirectedGeometry.Direction(layer).Y, System.Math.Abs(z) < 1e-10 ? 0 : z);
+        return new(Math.Abs(x) < 1e-10 ? 0 : x, DirectedGeometry.Direction(layer).Y, Math.Abs(z) < 1e-10 ? 0 : z);
     }
 }
 public sealed record ShapeAnchor(string Id, string Label, Point Position);
@@ -213,7 +213,7 @@ public static class ShapeAnchors
             return new(u * layer.Width, v * layer.Height, 0);
         }
         // An id the kind does not offer throws. Ensure clears such ids beforehand.
-        return (Choices(layer).FirstOrDefault(a => a.Id == layer.AnchorId) ?? throw new System.IO.InvalidDataException(L10n.Get("error-shape-anchor"))).Position;
+        return (Choices(layer).FirstOrDefault(a => a.Id == layer.AnchorId) ?? throw new InvalidDataException(L10n.Get("error-shape-anchor"))).Position;
     }
     public static string Label(Overlay layer) => layer.AnchorId is null
         ? L10n.EnumLabel("anchor", layer.AnchorPoint)

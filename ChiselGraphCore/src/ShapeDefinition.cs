@@ -116,10 +116,10 @@ public static class ShapeSizing
         if (layer.RatioSize is not Point p)
             return;
         if (!Overlay.ValidSize(p.X, 256) || !Overlay.ValidSize(p.Y, 256) || !Overlay.ValidSize(p.Z, 256))
-            throw new System.IO.InvalidDataException(L10n.Get("error-ratio"));
+            throw new InvalidDataException(L10n.Get("error-ratio"));
         // A locked volume's Span/Width must match the ratio's Z/X: ratio (2,1,3) requires span 1.5
         // × width.
         if (!layer.FreeDimensions && VolumeCatalog.IsVolume(layer.Kind) && Math.Abs(layer.Span / layer.Width - p.Z / p.X) > 1e-6)
-            throw new System.IO.InvalidDataException(L10n.Get("error-ratio"));
+            throw new InvalidDataException(L10n.Get("error-ratio"));
     }
 }
