@@ -29,10 +29,10 @@ public static class Pixelizer
             for (var column = 0; column < grid.Columns; column++)
             {
                 var cell = grid.Cell(column, row);
-                var (a, b) = Geometry.ImageUv(cell.U0, cell.V0, key.Rotation, key.Mirror);
-                var (c, d) = Geometry.ImageUv(cell.U1, cell.V1, key.Rotation, key.Mirror);
-                var left = Math.Min(a, c) * width; var right = Math.Max(a, c) * width;
-                var top = Math.Min(b, d) * height; var bottom = Math.Max(b, d) * height;
+                var (u0, v0) = Geometry.ImageUv(cell.U0, cell.V0, key.Rotation, key.Mirror);
+                var (u1, v1) = Geometry.ImageUv(cell.U1, cell.V1, key.Rotation, key.Mirror);
+                var left = Math.Min(u0, u1) * width; var right = Math.Max(u0, u1) * width;
+                var top = Math.Min(v0, v1) * height; var bottom = Math.Max(v0, v1) * height;
                 double r = 0, g = 0, bl = 0, alpha = 0; var area = (right - left) * (bottom - top);
                 // Cancellation is checked per source row as well as per cell row, so one very
                 // large cell cannot delay a cancel for long.

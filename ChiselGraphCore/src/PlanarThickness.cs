@@ -29,7 +29,7 @@ public static class PlanarThickness
         var wire = new SpatialMesh(layer.Width, layer.Height);
         static Point P(Point2 p) => new(p.X, p.Y, 0);
         void Line(Point2 a, Point2 b) => wire.Line(P(a), P(b), layer.Stroke / 16d, false);
-        for (var i = 0; i < shape.Points.Length - (!shape.Closed ? 1 : 0); i++) Line(shape.Points[i], shape.Points[(i + 1) % shape.Points.Length]);
+        for (var i = 0; i < shape.Points.Length - (shape.Closed ? 0 : 1); i++) Line(shape.Points[i], shape.Points[(i + 1) % shape.Points.Length]);
         for (var i = 0; i < inner.Points.Length; i++)
         {
             var a = inner.Points[i]; var b = inner.Points[(i + 1) % inner.Points.Length];
@@ -39,11 +39,11 @@ public static class PlanarThickness
         if (openEdge >= 0)
         {
             // The open edge contributes only its endpoints to the inner contour.
-            var firstEdge = inner.Points.Where(p => Math.Abs(outer.Planes[openEdge].Depth(p)) < 1e-8).ToArray();
+            var onOpenEdge = inner.Points.Where(p => Math.Abs(outer.Planes[openEdge].Depth(p)) < 1e-8).ToArray();
             // If no inset point lies on the open edge, the closing edge is drawn. Otherwise each
             // path end is joined to the nearest inset point on that edge.
-            if (firstEdge.Length == 0) Line(shape.Points[0], shape.Points[^1]);
-            else foreach (var p in new[] { shape.Points[0], shape.Points[^1] }) Line(p, firstEdge.MinBy(o => Math.Pow(o.X - p.X, 2) + Math.Pow(o.Y - p.Y, 2)));
+            if (onOpenEdge.Length == 0) Line(shape.Points[0], shape.Points[^1]);
+            else foreach (var p in new[] { shape.Points[0], shape.Points[^1] }) Line(p, onOpenEdge.MinBy(o => Math.Pow(o.X - p.X, 2) + Math.Pow(o.Y - p.Y, 2)));
         }
         var outline = wire.Build();
         if (layer.Display == ShapeDisplay.Continuous) return new(outline, new([], [], []), 0);
@@ -55,7 +55,7 @@ public static class PlanarThickness
         var firstRow = (int)Math.Floor(top * cells + key.PhaseY + 1e-8);
         var lastRow = (int)Math.Ceiling(bottom * cells + key.PhaseY - 1e-8) - 1;
         // Bands thinner than one voxel also take the rasterized cells of the path.
-        var model = layer.Thickness * cells < 1
+        var rasterized = layer.Thickness * cells < 1
             ? ShapeRasterizer.Cells(layer, [shape]).GroupBy(c => c.Y).ToDictionary(g => g.Key, g => g.Select(c => (c.X, c.X)).ToList())
             : new Dictionary<int, List<(int A, int B)>>();
         var builder = new ShapeMeshBuilder.Builder(layer.Width, layer.Height); var voxels = 0; var spans = 0;
@@ -65,7 +65,7 @@ public static class PlanarThickness
             // v is the midpoint, in block units, of this row clipped to the shape's vertical
             // extent.
             var v = (Math.Max(top * cells, row - key.PhaseY) + Math.Min(bottom * cells, row + 1 - key.PhaseY)) / (2 * cells);
-            List<(int A, int B)> ranges = model.TryGetValue(row, out var items) ? items : [];
+            List<(int A, int B)> ranges = rasterized.TryGetValue(row, out var items) ? items : [];
             if (outer.Row(v) is { } outerRange)
             {
                 // The outer bounds take every cell the shape touches.

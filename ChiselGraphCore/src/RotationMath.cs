@@ -103,8 +103,8 @@ public static class ShapeRotation
 		// Local coordinates are mapped along the face basis, rotated, then read back along the
 		// same basis.
 		var world = u * point.X + v * point.Y + n * point.Z;
-		var inverseRotation = inverse ? layer.Pose.Inverse : layer.Pose;
-		var rotated = inverseRotation.Apply(world);
+		var rotation = inverse ? layer.Pose.Inverse : layer.Pose;
+		var rotated = rotation.Apply(world);
 		return new(rotated.Dot(u), rotated.Dot(v), rotated.Dot(n));
 	}
 

@@ -35,14 +35,14 @@ public static partial class ShapeCatalog
 		{
 			// Quarter turns act inside the unit square, so points stay within [0, 1] before
 			// scaling.
-			var p2 = layer.Rotation switch
+			var turned = layer.Rotation switch
 			{
 				1 => new Point2(p.Y, 1 - p.X),
 				2 => new Point2(1 - p.X, 1 - p.Y),
 				3 => new Point2(1 - p.Y, p.X),
 				_ => p
 			};
-			var point = new Point((layer.Mirror ? 1 - p2.X : p2.X) * layer.Width, p2.Y * layer.Height, 0);
+			var point = new Point((layer.Mirror ? 1 - turned.X : turned.X) * layer.Width, turned.Y * layer.Height, 0);
 			if (transform)
 				point = ShapeRotation.Apply(layer, point);
 			return new Point2(point.X, point.Y);
@@ -72,7 +72,7 @@ public static partial class ShapeCatalog
 		// left foot to the apex. For w = 2 and h = √3, the offset is 1 and the radius 2. When h
 		// equals half the width, the offset is 0 and the arch is a semicircle.
 		var offset = (h * h - r * r) / (2 * r);
-		var arc = offset + r;
+		var radius = offset + r;
 		if (h < r - 1e-8)
 			throw new InvalidDataException(L10n.Get("error-pointedarch-height"));
 		var angle = Math.Atan2(h, offset);
@@ -80,7 +80,7 @@ public static partial class ShapeCatalog
 		for (var i = 0; i <= samples; i++)
 		{
 			var theta = angle * i / samples;
-			points.Add(new Point2((offset - arc * Math.Cos(theta) + r) / w, arc * Math.Sin(theta) / h));
+			points.Add(new Point2((offset - radius * Math.Cos(theta) + r) / w, radius * Math.Sin(theta) / h));
 		}
 		// Mirroring starts below the apex so it appears once, giving 2·samples + 1 points.
 		for (var i = samples - 1; i >= 0; i--)

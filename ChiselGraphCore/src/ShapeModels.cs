@@ -40,8 +40,7 @@ public readonly record struct ShapeKey(LayerKind Kind, ShapeDisplay Display,
         // those settings never trigger a rebuild for them.
         if (!DirectedGeometry.IsDirected(layer)) {
             if (!VolumeCatalog.IsVolume(layer.Kind)) return key;
-            var resolvedFace = Geometry.EffectiveFace(layer);
-            return key with { GuideFace = resolvedFace, Reverse = layer.ReverseExtrusion };
+            return key with { GuideFace = Geometry.EffectiveFace(layer), Reverse = layer.ReverseExtrusion };
         }
         var origin = DirectedGeometry.Origin(layer);
         var direction = DirectedGeometry.Direction(layer);

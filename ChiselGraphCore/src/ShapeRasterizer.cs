@@ -14,9 +14,9 @@ public static class ShapeRasterizer
         int density = layer.ShapeCellsPerBlock;
         // Only the sub-cell part of the plane offset is applied, so cell indices stay local to the
         // layer.
-        var (fractionX, fractionY) = Geometry.PlaneOffset(layer);
-        var shiftX = Fraction(fractionX * density);
-        var shiftY = Fraction(fractionY * density);
+        var (offsetX, offsetY) = Geometry.PlaneOffset(layer);
+        var shiftX = Fraction(offsetX * density);
+        var shiftY = Fraction(offsetY * density);
 
         Point2[] points = [.. paths.SelectMany(path => path.Points)];
         // The epsilons keep a coordinate lying exactly on a grid line from claiming the next cell:

@@ -66,9 +66,9 @@ public sealed class ShellBoundary
                 Point2 local = new(layer.Mirror ? 1 - p.X / width : p.X / width, p.Y / height);
                 local = layer.Rotation switch { 1 => new(1 - local.Y, local.X), 2 => new(1 - local.X, 1 - local.Y), 3 => new(local.Y, 1 - local.X), _ => local };
                 // Odd rotations swap width and height.
-                double halfX = layer.Rotation % 2 == 0 ? width / 2 : height / 2;
-                double halfY = layer.Rotation % 2 == 0 ? height : width;
-                return EllipsoidDepth([(local.X - 0.5) * halfX * 2, local.Y * halfY], [halfX, halfY]);
+                double radiusX = layer.Rotation % 2 == 0 ? width / 2 : height / 2;
+                double radiusY = layer.Rotation % 2 == 0 ? height : width;
+                return EllipsoidDepth([(local.X - 0.5) * radiusX * 2, local.Y * radiusY], [radiusX, radiusY]);
 
             default:
                 double depth = Math.Min(p.Z, span - p.Z);
@@ -120,9 +120,9 @@ public sealed class ShellBoundary
                 if (Math.Abs(coordinates[axis]) > 1E-12) convexValue = double.PositiveInfinity;
                 continue;
             }
-            double normalizedDistance = radius2 * coordinates[axis] / (radius2 - minRadius2);
-            convexValue += normalizedDistance * normalizedDistance / radius2;
-            distance2 += Math.Pow(normalizedDistance - coordinates[axis], 2);
+            double nearest = radius2 * coordinates[axis] / (radius2 - minRadius2);
+            convexValue += nearest * nearest / radius2;
+            distance2 += Math.Pow(nearest - coordinates[axis], 2);
         }
         // When the λ = -minRadius² point falls inside, the nearest points form a ring at this
         // closed-form distance.
