@@ -180,12 +180,12 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
                         }
                         if (comparison.Empty)
                             Forget(cell);
-                        else if (targets.TryGetValue(cell, out var old) == false || !comparison.Same(old!))
+                        else if (!targets.TryGetValue(cell, out var old) || !comparison.Same(old!))
                         {
                             // At capacity, a new incomplete comparison evicts one complete target,
                             // since complete targets are never drawn. A complete one, or one with
                             // nothing to evict, is dropped, and the budget it used stays spent.
-                            if (old == null && targets.Count >= 8192)
+                            if (old == null && targets.Count >= SymmetryTracker.MaxPairs)
                             {
                                 CapacityReached = true;
                                 if (comparison.Complete || completed.Count == 0)
@@ -242,12 +242,12 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
                         && Projection.SignedDistance(sample) >= 0;
                     reflected.Add(Projection.Reflect(sample));
                 }
-        var a = Projection.Cell(new(reflected.Min(p => p.X), reflected.Min(p => p.Y), reflected.Min(p => p.Z)));
-        var b = Projection.Cell(new(reflected.Max(p => p.X), reflected.Max(p => p.Y), reflected.Max(p => p.Z)));
+        var low = Projection.Cell(new(reflected.Min(p => p.X), reflected.Min(p => p.Y), reflected.Min(p => p.Z)));
+        var high = Projection.Cell(new(reflected.Max(p => p.X), reflected.Max(p => p.Y), reflected.Max(p => p.Z)));
         BlockSnapshot? source = null;
-        for (var z = a.Z; z <= b.Z; ++z)
-            for (var y = a.Y; y <= b.Y; ++y)
-                for (var x = a.X; x <= b.X; ++x)
+        for (var z = low.Z; z <= high.Z; ++z)
+            for (var y = low.Y; y <= high.Y; ++y)
+                for (var x = low.X; x <= high.X; ++x)
                 {
                     var sample = read(new(x, y, z, cell.Dimension));
                     if (sample == null || !sample.Voxels.Full && !sample.Voxels.Empty) return null;
@@ -275,12 +275,12 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
         Revision++;
     }
 
-    private void Count(Comparison? pair, int sign)
+    private void Count(Comparison? comparison, int sign)
     {
-        if (pair == null) return;
-        if (pair.Missing) MissingCount += sign;
-        if (pair.Excess) ExcessCount += sign;
-        if (pair.Complete) CompleteCount += sign;
+        if (comparison == null) return;
+        if (comparison.Missing) MissingCount += sign;
+        if (comparison.Excess) ExcessCount += sign;
+        if (comparison.Complete) CompleteCount += sign;
     }
 
     public SymmetryMeshes Meshes(Overlay layer, BlockCell? focus)
@@ -306,7 +306,7 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
             if (comparison.Complete) continue;
             // Caps the overlay at 1024 drawn groups and 24576 faces across the three sets. Draw
             // gets the remaining face budget and returns false once it is used up.
-            if (groups >= 1024) { full = true; break; }
+            if (groups >= SymmetryTracker.MaxMarkers) { full = true; break; }
             var before = Faces();
             for (var index = 0; index < 6; ++index)
             {
@@ -315,7 +315,7 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
                 if (SymmetryFrame.Opacity(layer, group) == 0) continue;
                 var mesh = Target(group);
                 if (!SymmetrySurface.Draw(index < 3 ? mesh.Missing : mesh.Excess, comparison.Masks[index], cell, Projection, false,
-                    layer.Stroke, 24576 - Faces()))
+                    layer.Stroke, SymmetryTracker.MaxFaces - Faces()))
                 { full = true; break; }
             }
             // A group counts only if it added faces.
@@ -327,23 +327,23 @@ public sealed class ObliqueSymmetryTracker : ISymmetryTracker
             foreach (var (cell, source) in sources.OrderBy(p => p.Key == focus ? 0 : 1).ThenBy(p => p.Key.Y).ThenBy(p => p.Key.X).ThenBy(p => p.Key.Z))
             {
                 if (SymmetryFrame.Opacity(layer, source.Group) == 0) continue;
-                if (groups >= 1024) { full = true; break; }
+                if (groups >= SymmetryTracker.MaxMarkers) { full = true; break; }
                 if (!SymmetrySurface.Draw(Target(source.Group).Exact,
-                    source.Voxels, cell, Projection, true, layer.Stroke, 24576 - Faces()))
+                    source.Voxels, cell, Projection, true, layer.Stroke, SymmetryTracker.MaxFaces - Faces()))
                     { full = true; break; }
                 ++groups;
             }
-        if (focus is { } f2 && Projection.Intersects(f2)
-            && (sources.ContainsKey(f2) || reflectedFocus is { } rf && targets.ContainsKey(rf)))
+        if (focus is { } focusCell && Projection.Intersects(focusCell)
+            && (sources.ContainsKey(focusCell) || reflectedFocus is { } mirrorCell && targets.ContainsKey(mirrorCell)))
         {
-            sources.TryGetValue(f2, out var focused);
+            sources.TryGetValue(focusCell, out var focused);
             var group = focused?.Group ?? BlockGroup.Building;
             if (focused == null && reflectedFocus is { } reflected
                 && targets.TryGetValue(reflected, out var comparison))
                 group = comparison.Masks[4].Empty ? comparison.Masks[5].Empty ? BlockGroup.Building : BlockGroup.Snow : BlockGroup.Vegetation;
             var mesh = Target(group).Focus;
             const double itemScale = 1.0 / 24.0;
-            var point = SymmetryProjection.Position(f2) + new Point(.5, .5, .5);
+            var point = SymmetryProjection.Position(focusCell) + new Point(.5, .5, .5);
             var near = Projection.Local(point);
             var far = Projection.Local(Projection.Reflect(point));
             if (layer.SymmetryDistances && SymmetryFrame.Opacity(layer, group) > 0)

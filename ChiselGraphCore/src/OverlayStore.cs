@@ -31,17 +31,17 @@ public sealed partial class OverlayStore(string path)
 
     public void Save(Overlay overlay) => Save(LayerCollection.From(overlay));
 
-    public void Save(LayerCollection overlay)
+    public void Save(LayerCollection collection)
     {
         if (ReadOnly) return;
         // An invalid collection throws before anything is written.
-        overlay.Validate(); Directory.CreateDirectory(Path.GetDirectoryName(PathName)!);
+        collection.Validate(); Directory.CreateDirectory(Path.GetDirectoryName(PathName)!);
         var temporary = PathName + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
             // Write to a unique temporary file first, then swap it in and keep the previous version as a backup.
             using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            { JsonSerializer.Serialize(output, overlay, Json); output.Flush(true); }
+            { JsonSerializer.Serialize(output, collection, Json); output.Flush(true); }
             // File.Replace needs an existing destination, so the first save moves the file
             // instead.
             if (File.Exists(PathName)) File.Replace(temporary, PathName, PathName + ".bak"); else File.Move(temporary, PathName);
