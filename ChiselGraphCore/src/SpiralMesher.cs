@@ -59,7 +59,7 @@ public static class SpiralMesher
         // fallback is used.
         return VoxelSurfaceMesher.Build(voxels, new(nx, ny, nz), sampling.Phase - new Point(0, 0, layer.SliceOnly ? slice : 0),
             sampling.Scale, layer.Width, layer.Height, token)
-            is (var shell, var groups) ? new(outline, shell, groups) : Dense(outline);
+            is (var mesh, var cellCount) ? new(outline, mesh, cellCount) : Dense(outline);
     }
 
     /// <summary>

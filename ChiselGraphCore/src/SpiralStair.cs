@@ -1,6 +1,4 @@
-using System.Buffers;
 using System.IO;
-using System.Numerics;
 
 namespace ChiselGraph.Core;
 
@@ -92,7 +90,7 @@ public sealed class SpiralStair
         var mesh = new SpatialMesh(layer.Width, layer.Height);
         var weight = layer.Stroke / 16;
         // Choose the arc density from the printed geometry rather than a fixed tessellation, capped so the outline stays within MaxOutlineFaces.
-        var maximumAngleDifference = (double)2 * Math.Acos(Math.Clamp(1 - 1 / (32.0 * Math.Max(layer.Width, layer.Height)), -1, 1));
+        var maximumAngleDifference = 2 * Math.Acos(Math.Clamp(1 - 1 / (32.0 * Math.Max(layer.Width, layer.Height)), -1, 1));
         // Example: 12 steps gives (131072 / 24 - 8) / 4 = 1363, clamped to 64.
         var maximumArcSplits = Math.Clamp((MaxOutlineFaces / (2 * Steps) - 8) / 4, 1, 64);
         var segments = Math.Clamp((int)Math.Ceiling(StepAngle / maximumAngleDifference), 1, maximumArcSplits);
@@ -100,16 +98,16 @@ public sealed class SpiralStair
         {
             token.ThrowIfCancellationRequested();
             // The bottom is clamped at 0 so the lowest treads stop at the floor.
-            var top = (step + 1) * Rise; var bottom = Math.Max(0, top - Thickness); var first = Corners(step * StepAngle, bottom, top); FrameSegment(first);
+            var top = (step + 1) * Rise; var bottom = Math.Max(0, top - Thickness); var previous = Corners(step * StepAngle, bottom, top); FrameSegment(previous);
             for (var split = 1; split <= segments; split++)
             {
                 var next = Corners((step + split / (double)segments) * StepAngle, bottom, top);
                 // The corners run inner-bottom, outer-bottom, outer-top, inner-top as a loop, so
                 // index + 1 walks around the cross-section.
-                for (var index = 0; index < 4; index++) { Line(first[index], next[index]); Quad(first[index], next[index], next[(index + 1) % 4], first[(index + 1) % 4]); }
-                first = next;
+                for (var index = 0; index < 4; index++) { Line(previous[index], next[index]); Quad(previous[index], next[index], next[(index + 1) % 4], previous[(index + 1) % 4]); }
+                previous = next;
             }
-            FrameSegment(first);
+            FrameSegment(previous);
         }
         return mesh.Build();
         Point Prepare(Point point) => ShapeRotation.Apply(layer, point, false);
