@@ -48,53 +48,53 @@ public static class SymmetryControls
         if (!Enum.IsDefined(plan)) throw new ArgumentOutOfRangeException(nameof(plan));
         // Inclined is reached only through SetAngle; force reapplies the current plan.
         if (plan == MirrorPlan.Inclined || (!force && plan == Plan(layer))) return;
-        // All edits go to a copy, and the layer is written only after before.Validate() returns.
-        var before = layer.Copy();
-        var center = before.Anchor != null ? new SymmetryProjection(before).Center : new Point?();
-        var oldNormal = SymmetryFrame.Normal(before);
-        double oldWidth = SymmetryLayout.IsVertical(before) ? before.Width : before.Height;
-        double oldHeight = SymmetryLayout.IsVertical(before) ? before.Height : before.Width;
-        before.SymmetryPlacementTurn = 0;
-        before.SymmetryAngle = 0;
+        // All edits go to a copy, and the layer is written only after edited.Validate() returns.
+        var edited = layer.Copy();
+        var center = edited.Anchor != null ? new SymmetryProjection(edited).Center : new Point?();
+        var oldNormal = SymmetryFrame.Normal(edited);
+        double oldWidth = SymmetryLayout.IsVertical(edited) ? edited.Width : edited.Height;
+        double oldHeight = SymmetryLayout.IsVertical(edited) ? edited.Height : edited.Width;
+        edited.SymmetryPlacementTurn = 0;
+        edited.SymmetryAngle = 0;
         if (plan == MirrorPlan.Horizontal)
         {
-            before.Orientation = PlaneOrientation.VerticalSouth;
-            before.Symmetry = oldNormal.Y < 0 ? SymmetryDirection.BottomToTop : SymmetryDirection.TopToBottom;
-            before.Width = oldHeight;
-            before.Height = oldWidth;
+            edited.Orientation = PlaneOrientation.VerticalSouth;
+            edited.Symmetry = oldNormal.Y < 0 ? SymmetryDirection.BottomToTop : SymmetryDirection.TopToBottom;
+            edited.Width = oldHeight;
+            edited.Height = oldWidth;
         }
         else
         {
-            before.Orientation = plan == MirrorPlan.Vertical ? PlaneOrientation.Horizontal : PlaneOrientation.SelectedFace;
-            before.Symmetry = SymmetryDirection.LeftToRight;
-            before.Width = oldWidth;
-            before.Height = oldHeight;
+            edited.Orientation = plan == MirrorPlan.Vertical ? PlaneOrientation.Horizontal : PlaneOrientation.SelectedFace;
+            edited.Symmetry = SymmetryDirection.LeftToRight;
+            edited.Width = oldWidth;
+            edited.Height = oldHeight;
             // The angle is read from the old normal in the XZ plane and skipped when the normal is
             // near vertical; for example, normal (0, 0, -1) gives 90.
             if (plan == MirrorPlan.Vertical && Math.Abs(oldNormal.Y) < 0.999999)
-                before.SymmetryAngle = Normalize(Math.Atan2(-oldNormal.Z, oldNormal.X) * 180 / Math.PI);
+                edited.SymmetryAngle = Normalize(Math.Atan2(-oldNormal.Z, oldNormal.X) * 180 / Math.PI);
         }
         // Shifts U, V and N so the mirror centre stays at the same world point; N moves in
         // sixteenths, so a normal offset of 0.1 becomes 2.
         if (center is { } oldCenter)
         {
-            var delta = oldCenter - new SymmetryProjection(before).Center;
-            var (right, up, normal) = Geometry.Basis(Geometry.EffectiveFace(before));
-            before.SymmetryCenterU += delta.Dot(right);
-            before.SymmetryCenterV += delta.Dot(up);
-            before.OffsetN += (int)Math.Round(delta.Dot(normal) * 16);
+            var delta = oldCenter - new SymmetryProjection(edited).Center;
+            var (right, up, normal) = Geometry.Basis(Geometry.EffectiveFace(edited));
+            edited.SymmetryCenterU += delta.Dot(right);
+            edited.SymmetryCenterV += delta.Dot(up);
+            edited.OffsetN += (int)Math.Round(delta.Dot(normal) * 16);
         }
-        before.Validate();
-        layer.Orientation = before.Orientation;
-        layer.Symmetry = before.Symmetry;
-        layer.SymmetryAngle = before.SymmetryAngle;
+        edited.Validate();
+        layer.Orientation = edited.Orientation;
+        layer.Symmetry = edited.Symmetry;
+        layer.SymmetryAngle = edited.SymmetryAngle;
         layer.SymmetryPlacementTurn = 0;
         layer.SymmetryPlan = plan;
-        layer.Width = before.Width;
-        layer.Height = before.Height;
-        layer.SymmetryCenterU = before.SymmetryCenterU;
-        layer.SymmetryCenterV = before.SymmetryCenterV;
-        layer.OffsetN = before.OffsetN;
+        layer.Width = edited.Width;
+        layer.Height = edited.Height;
+        layer.SymmetryCenterU = edited.SymmetryCenterU;
+        layer.SymmetryCenterV = edited.SymmetryCenterV;
+        layer.OffsetN = edited.OffsetN;
     }
 
     public static void SetAngle(Overlay layer, double angle)

@@ -131,8 +131,7 @@ public static class SymmetryFrame
             : Math.Abs(normal.Z) > 0.99999999 ? "east-west"
             : Math.Abs(normal.Y) < 0.00000001 ? "vertical"
             : "tilted";
-        string key = "mirror-" + mirror;
-        return L10n.Get("symmetry-frame", L10n.Get(key),
+        return L10n.Get("symmetry-frame", L10n.Get("mirror-" + mirror),
             SymmetryControls.SourceLabel(layer, layer.Symmetry));
     }
 

@@ -56,15 +56,15 @@ public static class SymmetryGuide
         var volume = new SpatialMesh(layer.Width, layer.Height);
         // The volume outline is the box's front face, the same face moved by Slices in depth, and
         // the four edges joining them.
-        var source = new[]
+        var face = new[]
         {
             new Point(minimum.X, minimum.Y, minimum.Z), new Point(maximum.X, minimum.Y, minimum.Z),
             new Point(maximum.X, maximum.Y, minimum.Z), new Point(minimum.X, maximum.Y, minimum.Z),
         };
         var mirrorDepth = new Point(0, 0, mapping.Slices);
-        volume.Path(source, true, layer.Stroke / 24);
-        volume.Path(source.Select(p => p + mirrorDepth), true, layer.Stroke / 24);
-        foreach (var point in source) volume.Line(point, point + mirrorDepth, layer.Stroke / 24);
+        volume.Path(face, true, layer.Stroke / 24);
+        volume.Path(face.Select(p => p + mirrorDepth), true, layer.Stroke / 24);
+        foreach (var point in face) volume.Line(point, point + mirrorDepth, layer.Stroke / 24);
 
         var fill = new SpatialMesh(layer.Width, layer.Height);
         fill.Quad(mirror[0], mirror[1], mirror[2], mirror[3], 1, 1);
@@ -105,7 +105,7 @@ public static class SymmetryGuide
         sheet.Line(Local(0, -frame.Length, 0), Local(0, frame.Length, 0), layer.Stroke / 16);
 
         // Unlike the window, this face spans both halves, from -Reach to Reach.
-        var source = new[]
+        var face = new[]
         {
             Local(-frame.Reach, -frame.Length, -frame.Back),
             Local(frame.Reach, -frame.Length, -frame.Back),
@@ -115,9 +115,9 @@ public static class SymmetryGuide
         // Subtracting the centre's local position leaves only the depth offset of Front + Back.
         var delta = frame.Local(frame.Center + frame.Depth * (frame.Front + frame.Back)) -
             frame.Local(frame.Center);
-        volume.Path(source, true, layer.Stroke / 24);
-        volume.Path(source.Select(p => p + delta), true, layer.Stroke / 24);
-        foreach (var point in source) volume.Line(point, point + delta, layer.Stroke / 24);
+        volume.Path(face, true, layer.Stroke / 24);
+        volume.Path(face.Select(p => p + delta), true, layer.Stroke / 24);
+        foreach (var point in face) volume.Line(point, point + delta, layer.Stroke / 24);
 
         // A compact mirror-direction marker.
         double span = Math.Min(frame.Reach * 0.65, 1.5);
@@ -129,9 +129,9 @@ public static class SymmetryGuide
         sheet.Line(middle, Local(span - .2, -.15, .01), layer.Stroke / 16);
 
         fill.Quad(window[0], window[1], window[2], window[3], 1, 1);
-        var faint = new PlanarMesh(Array.Empty<float>(),
+        var emptyCells = new PlanarMesh(Array.Empty<float>(),
             Array.Empty<float>(), Array.Empty<int>());
-        return new(sheet.Build(), faint, 0, null, volume.Build(), fill.Build() with
+        return new(sheet.Build(), emptyCells, 0, null, volume.Build(), fill.Build() with
         {
             Uv = new[]
             {
@@ -188,14 +188,12 @@ internal static class SymmetrySurface
         double size = 1.0 / resolution;
         var origin = SymmetryProjection.Position(cell);
         var wires = reflect ? new HashSet<(Point A, Point B)>() : null;
-        for (int y = 0; y < resolution; y++)
-            for (int z = 0; z < resolution; z++)
+        for (int z = 0; z < resolution; z++)
+            for (int y = 0; y < resolution; y++)
                 for (int x = 0; x < resolution; x++)
                 {
-                    // Loop z walks world Y and y walks world Z. At takes (x, z, y), so neighbour
-                    // checks add n.Y to z and n.Z to y.
-                    if (!resolved.At(x, z, y)) continue;
-                    var minimum = origin + new Point(x * size, z * size, y * size);
+                    if (!resolved.At(x, y, z)) continue;
+                    var minimum = origin + new Point(x * size, y * size, z * size);
                     var maximum = minimum + new Point(size, size, size);
                     var faces = new Point[][]
                     {
@@ -209,7 +207,7 @@ internal static class SymmetrySurface
                     for (int i = 0; i < neighbors.Length; i++)
                     {
                         var n = neighbors[i];
-                        if (resolved.At(x + n.X, z + n.Y, y + n.Z)) continue;
+                        if (resolved.At(x + n.X, y + n.Y, z + n.Z)) continue;
                         if (reflect)
                         {
                             // The face is clipped to the source half before reflecting, so only

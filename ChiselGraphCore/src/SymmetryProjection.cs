@@ -99,12 +99,12 @@ public sealed class SymmetryProjection
         Point local = Position(cell) + new Point(.5, .5, .5) - Center;
         // A unit cube's half-extent on an axis is the sum of the axis's absolute components,
         // halved.
-        double DistanceToAxis(Point axis) =>
+        double HalfExtent(Point axis) =>
             (Math.Abs(axis.X) + Math.Abs(axis.Y) + Math.Abs(axis.Z)) / 2;
         double projected = local.Dot(Normal);
-        return projected - DistanceToAxis(Normal) < (source ? 0 : Reach) - 0.00000001 &&
-            projected + DistanceToAxis(Normal) > -Reach + 0.00000001 &&
-            Math.Abs(local.Dot(Along)) < Length + DistanceToAxis(Along) - 0.00000001 &&
+        return projected - HalfExtent(Normal) < (source ? 0 : Reach) - 0.00000001 &&
+            projected + HalfExtent(Normal) > -Reach + 0.00000001 &&
+            Math.Abs(local.Dot(Along)) < Length + HalfExtent(Along) - 0.00000001 &&
             local.Dot(Depth) + 0.5 > -Back + 0.00000001 &&
             local.Dot(Depth) - 0.5 < Front - 0.00000001;
     }
@@ -140,8 +140,8 @@ public sealed class SymmetryProjection
         var closest = Center + Normal * Math.Clamp(relative.Dot(Normal), -Reach, Reach) +
             Along * Math.Clamp(relative.Dot(Along), -Length, Length) +
             Depth * Math.Clamp(relative.Dot(Depth), -Back, Front);
-        var skew = point - closest;
-        return skew.Dot(skew);
+        var delta = point - closest;
+        return delta.Dot(delta);
     }
 
     // Sutherland-Hodgman clipping of a convex polygon to the source half.
@@ -150,7 +150,7 @@ public sealed class SymmetryProjection
         // Each pair keeps points where (p - Center)·axis ≤ offset. The first pair keeps the source
         // half and the rest bound the box. A fully clipped polygon yields an empty array.
         var result = polygon.ToList();
-        foreach (var plane in new[]
+        foreach ((Point Axis, double Offset) plane in new[]
         {
             (Normal, 0.0), (Normal * -1, Reach), (Along, Length), (Along * -1, Length),
             (Depth, Front), (Depth * -1, Back),
@@ -159,10 +159,10 @@ public sealed class SymmetryProjection
             if (result.Count == 0) break;
             var clipped = new List<Point>();
             var previous = result[^1];
-            double previousDistance = (previous - Center).Dot(plane.Item1) - plane.Item2;
+            double previousDistance = (previous - Center).Dot(plane.Axis) - plane.Offset;
             foreach (var current in result)
             {
-                double currentDistance = (current - Center).Dot(plane.Item1) - plane.Item2;
+                double currentDistance = (current - Center).Dot(plane.Axis) - plane.Offset;
                 // A sign change adds the crossing at t = dPrev / (dPrev - dCur); for example, -1
                 // then 3 gives t = 0.25.
                 if ((previousDistance <= 0.000000001) != (currentDistance <= 0.000000001))

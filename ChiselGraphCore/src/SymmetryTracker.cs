@@ -107,43 +107,43 @@ public sealed class SymmetryTracker : ISymmetryTracker
             // Non-source cells still cost one unit, so budget tracks cells visited.
             if (!Layout.IsSource(cell)) continue;
             Cell3 target = Layout.Reflect(cell);
-            BlockSnapshot? sourceBlock = blocks.Snapshot(Layout.World(cell), Layout.Key.Details || Key.Reference);
+            BlockSnapshot? sourceBlock = blocks.Snapshot(Layout.World(cell), Key.Details || Key.Reference);
             // A cell that is its own reflection reuses the source snapshot instead of reading the
             // block twice.
             BlockSnapshot? targetBlock = sourceBlock != null && Layout.Inside(target)
-                ? target == cell ? sourceBlock : blocks.Snapshot(Layout.World(target), Layout.Key.Details) : null;
+                ? target == cell ? sourceBlock : blocks.Snapshot(Layout.World(target), Key.Details) : null;
             var source = sourceBlock?.Voxels;
-            var reflected = targetBlock?.Voxels;
+            var targetVoxels = targetBlock?.Voxels;
             pairs.TryGetValue(cell, out var old);
-            if (source == null || reflected == null)
+            if (source == null || targetVoxels == null)
             {
                 if (old != null) Forget(cell);
                 continue;
             }
             // A partially filled block costs 32 units instead of 1, and a central cell adds 31
             // more, so one cell can cost up to 63.
-            if (!source.Full && !source.Empty || !reflected.Full && !reflected.Empty) used += 31;
-            source = source.Coarsen(Layout.Key.Grid);
-            reflected = reflected.Coarsen(Layout.Key.Grid);
+            if (!source.Full && !source.Empty || !targetVoxels.Full && !targetVoxels.Empty) used += 31;
+            source = source.Coarsen(Key.Grid);
+            targetVoxels = targetVoxels.Coarsen(Key.Grid);
             // A cell on the mirror plane is compared half against half: the source side of its
             // source and the opposite side of its reflection.
             if (Layout.Central(cell))
             {
                 source = Layout.Half(source, true);
-                reflected = Layout.Half(reflected, false);
+                targetVoxels = Layout.Half(targetVoxels, false);
                 used += 31;
             }
-            if (source.Empty && reflected.Empty)
+            if (source.Empty && targetVoxels.Empty)
             {
                 Forget(cell);
                 continue;
             }
             // An unchanged pair is skipped without bumping Revision. With Reference on, the
             // uncoarsened source must also match, because the outline is drawn from it.
-            if (old != null && old.Source.Equals(source) && old.Target.Equals(reflected) &&
+            if (old != null && old.Source.Equals(source) && old.Target.Equals(targetVoxels) &&
                 old.SourceGroup == sourceBlock!.Group && old.TargetGroup == targetBlock!.Group &&
                 (!Key.Reference || old.OriginalSource.Equals(sourceBlock.Voxels))) continue;
-            var pair = new Pair(source, reflected, Layout.MirrorCoordinate, sourceBlock!.Group, targetBlock!.Group,
+            var pair = new Pair(source, targetVoxels, Layout.MirrorCoordinate, sourceBlock!.Group, targetBlock!.Group,
                 Key.Reference ? sourceBlock.Voxels : null);
             // At the cap a new complete pair is dropped, and a new incomplete one evicts an
             // arbitrary complete pair. If no complete pair exists, the new pair is dropped.
@@ -205,8 +205,8 @@ public sealed class SymmetryTracker : ISymmetryTracker
             var add = SymmetryFrame.Opacity(layer, pair.SourceGroup) == 0 ? BlockVoxels.Air(grid) : pair.Add;
             var cut = layer.SymmetryExcess && SymmetryFrame.Opacity(layer, pair.TargetGroup) > 0
                 ? pair.Cut : BlockVoxels.Air(grid);
-            bool source = projection != null && !pair.OriginalSource.Empty && SymmetryFrame.Opacity(layer, pair.SourceGroup) > 0;
-            if (add.Empty && cut.Empty && !source) continue;
+            bool drawSource = projection != null && !pair.OriginalSource.Empty && SymmetryFrame.Opacity(layer, pair.SourceGroup) > 0;
+            if (add.Empty && cut.Empty && !drawSource) continue;
             if (markers >= MaxMarkers) { clipped = true; break; }
             var addMesh = new SpatialMesh(layer.Width, layer.Height);
             var cutMesh = new SpatialMesh(layer.Width, layer.Height);
@@ -219,7 +219,7 @@ public sealed class SymmetryTracker : ISymmetryTracker
             { clipped = true; break; }
             (pair.SourceGroup == BlockGroup.Vegetation ? vegetation.Missing : pair.SourceGroup == BlockGroup.Snow ? snow.Missing : missing).Append(addMesh.Build());
             (pair.TargetGroup == BlockGroup.Vegetation ? vegetation.Excess : pair.TargetGroup == BlockGroup.Snow ? snow.Excess : excess).Append(cutMesh.Build());
-            if (source)
+            if (drawSource)
             {
                 // The outline is drawn at the source cell and gets only the faces still left under
                 // MaxFaces.
@@ -229,15 +229,15 @@ public sealed class SymmetryTracker : ISymmetryTracker
             markers++;
             if (clipped) break;
         }
-        if (focused is { } area && pairs.TryGetValue(area, out var selected))
+        if (focused is { } focusedCell && pairs.TryGetValue(focusedCell, out var selected))
         {
             // When the source is empty, the target's group decides where the focus helpers go.
-            var mesh = selected.Source.Empty ? selected.TargetGroup : selected.SourceGroup;
-            if (mesh == BlockGroup.Vegetation) helpers = vegetation.Focus;
-            if (mesh == BlockGroup.Snow) helpers = snow.Focus;
+            var group = selected.Source.Empty ? selected.TargetGroup : selected.SourceGroup;
+            if (group == BlockGroup.Vegetation) helpers = vegetation.Focus;
+            if (group == BlockGroup.Snow) helpers = snow.Focus;
             // Cell centre, lifted 0.008 above the top of the unit cube that Surface draws.
-            var start = Layout.Local(area) + new Point(0.5, 0.5, 1.008);
-            var end = Layout.Local(Layout.Reflect(area)) + new Point(0.5, 0.5, 1.008);
+            var start = Layout.Local(focusedCell) + new Point(0.5, 0.5, 1.008);
+            var end = Layout.Local(Layout.Reflect(focusedCell)) + new Point(0.5, 0.5, 1.008);
             // The width scales with Stroke and is clamped to [1/64, 1/16]; for example, Stroke 2
             // gives about 0.042.
             if (!selected.Complete) helpers.Rectangle(end.X - .5, end.Y - .5, 1, 1,
@@ -249,11 +249,11 @@ public sealed class SymmetryTracker : ISymmetryTracker
                 // Four dashes per block, between 1 and 512, each covering 45% of its slot; for
                 // example, a distance of 3.2 gives 13 dashes.
                 int parts = Math.Min(512, Math.Max(1, (int)Math.Ceiling(distance * 4)));
-                for (int b = 0; b < parts; b++)
-                    helpers.Line(start + delta * ((double)b / parts), start + delta * ((b + .45) / parts), 1.0 / 96, false);
+                for (int dash = 0; dash < parts; dash++)
+                    helpers.Line(start + delta * ((double)dash / parts), start + delta * ((dash + .45) / parts), 1.0 / 96, false);
                 // Invariant culture keeps the decimal point as '.', which Digits can draw
                 // alongside digits and 'b'.
-                var label = Layout.Distance(area).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "b";
+                var label = Layout.Distance(focusedCell).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "b";
                 // Shifting by half the 0.12 advance per character roughly centres the label.
                 Digits(helpers, label, new(start.X - label.Length * .06, start.Y + .62, start.Z));
                 Digits(helpers, label, new(end.X - label.Length * .06, end.Y + .62, end.Z));
