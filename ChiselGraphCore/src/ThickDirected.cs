@@ -6,17 +6,17 @@ public static class ThickDirected
 {
     public static ShapeMeshes Build(Overlay layer, CancellationToken token)
     {
-        bool line=layer.Kind==LayerKind.Ramp;
+        bool ramp=layer.Kind==LayerKind.Ramp;
         Point end=DirectedGeometry.Direction(layer);
         double length=DirectedGeometry.Length(layer);
         Point axis=end*(1/length);
         // Rods cross with Y unless the axis is nearly vertical, so the cross product never
         // collapses. Ramps take their side from the geometry, flipped for reverse extrusion.
-        Point side=line?DirectedGeometry.Side(layer)*(layer.ReverseExtrusion?-1:1):(Math.Abs(axis.Y)<.9?new Point(0,1,0):new Point(1,0,0)).Cross(axis);
+        Point side=ramp?DirectedGeometry.Side(layer)*(layer.ReverseExtrusion?-1:1):(Math.Abs(axis.Y)<.9?new Point(0,1,0):new Point(1,0,0)).Cross(axis);
         side*=1/Math.Sqrt(side.Dot(side));
         Point up=axis.Cross(side);
         Point[] profile,tip;
-        if(line)
+        if(ramp)
         {
             double horizontalLength=DirectedGeometry.Run(layer);
             Point horizontal=new Point(end.X/horizontalLength,0,end.Z/horizontalLength);
@@ -63,18 +63,18 @@ public static class ThickDirected
         int scale=layer.ShapeCellsPerBlock;
         ShapeKey key=ShapeKey.From(layer);
         Point shift=new(key.PhaseX,key.PhaseY,key.PhaseZ);
-        Point low2=new(outlinePoints.Min(p=>p.X),outlinePoints.Min(p=>p.Y),outlinePoints.Min(p=>p.Z));
-        Point high2=new(outlinePoints.Max(p=>p.X),outlinePoints.Max(p=>p.Y),outlinePoints.Max(p=>p.Z));
+        Point boundsMin=new(outlinePoints.Min(p=>p.X),outlinePoints.Min(p=>p.Y),outlinePoints.Min(p=>p.Z));
+        Point boundsMax=new(outlinePoints.Max(p=>p.X),outlinePoints.Max(p=>p.Y),outlinePoints.Max(p=>p.Z));
         // The small offsets keep a bound that is an integer up to rounding from gaining an extra
         // cell.
-        Point origin=new(Math.Floor(low2.X*scale+shift.X+1e-8),Math.Floor(low2.Y*scale+shift.Y+1e-8),Math.Floor(low2.Z*scale+shift.Z+1e-8));
+        Point origin=new(Math.Floor(boundsMin.X*scale+shift.X+1e-8),Math.Floor(boundsMin.Y*scale+shift.Y+1e-8),Math.Floor(boundsMin.Z*scale+shift.Z+1e-8));
         // Every axis keeps at least one cell, even for a flat extent.
-        Cell3 box=new(Math.Max(1,(int)(Math.Ceiling(high2.X*scale+shift.X-1e-8)-origin.X)),Math.Max(1,(int)(Math.Ceiling(high2.Y*scale+shift.Y-1e-8)-origin.Y)),Math.Max(1,(int)(Math.Ceiling(high2.Z*scale+shift.Z-1e-8)-origin.Z)));
+        Cell3 box=new(Math.Max(1,(int)(Math.Ceiling(boundsMax.X*scale+shift.X-1e-8)-origin.X)),Math.Max(1,(int)(Math.Ceiling(boundsMax.Y*scale+shift.Y-1e-8)-origin.Y)),Math.Max(1,(int)(Math.Ceiling(boundsMax.Z*scale+shift.Z-1e-8)-origin.Z)));
         // Afterwards cell x spans x-shift to x+1-shift in scaled coordinates.
         shift-=origin;
         // The product is taken in long so it cannot overflow. Past this cell count only the
         // outline is returned.
-        if((long)box.X*box.Y*box.Z>4194304)return ThicknessMesher.Dense(outline);
+        if((long)box.X*box.Y*box.Z>SpiralMesher.MaxSamples)return ThicknessMesher.Dense(outline);
         BitArray solid=new(box.X*box.Y*box.Z);
         // Shells thinner than one cell push each plane out by half a cell's extent along its
         // normal, so centres within half a cell of a face count as inside and the body does not
@@ -89,7 +89,7 @@ public static class ThickDirected
             token.ThrowIfCancellationRequested();
             for(int x=0;x<box.X;x++)
             {
-                Point p=new(ClampCentre(x,shift.X,low2.X*scale,high2.X*scale)/scale,ClampCentre(y,shift.Y,low2.Y*scale,high2.Y*scale)/scale,ClampCentre(z,shift.Z,low2.Z*scale,high2.Z*scale)/scale);
+                Point p=new(ClampCentre(x,shift.X,boundsMin.X*scale,boundsMax.X*scale)/scale,ClampCentre(y,shift.Y,boundsMin.Y*scale,boundsMax.Y*scale)/scale,ClampCentre(z,shift.Z,boundsMin.Z*scale,boundsMax.Z*scale)/scale);
                 bool inside=true;
                 // The negated comparison also treats a NaN product as outside.
                 foreach((Point N,double D)in planes)if(!(N.Dot(p)<=D+1e-8))
@@ -101,7 +101,7 @@ public static class ThickDirected
             }
         }
         var surface=VoxelSurfaceMesher.Build(solid,box,shift,scale,1,1,token);
-        return surface is null?ThicknessMesher.Dense(outline):new(outline,surface.Value.Item1,surface.Value.Item2);
+        return surface is null?ThicknessMesher.Dense(outline):new(outline,surface.Value.Mesh,surface.Value.Cells);
     }
 }
 
@@ -136,36 +136,36 @@ public static class ThicknessMesher
         }
         PlanarMesh outlineMesh=outline.Build();
         if(layer.Display==ShapeDisplay.Continuous)return new(outlineMesh,new(Array.Empty<float>(),Array.Empty<float>(),Array.Empty<int>()),0);
-        int width=sampling.Count.X,height=sampling.Count.Y,length=layer.SliceOnly?1:sampling.Count.Z;
-        if((long)width*height*length>4194304)return Dense(outlineMesh);
-        BitArray solid=new(width*height*length);
+        int nx=sampling.Count.X,ny=sampling.Count.Y,nz=layer.SliceOnly?1:sampling.Count.Z;
+        if((long)nx*ny*nz>SpiralMesher.MaxSamples)return Dense(outlineMesh);
+        BitArray solid=new(nx*ny*nz);
         Point axisX=ShapeRotation.Apply(layer,new Point(1,0,0),true),axisY=ShapeRotation.Apply(layer,new Point(0,1,0),true),axisZ=ShapeRotation.Apply(layer,new Point(0,0,1),true);
         double spacing=1.0/sampling.Scale;
         bool tangentiallyThin=layer.Thickness<spacing;
         Point[] offsets={axisX*spacing,axisX*-spacing,axisY*spacing,axisY*-spacing,axisZ*spacing,axisZ*-spacing};
-        for(int z=0;z<length;z++)for(int y=0;y<height;y++)
+        for(int z=0;z<nz;z++)for(int y=0;y<ny;y++)
         {
             token.ThrowIfCancellationRequested();
-            double a=sampling.CenterY(y),b=sampling.CenterZ(layer.SliceOnly?sliceZ:z);
-            var span=intersection.Row(a,b);
+            double centerY=sampling.CenterY(y),centerZ=sampling.CenterZ(layer.SliceOnly?sliceZ:z);
+            var span=intersection.Row(centerY,centerZ);
             if(span is null)continue;
-            Point origin=axisY*a+axisZ*b;
-            for(int x=0;x<width;x++)
+            Point origin=axisY*centerY+axisZ*centerZ;
+            for(int x=0;x<nx;x++)
             {
-                double d=sampling.CenterX(x);
+                double centerX=sampling.CenterX(x);
                 // Cells outside the row's span stay false.
-                if(d<span.Value.Start-1e-8||d>span.Value.End+1e-8)continue;
-                Point p=origin+axisX*d;
+                if(centerX<span.Value.Start-1e-8||centerX>span.Value.End+1e-8)continue;
+                Point p=origin+axisX*centerX;
                 bool inside=boundary.Depth(p)<=layer.Thickness+1e-8;
                 // A shell thinner than the spacing could fall between samples. A cell also counts
                 // if any axis neighbour one spacing away has negative depth.
                 if(!inside&&tangentiallyThin)foreach(Point offset in offsets)if(boundary.Depth(p+offset)<0){inside=true;break;}
-                solid[(z*height+y)*width+x]=inside;
+                solid[(z*ny+y)*nx+x]=inside;
             }
         }
         // The phase is moved by sliceZ so the single layer sits at the slice's depth.
-        var surface=VoxelSurfaceMesher.Build(solid,new(width,height,length),sampling.Phase-new Point(0,0,layer.SliceOnly?sliceZ:0),sampling.Scale,layer.Width,layer.Height,token);
-        return surface is null?Dense(outlineMesh):new(outlineMesh,surface.Value.Item1,surface.Value.Item2);
+        var surface=VoxelSurfaceMesher.Build(solid,new(nx,ny,nz),sampling.Phase-new Point(0,0,layer.SliceOnly?sliceZ:0),sampling.Scale,layer.Width,layer.Height,token);
+        return surface is null?Dense(outlineMesh):new(outlineMesh,surface.Value.Mesh,surface.Value.Cells);
     }
     internal static ShapeMeshes Dense(PlanarMesh outline)=>new(outline,new(Array.Empty<float>(),Array.Empty<float>(),Array.Empty<int>()),0,L10n.Get("volume-dense"));
     internal static void Contour(SpatialMesh mesh,Func<Point,double> field,Point origin,Point u,Point v,double stroke,CancellationToken token)
