@@ -98,7 +98,7 @@ public static class VolumeMesher
             {
                 // Pyramids shrink the footprint linearly toward its centroid, reaching a point at
                 // v = 1.
-                var scale = layer.Kind == LayerKind.Pyramid ? 1 - v : 1;
+                var shrink = layer.Kind == LayerKind.Pyramid ? 1 - v : 1;
                 var cu = polygon.Average(p => p.X);
                 var cv = polygon.Average(p => p.Y);
                 var crossings = new List<double>();
@@ -106,8 +106,8 @@ public static class VolumeMesher
                 {
                     var a = polygon[index];
                     var b = polygon[(index + 1) % polygon.Length];
-                    a = new Point2(cu + ((a.X - cu) * scale), cv + ((a.Y - cv) * scale));
-                    b = new Point2(cu + ((b.X - cu) * scale), cv + ((b.Y - cv) * scale));
+                    a = new Point2(cu + ((a.X - cu) * shrink), cv + ((a.Y - cv) * shrink));
+                    b = new Point2(cu + ((b.X - cu) * shrink), cv + ((b.Y - cv) * shrink));
                     if (u < Math.Min(a.Y, b.Y) - 1e-9 || u > Math.Max(a.Y, b.Y) + 1e-9) continue;
 
                     // A horizontal edge lying on the scan line contributes both endpoints.
@@ -167,21 +167,21 @@ public static class VolumeMesher
             return SpiralMesher.Build(layer, token);
         var lattice = new Lattice(layer);
         var slice = Math.Clamp(layer.SliceIndex, 0, lattice.Nz - 1);
-        var solid = lattice.Intersection is not null && layer.SliceOnly
+        var outline = lattice.Intersection is not null && layer.SliceOnly
             ? lattice.Intersection.SliceWire(lattice.Grid, slice, token)
             : ShapeRotation.Transform(layer, VolumeCatalog.Wire(layer, layer.SliceOnly ? lattice.CenterZ(slice) : null, token));
         var mesh = new SpatialMesh(layer.Width, layer.Height);
         var cells = new HashSet<Cell3>();
         // Continuous display skips the density limits and reports zero cells.
         if (layer.Display == ShapeDisplay.Continuous)
-            return new(solid, mesh.Build(), 0);
+            return new(outline, mesh.Build(), 0);
 
         try
         {
             // Caps rows at MaxRows before any work. The long product cannot overflow.
-            if (!layer.SliceOnly && (long)lattice.Ny * lattice.Nz > 131_072L) throw new DensityLimit();
-            var rows = new Dictionary<(int y, int z), (int, int)>();
-            (int, int) Row(int y, int z)
+            if (!layer.SliceOnly && (long)lattice.Ny * lattice.Nz > MaxRows) throw new DensityLimit();
+            var rows = new Dictionary<(int y, int z), (int Start, int End)>();
+            (int Start, int End) Row(int y, int z)
             {
                 // Out-of-range neighbors count as empty, so faces on the grid boundary are
                 // exposed.
@@ -200,11 +200,11 @@ public static class VolumeMesher
                 cells.Add(cell);
                 // Converts a cell index back to block units. With Scale 4 and phase 0.25, cell 5
                 // maps to 1.1875.
-                var voxel = (cell.X - lattice.Px) / lattice.Scale;
-                var depth = (cell.Y - lattice.Py) / lattice.Scale;
-                var height = (cell.Z - lattice.Pz) / lattice.Scale;
+                var blockX = (cell.X - lattice.Px) / lattice.Scale;
+                var blockY = (cell.Y - lattice.Py) / lattice.Scale;
+                var blockZ = (cell.Z - lattice.Pz) / lattice.Scale;
                 var size = 1.0 / lattice.Scale;
-                mesh.VoxelFace(new(voxel, depth, height), size, face);
+                mesh.VoxelFace(new(blockX, blockY, blockZ), size, face);
             }
 
             // Slice mode collects the outline cells of one layer first, then emits only faces that
@@ -216,21 +216,21 @@ public static class VolumeMesher
                 {
                     token.ThrowIfCancellationRequested();
                     var row = Row(y, slice);
-                    if (row.Item1 > row.Item2) continue;
-                    rim.Add(new(row.Item1, y, slice));
-                    rim.Add(new(row.Item2, y, slice));
+                    if (row.Start > row.End) continue;
+                    rim.Add(new(row.Start, y, slice));
+                    rim.Add(new(row.End, y, slice));
                     ExposedRow(row, Row(y - 1, slice), x => rim.Add(new(x, y, slice)));
                     ExposedRow(row, Row(y + 1, slice), x => rim.Add(new(x, y, slice)));
                     if (rim.Count > MaxFaces) throw new DensityLimit();
                 }
 
                 // Offsets follow the face indices used below: -x, +x, -y, +y, -z, +z.
-                Cell3[] faces = [new(-1, 0, 0), new(1, 0, 0), new(0, -1, 0), new(0, 1, 0), new(0, 0, -1), new(0, 0, 1)];
+                Cell3[] offsets = [new(-1, 0, 0), new(1, 0, 0), new(0, -1, 0), new(0, 1, 0), new(0, 0, -1), new(0, 0, 1)];
                 // Sorting fixes the emission order, which HashSet enumeration does not guarantee.
                 foreach (var cell in rim.OrderBy(c => c.Y).ThenBy(c => c.X))
                     for (var face = 0; face < 6; face++)
                     {
-                        var offset = faces[face];
+                        var offset = offsets[face];
                         if (!rim.Contains(new(cell.X + offset.X, cell.Y + offset.Y, cell.Z + offset.Z)))
                             Emit(cell, face);
                     }
@@ -242,11 +242,11 @@ public static class VolumeMesher
                     {
                         token.ThrowIfCancellationRequested();
                         var row = Row(y, z);
-                        if (row.Item1 > row.Item2) continue;
+                        if (row.Start > row.End) continue;
                         // A row is one contiguous span, so its two end cells always expose their x
                         // faces. A one-cell row gets both on the same cell.
-                        Emit(new(row.Item1, y, z), 0);
-                        Emit(new(row.Item2, y, z), 1);
+                        Emit(new(row.Start, y, z), 0);
+                        Emit(new(row.End, y, z), 1);
                         ExposedRow(row, Row(y - 1, z), x => Emit(new(x, y, z), 2));
                         ExposedRow(row, Row(y + 1, z), x => Emit(new(x, y, z), 3));
                         ExposedRow(row, Row(y, z - 1), x => Emit(new(x, y, z), 4));
@@ -254,12 +254,12 @@ public static class VolumeMesher
                     }
                 }
 
-            return new(solid, mesh.Build(), cells.Count);
+            return new(outline, mesh.Build(), cells.Count);
         }
         catch (DensityLimit)
         {
             // The outline is still returned alongside an empty mesh and the warning.
-            return new(solid, new([], [], []), 0, L10n.Get("volume-dense"));
+            return new(outline, new([], [], []), 0, L10n.Get("volume-dense"));
         }
     }
 

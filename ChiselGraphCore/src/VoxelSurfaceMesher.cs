@@ -112,7 +112,7 @@ public static class VoxelContours
         // 10.
         var id = line.Axis + 1 + 4 * mask;
         var len = (to - from) / 16f;
-        buffer.uv.AddRange([(float)(-id), len, -id, -len, id, -len, id, len]);
+        buffer.uv.AddRange([-id, len, -id, -len, id, -len, id, len]);
         buffer.indices.AddRange([basePoint, basePoint + 1, basePoint + 2, basePoint, basePoint + 2, basePoint + 3]);
         return true;
     }
@@ -196,7 +196,7 @@ public static class VoxelSurfaceMesher
                     for (int m = 0; m < nu;)
                     {
                         if (!mask[n * nu + m]) { m++; continue; }
-                        if (mesh.Faces >= 32_768) return null;
+                        if (mesh.Faces >= VolumeMesher.MaxFaces) return null;
                         var group = groups?[n * nu + m] ?? 0;
                         var run = 1;
                         // Only faces in the same depth group merge.
