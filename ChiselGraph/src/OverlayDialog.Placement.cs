@@ -8,7 +8,7 @@ namespace ChiselGraph;
 public sealed partial class OverlayDialog
 {
     /// <summary>Composition waits for Open, which builds the dialog.</summary>
-    public OverlayDialog(OverlaySession session) : base(session.Api) => dw = session;
+    public OverlayDialog(OverlaySession session) : base(session.Api) => this.session = session;
 
     private void BuildPlacement()
     {
@@ -40,7 +40,7 @@ public sealed partial class OverlayDialog
         }
         Text(L10n.Get("orientation"), 300, 375, 95, 12);
         Drop("orientation", Enum.GetValues<PlaneOrientation>(), OrientationLabel, Settings.Orientation, 400, 371, 180,
-            orientation => { Settings.Orientation = orientation; dw.Changed(); RefreshState(); });
+            orientation => { Settings.Orientation = orientation; session.Changed(); RefreshState(); });
         void Offset(string key, double x, double y, Func<Core.Overlay, int> get, Action<Core.Overlay, int> set)
         {
             Text(L10n.Get(key), x, y + 3, 95, 12);
@@ -49,7 +49,7 @@ public sealed partial class OverlayDialog
                 // Offsets are typed in blocks and kept in sixteenths, so only multiples of 1/16
                 // within the limit pass. Example: -1.25 gives Compose(-1, -4) = -20.
                 if (!Parse(text, out double value) || Math.Abs(value) > PlacementOffset.Limit / 16 || value * 16 != Math.Round(value * 16))
-                { dw.Note(L10n.Get("error-offset")); return; }
+                { session.Note(L10n.Get("error-offset")); return; }
                 EditPlacement(layer => set(layer, PlacementOffset.Compose((int)value, (int)(value % 1 * 16))));
             });
             // Each step moves one block, or one sixteenth with Shift, and stays within the limit.
@@ -75,6 +75,6 @@ public sealed partial class OverlayDialog
     {
         var next = Settings.Copy();
         edit(next);
-        dw.ApplyPlacement(next);
+        session.ApplyPlacement(next);
     }
 }

@@ -14,7 +14,7 @@ namespace ChiselGraph;
 public sealed partial class OverlayDialog : GuiDialog
 {
     private const double ContentWidth = 580;
-    private OverlaySession dw;
+    private OverlaySession session;
     private bool initializing;
     private bool disposed;
     private bool adding;
@@ -55,7 +55,7 @@ public sealed partial class OverlayDialog : GuiDialog
             {
                 double value = horizontal ? Settings.Width : Settings.Height;
                 ShapeCatalog.Resize(Settings, Overlay.StepSize(value, direction, fine, Settings.MaximumSize), horizontal);
-                dw.Changed();
+                session.Changed();
                 UpdateSlice();
                 RefreshState();
             });
@@ -71,7 +71,7 @@ public sealed partial class OverlayDialog : GuiDialog
         if (lockable)
         {
             Switch("shape-ratio", L10n.Get("shape-ratio"), 455, y + 34, () => ShapeSizing.Locked(Settings),
-                on => { ShapeSizing.Lock(Settings, on); dw.Changed(); Build(); }, 90);
+                on => { ShapeSizing.Lock(Settings, on); session.Changed(); Build(); }, 90);
             composer.AddHoverText(L10n.Get("shape-ratio-hint"), Font(12), 300, B(455, y + 34, 125), "shape-ratio-hint");
         }
     }
@@ -88,10 +88,10 @@ public sealed partial class OverlayDialog : GuiDialog
         bool volume = VolumeCatalog.IsVolume(Settings.Kind);
         if (Settings.Kind == LayerKind.Image)
         {
-            string[] files = ImageFiles.List(dw.Folder);
+            string[] files = ImageFiles.List(session.Folder);
             // When no image is set yet, the first file in the folder is loaded.
             if (Settings.Image.Length == 0 && files.Length > 0)
-                dw.Guard(() => dw.LoadImage(files[0]));
+                session.Guard(() => session.LoadImage(files[0]));
             List<string> choices = files.ToList();
             // An image no longer found in the folder is kept at the top of the list, so the
             // drop-down can still show it.
@@ -101,29 +101,29 @@ public sealed partial class OverlayDialog : GuiDialog
             if (choices.Count == 0) choices.Add("");
             composer.AddDropDown(choices.ToArray(), choices.Select(file => file.Length == 0 ? L10n.Get("image-empty") : file).ToArray(),
                 Math.Max(0, choices.IndexOf(Settings.Image)),
-                (value, on) => { if (on && !initializing && value.Length > 0) Later(() => { dw.Guard(() => dw.LoadImage(value)); Build(); }); },
+                (value, on) => { if (on && !initializing && value.Length > 0) Later(() => { session.Guard(() => session.LoadImage(value)); Build(); }); },
                 B(0, 371, 370), Font(), "image");
-            Button("reload", L10n.Get("reload"), 380, 371, 98, () => { if (Settings.Image.Length > 0) dw.Guard(() => dw.LoadImage(Settings.Image)); Build(); });
-            Button("folder", L10n.Get("folder"), 488, 371, 92, () => Process.Start(new ProcessStartInfo { FileName = dw.Folder, UseShellExecute = true }));
+            Button("reload", L10n.Get("reload"), 380, 371, 98, () => { if (Settings.Image.Length > 0) session.Guard(() => session.LoadImage(Settings.Image)); Build(); });
+            Button("folder", L10n.Get("folder"), 488, 371, 92, () => Process.Start(new ProcessStartInfo { FileName = session.Folder, UseShellExecute = true }));
             Dimensions(417);
             Button("ratio", L10n.Get("image-ratio"), 0, 486, 155, () =>
             {
-                Settings.Height = Settings.HeightForImage(dw.Renderer.ImageWidth, dw.Renderer.ImageHeight);
-                dw.Changed();
+                Settings.Height = Settings.HeightForImage(session.Renderer.ImageWidth, session.Renderer.ImageHeight);
+                session.Changed();
                 RefreshState();
             });
-            Switch("smooth", L10n.Get("smooth"), 180, 489, () => Settings.Smooth, dw.SetSmooth, 140);
-            Switch("pixelate", L10n.Get("pixelate"), 380, 489, () => Settings.Pixelate, on => { Settings.Pixelate = on; dw.Changed(); }, 165);
-            Switch("grid", L10n.Get("grid"), 0, 530, () => Settings.Grid, on => { Settings.Grid = on; dw.Changed(); }, 130);
+            Switch("smooth", L10n.Get("smooth"), 180, 489, () => Settings.Smooth, session.SetSmooth, 140);
+            Switch("pixelate", L10n.Get("pixelate"), 380, 489, () => Settings.Pixelate, on => { Settings.Pixelate = on; session.Changed(); }, 165);
+            Switch("grid", L10n.Get("grid"), 0, 530, () => Settings.Grid, on => { Settings.Grid = on; session.Changed(); }, 130);
             Label("grid-opacity-label", 180, 532, 130, () => L10n.Get("grid-opacity", Settings.GridOpacity * 100), 12);
             Slider("grid-opacity", 310, 530, 270, () => (int)Math.Round(Settings.GridOpacity * 100), 100, "%",
-                value => { Settings.GridOpacity = value / 100.0; dw.Changed(); });
+                value => { Settings.GridOpacity = value / 100.0; session.Changed(); });
         }
         else
         {
             ShapeSelector();
             Drop("display", Enum.GetValues<ShapeDisplay>(), ShapeCatalog.ModeLabel, Settings.Display, 310, 371, 270,
-                mode => { Settings.Display = mode; dw.Changed(); Build(); });
+                mode => { Settings.Display = mode; session.Changed(); Build(); });
             if (ArchitecturalGeometry.HasBays(Settings.Kind))
             {
                 Text(L10n.Get("bays"), 0, 411, 158, 14);
@@ -131,8 +131,8 @@ public sealed partial class OverlayDialog : GuiDialog
                 {
                     // Bays are limited to whole numbers from 1 to 32.
                     if (!int.TryParse(text, out int value) || value is < 1 or > 32)
-                        dw.Note(L10n.Get("error-bays"));
-                    else { Settings.Bays = value; dw.Changed(); UpdateLabels(); }
+                        session.Note(L10n.Get("error-bays"));
+                    else { Settings.Bays = value; session.Changed(); UpdateLabels(); }
                 });
                 composer.AddHoverText(L10n.Get("bays-hint"), Font(12), 300, B(0, 407, 158), "bays-hint");
             }
@@ -142,7 +142,7 @@ public sealed partial class OverlayDialog : GuiDialog
                 Input("sides", () => Settings.Sides.ToString(), 165, 407, 65, text =>
                 {
                     // Sides are limited to whole numbers from 3 to 64.
-                    if (!int.TryParse(text, out int value) || value is < 3 or > 64) dw.Note(L10n.Get("error-sides"));
+                    if (!int.TryParse(text, out int value) || value is < 3 or > 64) session.Note(L10n.Get("error-sides"));
                     else
                     {
                         // The new side count is tried on a copy first. If anchoring or resizing
@@ -157,7 +157,7 @@ public sealed partial class OverlayDialog : GuiDialog
                         Settings.Height = trial.Height;
                         Settings.Span = trial.Span;
                         Settings.AnchorId = trial.AnchorId;
-                        dw.Changed();
+                        session.Changed();
                         // Only the height field needs rewriting, because the width was kept.
                         CoupledSize(true);
                         // The suggestion list is built from the current settings, so it is rebuilt
@@ -176,14 +176,14 @@ public sealed partial class OverlayDialog : GuiDialog
             {
                 bool sectional = VolumeCatalog.HasSides(Settings.Kind) || ArchitecturalGeometry.HasBays(Settings.Kind);
                 Switch("slice-only", sectional ? L10n.Get("slice-short") : L10n.Get("slice"), sectional ? 265 : 0, 410,
-                    () => Settings.SliceOnly, on => { Settings.SliceOnly = on; dw.Changed(); }, sectional ? 90 : 210);
+                    () => Settings.SliceOnly, on => { Settings.SliceOnly = on; session.Changed(); }, sectional ? 90 : 210);
                 int x = sectional ? 400 : 270;
                 int count = VolumeCatalog.SliceCount(Settings);
                 // The slider is shown one-based, and its maximum is at least 2 so it always has a
                 // range. With a single slice it reads " / 1" and is disabled by the initializer
                 // below.
                 Slider("slice-index", x, 410, ContentWidth - x, () => Math.Clamp(Settings.SliceIndex, 0, VolumeCatalog.SliceCount(Settings) - 1) + 1, Math.Max(2, count),
-                    " / " + count, value => { Settings.SliceIndex = Math.Clamp(value - 1, 0, VolumeCatalog.SliceCount(Settings) - 1); dw.Changed(); }, 1);
+                    " / " + count, value => { Settings.SliceIndex = Math.Clamp(value - 1, 0, VolumeCatalog.SliceCount(Settings) - 1); session.Changed(); }, 1);
                 var slider = (OverlaySlider)composer.GetElement("slice-index");
                 initializers.Add(() => slider.Enabled = VolumeCatalog.SliceCount(Settings) > 1);
             }
@@ -196,7 +196,7 @@ public sealed partial class OverlayDialog : GuiDialog
                     {
                         // Axis 2 is the span, and steps are capped at 256.
                         VolumeCatalog.Resize(Settings, Overlay.StepSize(Settings.Span, direction, fine, 256), 2);
-                        dw.Changed();
+                        session.Changed();
                         UpdateSlice();
                         RefreshState();
                     });
@@ -205,8 +205,8 @@ public sealed partial class OverlayDialog : GuiDialog
                 Input("span", () => Number(Settings.Span), 80, 518, 70, text =>
                 {
                     // A span change can alter both other dimensions, so both fields are rewritten.
-                    if (!Parse(text, out double value)) dw.Note(L10n.Get("error-span-input"));
-                    else { VolumeCatalog.Resize(Settings, value, 2); dw.Changed(); CoupledSize(true); CoupledSize(false); UpdateSlice(); UpdateLabels(); }
+                    if (!Parse(text, out double value)) session.Note(L10n.Get("error-span-input"));
+                    else { VolumeCatalog.Resize(Settings, value, 2); session.Changed(); CoupledSize(true); CoupledSize(false); UpdateSlice(); UpdateLabels(); }
                 });
                 Step("span-minus", "−", 160, -1);
                 Step("span-plus", "+", 198, 1);
@@ -218,12 +218,12 @@ public sealed partial class OverlayDialog : GuiDialog
                 Input("stroke", () => Number(Settings.Stroke), 165, 518, 65, text =>
                 {
                     // Stroke widths from 0.25 to 16 are accepted.
-                    if (Parse(text, out double value) && value is >= 0.25 and <= 16) { Settings.Stroke = value; dw.Changed(); }
-                    else dw.Note(L10n.Get("error-stroke"));
+                    if (Parse(text, out double value) && value is >= 0.25 and <= 16) { Settings.Stroke = value; session.Changed(); }
+                    else session.Note(L10n.Get("error-stroke"));
                 });
             }
             if (Settings.Display != ShapeDisplay.Continuous)
-                Switch("reference", L10n.Get("reference"), 265, 521, () => Settings.Reference, on => { Settings.Reference = on; dw.Changed(); }, 275);
+                Switch("reference", L10n.Get("reference"), 265, 521, () => Settings.Reference, on => { Settings.Reference = on; session.Changed(); }, 275);
         }
         if (Settings.Kind != LayerKind.Image) { BuildRotation(); return; }
         Button("rotate", L10n.Get("rotate"), 0, 567, 180, () =>
@@ -232,21 +232,21 @@ public sealed partial class OverlayDialog : GuiDialog
             // 0 becomes 8 × 16 at rotation 1.
             Settings.Rotation = (Settings.Rotation + 1) % 4;
             (Settings.Width, Settings.Height) = (Settings.Height, Settings.Width);
-            dw.Changed();
+            session.Changed();
             RefreshState();
         });
-        Switch("mirror", L10n.Get("mirror"), 205, 570, () => Settings.Mirror, on => { Settings.Mirror = on; dw.Changed(); }, 154);
+        Switch("mirror", L10n.Get("mirror"), 205, 570, () => Settings.Mirror, on => { Settings.Mirror = on; session.Changed(); }, 154);
         if (Settings.Kind == LayerKind.Image || Settings.Display == ShapeDisplay.Chiseled)
         {
             Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(),
                 grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 567, 180,
-                grid => { Settings.Granularity = grid; dw.Changed(); UpdateSlice(); UpdateLabels(); });
+                grid => { Settings.Granularity = grid; session.Changed(); UpdateSlice(); UpdateLabels(); });
             composer.AddHoverText(L10n.Get("granularity-hint"), Font(12), 280, B(400, 567, 180), "granularity-hint");
         }
         Label("resolution", 0, 604, ContentWidth, () =>
         {
             if (volume)
-                return dw.Renderer.GeometryNotice ?? (Settings.SliceOnly
+                return session.Renderer.GeometryNotice ?? (Settings.SliceOnly
                     ? L10n.Get("volume-slice", Math.Clamp(Settings.SliceIndex, 0, VolumeCatalog.SliceCount(Settings) - 1) + 1, VolumeCatalog.SliceCount(Settings), Number(Settings.Width), Number(Settings.Height), Number(Settings.Span))
                     : L10n.Get("volume-shell", Number(Settings.Width), Number(Settings.Height), Number(Settings.Span)));
             if (Settings.Kind != LayerKind.Image && Settings.Display == ShapeDisplay.Chiseled)
@@ -298,7 +298,7 @@ public sealed partial class OverlayDialog : GuiDialog
             Settings.Angle = replacement.Angle;
             Settings.Pose = replacement.Pose;
             Settings.Rotation = replacement.Rotation;
-            dw.Changed();
+            session.Changed();
             Build();
         });
     }
@@ -338,9 +338,9 @@ public sealed partial class OverlayDialog : GuiDialog
 
     private void Size(string value, bool width)
     {
-        if (!Parse(value, out double number)) { dw.Note(L10n.Get("error-size-input")); return; }
+        if (!Parse(value, out double number)) { session.Note(L10n.Get("error-size-input")); return; }
         ShapeCatalog.Resize(Settings, number, width);
-        dw.Changed();
+        session.Changed();
         CoupledSize(width);
         if (VolumeCatalog.IsVolume(Settings.Kind))
         {
@@ -456,7 +456,7 @@ public sealed partial class OverlayDialog : GuiDialog
             // Programmatic SetValue calls during a build or refresh come through here too, and are
             // ignored.
             if (initializing) return;
-            dw.Guard(() =>
+            session.Guard(() =>
             {
                 // The previous key is restored rather than cleared, so a nested edit from another
                 // field does not lose the outer one.
@@ -488,7 +488,7 @@ public sealed partial class OverlayDialog : GuiDialog
 
     private void Slider(string key, double x, double y, double w, Func<int> value, int maximum, string unit, Action<int> changed, int minimum = 0, int increment = 1)
     {
-        var slider = new OverlaySlider(capi, v => { if (!initializing) dw.Guard(() => { changed(v); UpdateLabels(); }); }, B(x, y, w, 24)) { Scale = scale };
+        var slider = new OverlaySlider(capi, v => { if (!initializing) session.Guard(() => { changed(v); UpdateLabels(); }); }, B(x, y, w, 24)) { Scale = scale };
         composer.AddInteractiveElement(slider, key);
         // The range is set once after composing. Later refreshes only move the value, through the
         // controls list.
@@ -514,7 +514,7 @@ public sealed partial class OverlayDialog : GuiDialog
         TryOpen();
     }
 
-    private ChiselGraph.Core.Overlay Settings => dw.Overlay;
+    private ChiselGraph.Core.Overlay Settings => session.Overlay;
 
     private void FollowSelection()
     {
@@ -527,7 +527,7 @@ public sealed partial class OverlayDialog : GuiDialog
 
     public override string ToggleKeyCombinationCode => "chiselgraph-settings";
 
-    public string PlaceKey => dw.PlaceKey;
+    public string PlaceKey => session.PlaceKey;
 
     /// <summary>
     /// Falls back to "W" when the hotkey has no mapping.
@@ -547,9 +547,9 @@ public sealed partial class OverlayDialog : GuiDialog
         double padding = 2 * GuiStyle.ElementToDialogPadding;
         // Each missing row below four reclaims 31 units. One layer gives a gap of 93, and four or
         // more give 0. The performance tab has no list, so nothing is reclaimed.
-        listGap = performance ? 0 : (4 - Math.Min(4, dw.Collection.Layers.Count)) * 31;
+        listGap = performance ? 0 : (4 - Math.Min(4, session.Collection.Layers.Count)) * 31;
         contentOffset = 0;
-        bool empty = dw.Collection.Layers.Count == 0;
+        bool empty = session.Collection.Layers.Count == 0;
         // The construction switch row appears only for shape layers that are not drawn Continuous, on
         // the layers tab with a selection and the library closed. It adds 34 units of height.
         bool compactConstruction = !performance && !empty && !adding && Settings.Kind is not (LayerKind.Image or LayerKind.Axes) && Settings.Display is not ShapeDisplay.Continuous;
@@ -613,20 +613,20 @@ public sealed partial class OverlayDialog : GuiDialog
             {
                 // Names must be non-blank, at most 60 characters, and free of control characters.
                 if (string.IsNullOrWhiteSpace(text) || text.Length > 60 || text.Any(char.IsControl))
-                { dw.Note(L10n.Get("error-name")); return; }
+                { session.Note(L10n.Get("error-name")); return; }
                 Settings.Name = text;
-                dw.Changed();
+                session.Changed();
                 layerList?.Refresh();
             });
             Switch("visible", L10n.Get("visible"), 458, 245, () => Settings.Visible, on =>
             {
                 Settings.Visible = on;
-                dw.Changed();
+                session.Changed();
                 Build();
             }, 70);
             Label("opacity-label", 0, 284, 130, () => L10n.Get("opacity", Settings.Opacity * 100), 14);
             Slider("opacity", 130, 282, 260, () => (int)Math.Round(Settings.Opacity * 100), 100, "%",
-                value => { Settings.Opacity = value / 100.0; dw.Changed(); }, 0, 1);
+                value => { Settings.Opacity = value / 100.0; session.Changed(); }, 0, 1);
             Text(L10n.Get("color"), 408, 284, 90, 12);
             Input("color", () => Settings.Color, 495, 280, 85, text =>
             {
@@ -634,9 +634,9 @@ public sealed partial class OverlayDialog : GuiDialog
                 // "A1B2C3".
                 string hex = text.Trim().TrimStart('#');
                 if (hex.Length != 6 || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out _))
-                { dw.Note(L10n.Get("error-color-input")); return; }
+                { session.Note(L10n.Get("error-color-input")); return; }
                 Settings.Color = hex.ToUpperInvariant();
-                dw.Changed();
+                session.Changed();
             });
             Button("tab-content", Settings.Kind == LayerKind.Image ? L10n.Get("tab-image") : VolumeCatalog.IsVolume(Settings.Kind) ? L10n.Get("tab-volume") : Settings.Kind == LayerKind.Axes ? L10n.Get("tab-symmetry") : L10n.Get("tab-shape"), 0, 324, 185,
                 () => { placement = measures = false; Build(); }, true, !placement && !measures, true);
@@ -648,16 +648,16 @@ public sealed partial class OverlayDialog : GuiDialog
             if (compactConstruction)
             {
                 Switch("construction", L10n.Get("construction"), 0, 635, () => Settings.Construction,
-                    on => { Settings.Construction = on; dw.Changed(); }, 210);
+                    on => { Settings.Construction = on; session.Changed(); }, 210);
                 composer.AddHoverText(L10n.Get("construction-hint"), Font(12), 380, B(0, 635, 240), "construction-hint");
-                Label("construction-status", 260, 637, 320, () => Settings.Construction ? dw.Construction.Status(Settings.Id) : L10n.Get("construction-legend"), 12);
+                Label("construction-status", 260, 637, 320, () => Settings.Construction ? session.Construction.Status(Settings.Id) : L10n.Get("construction-legend"), 12);
             }
             Button("place", measures ? L10n.Get("measure-pick") : DirectedGeometry.IsKind(Settings.Kind) ? L10n.Get("pick-start") : L10n.Get("place-button", PlaceKey), 0, 637 + constructionHeight, 270, () =>
             {
                 // The dialog closes before picking starts, so the world can be clicked.
                 TryClose();
-                if (measures) dw.BeginPicking(PickOperation.Array, true);
-                else if (DirectedGeometry.IsKind(Settings.Kind)) dw.BeginPicking(PickOperation.Measure, true);
+                if (measures) session.BeginPicking(PickOperation.Array, true);
+                else if (DirectedGeometry.IsKind(Settings.Kind)) session.BeginPicking(PickOperation.Measure, true);
                 else capi.ShowChatMessage("[ChiselGraph] " + L10n.Get("place-help", PlaceKey, OrientationLabel(Settings.Orientation)));
             });
             Button("remove", L10n.Get("detach"), 285, 637 + constructionHeight, 295, () =>
@@ -666,8 +666,8 @@ public sealed partial class OverlayDialog : GuiDialog
                 Settings.Anchor = null;
                 Settings.WorldOrigin = null;
                 Settings.Measure = Settings.Measure with { A = null, B = null, Repeat = false };
-                dw.Changed();
-                dw.Note(L10n.Get("detached"));
+                session.Changed();
+                session.Note(L10n.Get("detached"));
                 RefreshState();
             });
         }
@@ -681,7 +681,7 @@ public sealed partial class OverlayDialog : GuiDialog
         {
             // The scrollbar works in pixels (logical units × scale × GUI scale), while listScroll
             // is kept in logical units.
-            listBar.SetHeights((float)(listClip.InnerHeight), (float)(dw.Collection.Layers.Count * 31 * scale * uiScale));
+            listBar.SetHeights((float)(listClip.InnerHeight), (float)(session.Collection.Layers.Count * 31 * scale * uiScale));
             double visibleUnits = listClip.InnerHeight / (scale * uiScale);
             // Only explicit collection actions pull the list to the newly
             // selected layer; ordinary clicks leave the viewport where the
@@ -691,13 +691,13 @@ public sealed partial class OverlayDialog : GuiDialog
                 // Keeps the selected row inside the viewport. Example: ten layers, four visible
                 // rows (124 units), selected index 6 gives a top of 186. With listScroll at 0, 186
                 // + 31 > 124, so listScroll becomes 217 − 124 = 93.
-                int selectedTop = dw.Collection.Layers.IndexOf(Settings) * 31;
+                int selectedTop = session.Collection.Layers.IndexOf(Settings) * 31;
                 if (selectedTop < listScroll) listScroll = selectedTop;
                 else if (selectedTop + 31 > listScroll + visibleUnits) listScroll = selectedTop + 31 - visibleUnits;
             }
             // The largest offset shows the last row at the bottom. Ten layers give 310 − 124 =
             // 186, and four or fewer give 0.
-            listScroll = Math.Clamp(listScroll, 0, Math.Max(0, dw.Collection.Layers.Count * 31 - visibleUnits));
+            listScroll = Math.Clamp(listScroll, 0, Math.Max(0, session.Collection.Layers.Count * 31 - visibleUnits));
             listBar.CurrentYPosition = (float)(listScroll * scale * uiScale);
             listBar.TriggerChanged();
         }
@@ -763,7 +763,7 @@ public sealed partial class OverlayDialog : GuiDialog
     public void UpdateStatus()
     {
         if (SingleComposer?.Composed != true) return;
-        string status = dw.ReadOnly ? L10n.Get("read-only") : dw.Status;
+        string status = session.ReadOnly ? L10n.Get("read-only") : session.Status;
         // The status text is rewritten only when the string has changed since the last build or
         // update.
         if (status == displayedStatus) return;
@@ -780,18 +780,18 @@ public sealed partial class OverlayDialog : GuiDialog
         // neither has changed and the dialog is not disposed, so a stale click cannot edit a
         // different layer or a rebuilt control.
         int expected = generation;
-        string? selected = dw.Collection.SelectedId;
+        string? selected = session.Collection.SelectedId;
         capi.Event.EnqueueMainThreadTask(() =>
         {
-            // Every deferred action runs under dw.Guard, so exceptions thrown by the actions below
+            // Every deferred action runs under session.Guard, so exceptions thrown by the actions below
             // reach the guard instead of the event queue.
-            if (!disposed && expected == generation && selected == dw.Collection.SelectedId) dw.Guard(action);
+            if (!disposed && expected == generation && selected == session.Collection.SelectedId) session.Guard(action);
         }, "chiselgraph-dialog");
     }
 
     public override void OnGuiClosed()
     {
-        dw.Save(true);
+        session.Save(true);
         base.OnGuiClosed();
     }
 
@@ -813,7 +813,7 @@ public sealed partial class OverlayDialog : GuiDialog
         {
             // Zero passes only when allowZero is set. Every other value must satisfy ValidSize
             // with the 256 ceiling.
-            if (!Parse(text, out double value) || (!allowZero || value != 0) && !ChiselGraph.Core.Overlay.ValidSize(value, 256)) dw.Note(L10n.Get("error-number-range", label, allowZero ? "0" : "0.0625", "256"));
+            if (!Parse(text, out double value) || (!allowZero || value != 0) && !ChiselGraph.Core.Overlay.ValidSize(value, 256)) session.Note(L10n.Get("error-number-range", label, allowZero ? "0" : "0.0625", "256"));
             else { set(value); RefreshState(); }
         });
         foreach (int direction in new[] { -1, 1 })
@@ -825,7 +825,7 @@ public sealed partial class OverlayDialog : GuiDialog
     private void ThicknessControl(double x, double y)
     {
         // Thickness may be exactly 0.
-        DimensionControl("thickness", L10n.Get("thickness"), x, y, () => Settings.Thickness, value => { Settings.Thickness = value; dw.Changed(); }, true);
+        DimensionControl("thickness", L10n.Get("thickness"), x, y, () => Settings.Thickness, value => { Settings.Thickness = value; session.Changed(); }, true);
         composer.AddHoverText(L10n.Get(Settings.Kind == LayerKind.Line ? "thickness-line-hint" : "thickness-hint"), Font(12), 340, B(x, y, 110), "thickness-help");
     }
 
@@ -833,12 +833,12 @@ public sealed partial class OverlayDialog : GuiDialog
     {
         ShapeSelector();
         Drop("display", Enum.GetValues<ShapeDisplay>(), ShapeCatalog.ModeLabel, Settings.Display, 310, 371, 270, mode =>
-        { Settings.Display = mode; dw.Changed(); Build(); });
+        { Settings.Display = mode; session.Changed(); Build(); });
         DimensionControl("ramp-run", L10n.Get("ramp-run"), 0, 409, () => DirectedGeometry.Run(Settings),
             value => EditVector(RampDimensions.WithRun(Settings, value)));
         DimensionControl("ramp-rise", L10n.Get("height"), 290, 409, () => Math.Abs(DirectedGeometry.Direction(Settings).Y),
             value => EditVector(RampDimensions.WithRise(Settings, value)));
-        DimensionControl("span", L10n.Get("width"), 0, 447, () => Settings.Span, value => { Settings.Span = value; dw.Changed(); });
+        DimensionControl("span", L10n.Get("width"), 0, 447, () => Settings.Span, value => { Settings.Span = value; session.Changed(); });
         Text(L10n.Get("ramp-heading"), 290, 451, 95, 12);
         Input("ramp-heading", () => Number(RampDimensions.Heading(Settings)), 389, 447, 65, text =>
         {
@@ -855,12 +855,12 @@ public sealed partial class OverlayDialog : GuiDialog
             SetDescent, 120);
         Button("line-reverse", L10n.Get("line-reverse"), 445, 485, 135, ReverseLine);
         PointButton("pick-measure", L10n.Get("pick-measure"), 0, 523, 270, PickOperation.Measure, L10n.Get("pick-points-hint", PlaceKey));
-        Switch("reverse-depth", L10n.Get("line-other-side"), 290, 526, () => Settings.ReverseExtrusion, on => { Settings.ReverseExtrusion = on; dw.Changed(); }, 230);
-        Switch("reference", L10n.Get("reference-short"), 0, 568, () => Settings.Reference, on => { Settings.Reference = on; dw.Changed(); }, 160);
+        Switch("reverse-depth", L10n.Get("line-other-side"), 290, 526, () => Settings.ReverseExtrusion, on => { Settings.ReverseExtrusion = on; session.Changed(); }, 230);
+        Switch("reference", L10n.Get("reference-short"), 0, 568, () => Settings.Reference, on => { Settings.Reference = on; session.Changed(); }, 160);
         PointButton("pick-depth", L10n.Get("line-width"), 190, 565, 190, PickOperation.Depth, L10n.Get("pick-depth-hint"), () => Settings.Anchor is not null);
         Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 565, 180,
-            grid => { Settings.Granularity = grid; dw.Changed(); });
-        Label("line-metrics", 0, 604, ContentWidth, () => dw.Renderer.GeometryNotice ?? WorldPlacement.Describe(Settings), 12);
+            grid => { Settings.Granularity = grid; session.Changed(); });
+        Label("line-metrics", 0, 604, ContentWidth, () => session.Renderer.GeometryNotice ?? WorldPlacement.Describe(Settings), 12);
     }
 
     private void SetHeading(double heading)
@@ -889,34 +889,34 @@ public sealed partial class OverlayDialog : GuiDialog
         reversed.LineVector = direction * -1;
         // The depth remains on the right side of the supplied travel direction.
         if (reversed.Kind == LayerKind.Ramp) reversed.ReverseExtrusion = !reversed.ReverseExtrusion;
-        dw.ApplyPlacement(reversed, false);
+        session.ApplyPlacement(reversed, false);
         RefreshState();
     }
 
     private void BuildList()
     {
-        Label("collection-label", 0, 33, 490, () => L10n.Get("layers-count", dw.Collection.Layers.Count) + (dw.Collection.Visible ? "" : L10n.Get("layers-hidden")), 14);
-        Icon("global-visible", dw.Collection.Visible ? "chiselgraph-eye" : "chiselgraph-hidden", L10n.Get("visibility-hint", VisibilityKey), 507, 31, () =>
+        Label("collection-label", 0, 33, 490, () => L10n.Get("layers-count", session.Collection.Layers.Count) + (session.Collection.Visible ? "" : L10n.Get("layers-hidden")), 14);
+        Icon("global-visible", session.Collection.Visible ? "chiselgraph-eye" : "chiselgraph-hidden", L10n.Get("visibility-hint", VisibilityKey), 507, 31, () =>
         {
-            dw.ToggleVisibility();
+            session.ToggleVisibility();
             Build();
         });
         Icon("add", "plus", L10n.Get("add-hint"), 547, 31, () => { adding = !adding; Build(); });
         layerList = null;
         listBar = null;
         listClip = null;
-        if (dw.Collection.Layers.Count > 0)
+        if (session.Collection.Layers.Count > 0)
         {
             // The clipped parent supplies the four-layer viewport.
-            var clip = B(0, 68, 550, Math.Min(VisibleRows, dw.Collection.Layers.Count) * 31);
+            var clip = B(0, 68, 550, Math.Min(VisibleRows, session.Collection.Layers.Count) * 31);
             listClip = clip;
             composer.BeginClip(clip);
-            var layerBounds = ElementBounds.Fixed(0, 0, 550 * scale, Math.Min(VisibleRows + 2, dw.Collection.Layers.Count) * 31 * scale);
-            var list = new LayerListView(capi, layerBounds, clip, scale, dw.Collection,
+            var layerBounds = ElementBounds.Fixed(0, 0, 550 * scale, Math.Min(VisibleRows + 2, session.Collection.Layers.Count) * 31 * scale);
+            var list = new LayerListView(capi, layerBounds, clip, scale, session.Collection,
                 action => Later(action),
-                id => { dw.Select(id); Build(); },
-                id => { dw.ToggleLayer(id); Build(); },
-                id => { dw.Remove(id); FollowSelection(); });
+                id => { session.Select(id); Build(); },
+                id => { session.ToggleLayer(id); Build(); },
+                id => { session.Remove(id); FollowSelection(); });
             layerList = list;
             composer.AddInteractiveElement(list, "layer-list");
             composer.EndClip();
@@ -926,19 +926,19 @@ public sealed partial class OverlayDialog : GuiDialog
                 // build, because during Build the bar itself is driven from listScroll.
                 list.Scroll(value / (scale * RuntimeEnv.GUIScale), false);
                 if (!initializing) listScroll = value / (scale * RuntimeEnv.GUIScale);
-            }, B(560, 68, 18, Math.Min(VisibleRows, dw.Collection.Layers.Count) * 31), clip);
+            }, B(560, 68, 18, Math.Min(VisibleRows, session.Collection.Layers.Count) * 31), clip);
             listBar = bar;
             composer.AddInteractiveElement(bar, "layer-scroll");
         }
         if (!adding)
         {
             // With no layers, the index is −1, which disables every button below.
-            int selected = dw.Collection.Layers.Count > 0 ? dw.Collection.Layers.IndexOf(Settings) : -1;
-            Button("move-up", "↑", 0, 199, 28, () => { dw.Move(-1); FollowSelection(); }, selected > 0);
-            Button("move-down", "↓", 34, 199, 28, () => { dw.Move(1); FollowSelection(); }, selected < dw.Collection.Layers.Count - 1);
-            Button("duplicate", L10n.Get("duplicate"), 75, 199, 104, () => { dw.Duplicate(); FollowSelection(); }, selected >= 0);
-            Button("undo-delete", L10n.Get("undo"), 189, 199, 90, () => { dw.UndoDelete(); FollowSelection(); }, dw.CanUndoDelete);
-            Text(dw.Collection.Layers.Count > VisibleRows ? L10n.Get("scroll-hint") : dw.Collection.Layers.Count == 0 ? L10n.Get("empty-list") : L10n.Get("selection-hint"), 310, 202, 270, 12);
+            int selected = session.Collection.Layers.Count > 0 ? session.Collection.Layers.IndexOf(Settings) : -1;
+            Button("move-up", "↑", 0, 199, 28, () => { session.Move(-1); FollowSelection(); }, selected > 0);
+            Button("move-down", "↓", 34, 199, 28, () => { session.Move(1); FollowSelection(); }, selected < session.Collection.Layers.Count - 1);
+            Button("duplicate", L10n.Get("duplicate"), 75, 199, 104, () => { session.Duplicate(); FollowSelection(); }, selected >= 0);
+            Button("undo-delete", L10n.Get("undo"), 189, 199, 90, () => { session.UndoDelete(); FollowSelection(); }, session.CanUndoDelete);
+            Text(session.Collection.Layers.Count > VisibleRows ? L10n.Get("scroll-hint") : session.Collection.Layers.Count == 0 ? L10n.Get("empty-list") : L10n.Get("selection-hint"), 310, 202, 270, 12);
         }
     }
 
@@ -958,7 +958,7 @@ public sealed partial class OverlayDialog : GuiDialog
         library = new LibraryListView(capi, ElementBounds.Fixed(0, 0, 550 * scale, 403 * scale), libraryClip, scale,
             action => Later(action), kind =>
             {
-                dw.Add(kind);
+                session.Add(kind);
                 // Adding a layer closes the library and returns to the content tab of the new
                 // selection.
                 adding = placement = measures = false;
@@ -992,7 +992,7 @@ public sealed partial class OverlayDialog : GuiDialog
 
     private void SetMeasure(MeasureArray next)
     {
-        dw.ApplyMeasure(next, Settings.Id, false);
+        session.ApplyMeasure(next, Settings.Id, false);
         UpdateLabels();
     }
 
@@ -1016,7 +1016,7 @@ public sealed partial class OverlayDialog : GuiDialog
                 Input(prefix + i, () => current() is { } p ? Number(coordinate == 0 ? p.Position.X : coordinate == 1 ? p.Position.Y : p.Position.Z) : "",
                     103 + i * 166, y, 145, text =>
                 {
-                    if (!Parse(text, out double value)) { dw.Note(L10n.Get("error-pick-position")); return; }
+                    if (!Parse(text, out double value)) { session.Note(L10n.Get("error-pick-position")); return; }
                     var other = first ? Settings.Measure.B : Settings.Measure.A;
                     var pose = capi.World.Player.Entity.Pos;
                     // With neither point set, editing starts from the centre of the player's
@@ -1063,14 +1063,14 @@ public sealed partial class OverlayDialog : GuiDialog
             void set(double number)
             {
                 // Counts must be whole numbers from 1 to int.MaxValue. Both callers run inside
-                // dw.Guard, which receives the exception.
+                // session.Guard, which receives the exception.
                 if (byCount && (number != Math.Truncate(number) || number is < 1 or > 2147483647))
                     throw new InvalidDataException(L10n.Get("error-array"));
                 SetMeasure(byCount ? Settings.Measure with { Count = (int)number } : Settings.Measure with { Spacing = number });
             }
             Text(L10n.Get(byCount ? "array-count" : "array-spacing"), 0, 578, 94, 12);
             Input("array-value", () => Number(value()), 100, 573, 124, text =>
-            { if (Parse(text, out double number)) set(number); else dw.Note(L10n.Get("error-array")); });
+            { if (Parse(text, out double number)) set(number); else session.Note(L10n.Get("error-array")); });
             // The count always steps by 1. Spacing steps by one sixteenth with Shift and never
             // falls below one sixteenth. Example: spacing 0.1 stepped down finely gives 0.0625.
             StepButton("array-minus", "−", 234, 573, 28, fine => { set(Math.Max(byCount ? 1 : .0625, value() - (fine && !byCount ? .0625 : 1))); RefreshState(); });
@@ -1095,7 +1095,7 @@ public sealed partial class OverlayDialog : GuiDialog
             string text = L10n.Get("array-summary", plan.Count, plan.Step, plan.Start);
             if (plan.Rounded(ArrayPlan.Grid(Settings))) text += L10n.Get("array-rounded", ArrayPlan.Grid(Settings));
             if (plan.MayMerge(ArrayPlan.Grid(Settings))) text += L10n.Get("array-merged");
-            if (dw.Renderer.ArrayLimited) text += L10n.Get("array-limited", 256);
+            if (session.Renderer.ArrayLimited) text += L10n.Get("array-limited", 256);
             return text;
         }, 12);
     }
@@ -1109,23 +1109,23 @@ public sealed partial class OverlayDialog : GuiDialog
             {
                 // Typed values must be whole and within the setting's range. The slider enforces
                 // the same bounds and step.
-                if (!int.TryParse(text, out int number) || number < min || number > max) dw.Note(L10n.Get("performance-valid-range", min, max));
-                else { dw.Collection.Performance = change(number); dw.Changed(); RefreshState(); }
+                if (!int.TryParse(text, out int number) || number < min || number > max) session.Note(L10n.Get("performance-valid-range", min, max));
+                else { session.Collection.Performance = change(number); session.Changed(); RefreshState(); }
             });
             Slider(key + "-slider", 375, y + 2, 205, value, max, "", number =>
             {
-                dw.Collection.Performance = change(number);
-                dw.Changed();
+                session.Collection.Performance = change(number);
+                session.Changed();
                 RefreshState();
             }, min, step);
         }
         OverlayTheme.Panel(composer, B(-8, 85, 596, 94), false, false);
         OverlayTheme.Panel(composer, B(-8, 195, 596, 190), false, false);
-        Setting("performance-radius", 103, () => dw.Collection.Performance.RenderRadius, 16, 256, 1, value => dw.Collection.Performance with { RenderRadius = value });
+        Setting("performance-radius", 103, () => session.Collection.Performance.RenderRadius, 16, 256, 1, value => session.Collection.Performance with { RenderRadius = value });
         Text(L10n.Get("performance-radius-hint"), 0, 145, ContentWidth, 12);
-        Setting("performance-budget", 212, () => dw.Collection.Performance.DetailBudget, 4096, 262144, 1024, value => dw.Collection.Performance with { DetailBudget = value });
+        Setting("performance-budget", 212, () => session.Collection.Performance.DetailBudget, 4096, 262144, 1024, value => session.Collection.Performance with { DetailBudget = value });
         Text(L10n.Get("performance-budget-hint"), 0, 250, ContentWidth, 12);
-        Setting("performance-focus", 285, () => dw.Collection.Performance.FocusRadius, 0, 32, 1, value => dw.Collection.Performance with { FocusRadius = value });
+        Setting("performance-focus", 285, () => session.Collection.Performance.FocusRadius, 0, 32, 1, value => session.Collection.Performance with { FocusRadius = value });
         Text(L10n.Get("performance-focus-hint"), 0, 323, ContentWidth, 12);
         Text(L10n.Get("performance-lod-legend"), 40, 355, 540, 12);
         composer.AddStaticCustomDraw(B(0, 355, 30, 18), (ctx, _, bounds) =>
@@ -1144,25 +1144,25 @@ public sealed partial class OverlayDialog : GuiDialog
         Label("performance-diagnostics", 0, 400, ContentWidth, () =>
         {
             // With no layers, or no diagnostics for the selected layer, the idle text is shown.
-            if (dw.Collection.Layers.Count == 0 || dw.Construction.Diagnostics(Settings.Id) is not { } d) return L10n.Get("performance-idle");
+            if (session.Collection.Layers.Count == 0 || session.Construction.Diagnostics(Settings.Id) is not { } d) return L10n.Get("performance-idle");
             return L10n.Get("performance-stats", d.Detailed, d.Approximate, d.Outside);
         }, 12);
         Label("performance-usage", 0, 424, ContentWidth, () =>
         {
-            if (dw.Collection.Layers.Count == 0 || dw.Construction.Diagnostics(Settings.Id) is not { } d) return L10n.Get("performance-saved");
-            return L10n.Get("performance-usage", d.Segments, dw.Collection.Performance.DetailBudget);
+            if (session.Collection.Layers.Count == 0 || session.Construction.Diagnostics(Settings.Id) is not { } d) return L10n.Get("performance-saved");
+            return L10n.Get("performance-usage", d.Segments, session.Collection.Performance.DetailBudget);
         }, 12);
         Button("performance-reset", L10n.Get("performance-reset"), 0, 454, 285, () =>
         {
-            dw.Collection.Performance = new PerformanceOptions();
-            dw.Changed();
+            session.Collection.Performance = new PerformanceOptions();
+            session.Changed();
             RefreshState();
         });
     }
 
     private void PointButton(string key, string text, double x, double y, double width, PickOperation operation, string hint, Func<bool>? enabled = null)
     {
-        Button(key, text, x, y, width, () => { TryClose(); dw.BeginPicking(operation, true); }, enabled?.Invoke() ?? true);
+        Button(key, text, x, y, width, () => { TryClose(); session.BeginPicking(operation, true); }, enabled?.Invoke() ?? true);
         var button = composer.GetButton(key);
         // Enablement is re-evaluated on every refresh, because an anchor can appear or disappear
         // without a rebuild.
@@ -1178,7 +1178,7 @@ public sealed partial class OverlayDialog : GuiDialog
             Settings.SnapToGrid != false ? 1 : 0,
             (value, on) =>
             {
-                if (!initializing && on) { Settings.SnapToGrid = value == "grid"; dw.Changed(); }
+                if (!initializing && on) { Settings.SnapToGrid = value == "grid"; session.Changed(); }
             }, B(x + 90, y, width - 90), Font(12), "point-snap");
     }
 
@@ -1192,7 +1192,7 @@ public sealed partial class OverlayDialog : GuiDialog
         // Scale changes the terminal points, not the fixed first point.
         if (edit.Anchor is not null) edit.WorldOrigin = start;
         edit.Validate();
-        dw.ApplyPlacement(edit, false);
+        session.ApplyPlacement(edit, false);
         UpdateLabels();
     }
 
@@ -1200,7 +1200,7 @@ public sealed partial class OverlayDialog : GuiDialog
     {
         ShapeSelector();
         Drop("display", Enum.GetValues<ShapeDisplay>(), ShapeCatalog.ModeLabel, Settings.Display, 310, 371, 270,
-            mode => { Settings.Display = mode; dw.Changed(); Build(); });
+            mode => { Settings.Display = mode; session.Changed(); Build(); });
         void Component(int axis, string key, string label, double x)
         {
             Text(label, x, 412, 180, 12);
@@ -1212,7 +1212,7 @@ public sealed partial class OverlayDialog : GuiDialog
                     var edited = axis == 0 ? vector with { X = number } : axis == 1 ? vector with { Y = number } : vector with { Z = number };
                     EditVector(edited);
                 }
-                else dw.Note(L10n.Get("error-line-vector"));
+                else session.Note(L10n.Get("error-line-vector"));
             });
             void Step(string suffix, int direction)
                 => StepButton(key + suffix, direction < 0 ? "−" : "+", x + (direction < 0 ? 112 : 148), 439, 28,
@@ -1241,7 +1241,7 @@ public sealed partial class OverlayDialog : GuiDialog
                 EditVector(DirectedGeometry.Direction(Settings) * (length / DirectedGeometry.Length(Settings)));
                 RefreshState();
             }
-            else dw.Note(L10n.Get("error-line-vector"));
+            else session.Note(L10n.Get("error-line-vector"));
         });
         PointButton("pick-measure", L10n.Get("pick-measure"), 280, 481, 300, PickOperation.Measure, L10n.Get("pick-points-hint", PlaceKey));
         // Keeps the current length, capped at 256, and points it along +X (or +Y for the vertical
@@ -1250,10 +1250,10 @@ public sealed partial class OverlayDialog : GuiDialog
         Button("line-vertical", L10n.Get("line-vertical-button"), 195, 521, 180, () => { EditVector(new(0, Math.Min(256, DirectedGeometry.Length(Settings)), 0)); RefreshState(); });
         Button("line-reverse", L10n.Get("line-reverse"), 390, 521, 190, ReverseLine);
         ThicknessControl(0, 567);
-        Switch("reference", L10n.Get("reference-short"), 260, 570, () => Settings.Reference, on => { Settings.Reference = on; dw.Changed(); }, 104);
+        Switch("reference", L10n.Get("reference-short"), 260, 570, () => Settings.Reference, on => { Settings.Reference = on; session.Changed(); }, 104);
         Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 567, 180,
-            grid => { Settings.Granularity = grid; dw.Changed(); });
-        Label("line-metrics", 0, 604, ContentWidth, () => dw.Renderer.GeometryNotice ?? WorldPlacement.Describe(Settings), 12);
+            grid => { Settings.Granularity = grid; session.Changed(); });
+        Label("line-metrics", 0, 604, ContentWidth, () => session.Renderer.GeometryNotice ?? WorldPlacement.Describe(Settings), 12);
     }
 
     private void BuildLinePlacement()
@@ -1269,14 +1269,14 @@ public sealed partial class OverlayDialog : GuiDialog
                 int coordinate = i;
                 Input(key + i, () => Number(point() is var p ? coordinate == 0 ? p.X : coordinate == 1 ? p.Y : p.Z : 0), 140 + i * 150, y, 140, text =>
                 {
-                    if (!Parse(text, out double value)) { dw.Note(L10n.Get("error-pick-position")); return; }
+                    if (!Parse(text, out double value)) { session.Note(L10n.Get("error-pick-position")); return; }
                     var p = point();
                     p = coordinate == 0 ? p with { X = value } : coordinate == 1 ? p with { Y = value } : p with { Z = value };
                     // Without an anchor, the player's dimension is used and the face defaults to
                     // South.
                     var world = new WorldPoint(p, Settings.Anchor?.Dimension ?? capi.World.Player.Entity.Pos.Dimension, Settings.Anchor?.Face ?? Face.South);
                     // An edited end changes the destination. An edited start moves the origin.
-                    dw.ApplyPlacement(end ? PointPlacement.Destination(Settings, world) : PointPlacement.MoveOrigin(Settings, world), false);
+                    session.ApplyPlacement(end ? PointPlacement.Destination(Settings, world) : PointPlacement.MoveOrigin(Settings, world), false);
                     UpdateLabels();
                 });
             }
@@ -1288,7 +1288,7 @@ public sealed partial class OverlayDialog : GuiDialog
         PointRow(true, 447);
         PointSnap(0, 493, 330);
         Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid),
-            Settings.Granularity, 365, 493, 215, grid => { Settings.Granularity = grid; dw.Changed(); });
+            Settings.Granularity, 365, 493, 215, grid => { Settings.Granularity = grid; session.Changed(); });
         if (Settings.Kind == LayerKind.Ramp)
             PointButton("pick-depth", L10n.Get("line-width"), 0, 537, 270, PickOperation.Depth, L10n.Get("pick-depth-hint"), () => Settings.Anchor is not null);
         PointButton("pick-measure", L10n.Get("pick-measure"), Settings.Kind == LayerKind.Ramp ? 285 : 0, 537, Settings.Kind == LayerKind.Ramp ? 295 : 580, PickOperation.Measure,
@@ -1303,14 +1303,14 @@ public sealed partial class OverlayDialog : GuiDialog
         if (volume)
         {
             Drop("rotation-axis", Enum.GetValues<RotationAxis>(), axis => L10n.Get("rotation-axis", axis), Settings.RotationAxis, 0, 558, 100,
-                axis => { Settings.RotationAxis = axis; dw.Changed(); });
+                axis => { Settings.RotationAxis = axis; session.Changed(); });
         }
         else Text(L10n.Get("rotation-step"), 0, 561, 100, 12);
         Input("rotation-angle", () => Number(Settings.RotationStep), 110, 558, 65, text =>
         {
             // Steps must lie in (0, 360].
-            if (!Parse(text, out double angle) || angle <= 0 || angle > 360) dw.Note(L10n.Get("error-angle"));
-            else { Settings.RotationStep = angle; dw.Changed(); }
+            if (!Parse(text, out double angle) || angle <= 0 || angle > 360) session.Note(L10n.Get("error-angle"));
+            else { Settings.RotationStep = angle; session.Changed(); }
         });
         double[] suggestions = ShapeRotation.Suggestions(Settings);
         composer.AddDropDown(new[] { "custom" }.Concat(Enumerable.Range(0, suggestions.Length).Select(i => i.ToString())).ToArray(),
@@ -1321,7 +1321,7 @@ public sealed partial class OverlayDialog : GuiDialog
                 {
                     // The index points into suggestions recomputed when the choice is applied.
                     Settings.RotationStep = ShapeRotation.Suggestions(Settings)[int.Parse(value)];
-                    dw.Changed();
+                    session.Changed();
                     RefreshState();
                 });
             }, B(185, 558, 140), Font(), "rotation-suggestion");
@@ -1329,7 +1329,7 @@ public sealed partial class OverlayDialog : GuiDialog
         void Turn(int sign)
         {
             ShapeRotation.Turn(Settings, Settings.RotationAxis, sign * Settings.RotationStep);
-            dw.Changed();
+            session.Changed();
             UpdateSlice();
             RefreshState();
         }
@@ -1338,19 +1338,19 @@ public sealed partial class OverlayDialog : GuiDialog
         Button("rotation-reset", L10n.Get("rotation-reset"), 425, 558, 155, () =>
         {
             ShapeRotation.Reset(Settings);
-            dw.Changed();
+            session.Changed();
             UpdateSlice();
             RefreshState();
         });
-        Switch("mirror", mirrorLabel ?? L10n.Get("mirror"), 0, 597, () => Settings.Mirror, on => { Settings.Mirror = on; dw.Changed(); }, 165);
+        Switch("mirror", mirrorLabel ?? L10n.Get("mirror"), 0, 597, () => Settings.Mirror, on => { Settings.Mirror = on; session.Changed(); }, 165);
         if (Settings.Display is ShapeDisplay.Chiseled)
         {
             Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 190, 592, 170,
-                grid => { Settings.Granularity = grid; dw.Changed(); UpdateSlice(); UpdateLabels(); });
+                grid => { Settings.Granularity = grid; session.Changed(); UpdateSlice(); UpdateLabels(); });
         }
         Label("resolution", Settings.Display is ShapeDisplay.Chiseled ? 375 : 200, 595, Settings.Display is ShapeDisplay.Chiseled ? 205 : 380, () =>
         {
-            if (dw.Renderer.GeometryNotice is { } notice) return notice;
+            if (session.Renderer.GeometryNotice is { } notice) return notice;
             if (resolution is not null) return resolution();
             return volume ?
                 Settings.SliceOnly ? L10n.Get("volume-slice", Math.Clamp(Settings.SliceIndex, 0, VolumeCatalog.SliceCount(Settings) - 1) + 1, VolumeCatalog.SliceCount(Settings), Number(Settings.Width), Number(Settings.Height), Number(Settings.Span))
@@ -1380,20 +1380,20 @@ public sealed partial class OverlayDialog : GuiDialog
     {
         ShapeSelector();
         Drop("display", Enum.GetValues<ShapeDisplay>(), ShapeCatalog.ModeLabel, Settings.Display, 310, 371, 270,
-            mode => { Settings.Display = mode; dw.Changed(); Build(); });
+            mode => { Settings.Display = mode; session.Changed(); Build(); });
         void Dimension(string key, string label, int axis, double x)
         {
             Text(label, x, 411, 65, 12);
             Input(key, () => Number(axis == 0 ? Settings.Width : axis == 1 ? Settings.Height : Settings.Span), x + 68, 407, 58, text =>
             {
-                if (!Parse(text, out double number)) { dw.Note(L10n.Get("error-size-input")); return; }
+                if (!Parse(text, out double number)) { session.Note(L10n.Get("error-size-input")); return; }
                 VolumeCatalog.Resize(Settings, number, axis);
-                dw.Changed();
+                session.Changed();
                 UpdateSlice();
                 RefreshState();
             });
             void Step(string suffix, int direction) => StepButton(key + suffix, direction < 0 ? "−" : "+", x + (direction < 0 ? 131 : 161), 407, 25,
-                fine => { VolumeCatalog.Resize(Settings, Core.Overlay.StepSize(axis == 0 ? Settings.Width : axis == 1 ? Settings.Height : Settings.Span, direction, fine, 256), axis); dw.Changed(); UpdateSlice(); RefreshState(); });
+                fine => { VolumeCatalog.Resize(Settings, Core.Overlay.StepSize(axis == 0 ? Settings.Width : axis == 1 ? Settings.Height : Settings.Span, direction, fine, 256), axis); session.Changed(); UpdateSlice(); RefreshState(); });
             Step("-minus", -1);
             Step("-plus", 1);
         }
@@ -1405,44 +1405,44 @@ public sealed partial class OverlayDialog : GuiDialog
             Text(label, x, y + 4, labelWidth - 5, 12);
             Input(key, () => Number(value()), x + labelWidth, y, inputWidth, text =>
             {
-                if (!Parse(text, out double number)) { dw.Note(L10n.Get("error-number")); return; }
+                if (!Parse(text, out double number)) { session.Note(L10n.Get("error-number")); return; }
                 // The change is first applied to a copy and validated, so an out-of-range value
                 // never reaches the layer.
                 var trial = Settings.Copy();
                 change(trial, number);
                 trial.Validate();
                 change(Settings, number);
-                dw.Changed();
+                session.Changed();
                 RefreshState();
             });
         }
         Setting("spiral-turns", L10n.Get("spiral-turns"), 0, 442, 68, 58, () => Settings.SpiralTurns, (layer, v) => layer.SpiralTurns = v);
         void Step(string key, string label, double x, int direction)
         {
-            Button(key, label, x, 442, 25, () => dw.Guard(() =>
+            Button(key, label, x, 442, 25, () => session.Guard(() =>
             {
                 // Steps are a quarter turn, and the total stays between 0.125 and 32 turns.
                 Settings.SpiralTurns = Math.Clamp(Settings.SpiralTurns + direction * .25, .125, 32);
-                dw.Changed();
+                session.Changed();
                 RefreshState();
             }));
         }
         Step("spiral-turns-minus", "−", 131, -1);
         Step("spiral-turns-plus", "+", 161, 1);
-        Switch("shape-ratio", L10n.Get("shape-ratio"), 210, 445, () => ShapeSizing.Locked(Settings), on => { ShapeSizing.Lock(Settings, on); dw.Changed(); }, 115);
+        Switch("shape-ratio", L10n.Get("shape-ratio"), 210, 445, () => ShapeSizing.Locked(Settings), on => { ShapeSizing.Lock(Settings, on); session.Changed(); }, 115);
         composer.AddHoverText(L10n.Get("shape-ratio-hint"), Font(12), 300, B(210, 442, 160), "shape-ratio-hint");
         if (Settings.Display != ShapeDisplay.Continuous)
-            Switch("reference", L10n.Get("reference"), 400, 445, () => Settings.Reference, on => { Settings.Reference = on; dw.Changed(); }, 149);
+            Switch("reference", L10n.Get("reference"), 400, 445, () => Settings.Reference, on => { Settings.Reference = on; session.Changed(); }, 149);
         // The field shows the passage width but stores it as a share of half the smaller diameter.
         // Example: diameters 6 × 4 with passage 1 store 0.5.
         Setting("spiral-passage", L10n.Get("spiral-passage"), 0, 478, 68, 58, () => new SpiralStair(Settings).PassageWidth, (layer, v) => layer.SpiralPassage = v * 2 / Math.Min(layer.Width, layer.Height));
         Setting("spiral-rise", L10n.Get("spiral-rise"), 151, 478, 106, 58, () => Settings.SpiralStepHeight, (layer, v) => layer.SpiralStepHeight = v);
         Setting("spiral-thickness", L10n.Get("spiral-thickness"), 378, 478, 115, 87, () => Settings.SpiralThickness, (layer, v) => layer.SpiralThickness = v);
         composer.AddHoverText(L10n.Get("spiral-stairs-hint"), Font(12), 390, B(0, 478, ContentWidth), "spiral-stairs-hint");
-        Switch("slice-only", L10n.Get("slice-short"), 0, 518, () => Settings.SliceOnly, on => { Settings.SliceOnly = on; dw.Changed(); }, 78);
+        Switch("slice-only", L10n.Get("slice-short"), 0, 518, () => Settings.SliceOnly, on => { Settings.SliceOnly = on; session.Changed(); }, 78);
         int count = VolumeCatalog.SliceCount(Settings);
         Slider("slice-index", 113, 518, 160, () => Math.Clamp(Settings.SliceIndex, 0, VolumeCatalog.SliceCount(Settings) - 1) + 1, Math.Max(2, count), " / " + count,
-            value => { Settings.SliceIndex = Math.Clamp(value - 1, 0, VolumeCatalog.SliceCount(Settings) - 1); dw.Changed(); }, 1);
+            value => { Settings.SliceIndex = Math.Clamp(value - 1, 0, VolumeCatalog.SliceCount(Settings) - 1); session.Changed(); }, 1);
         var slider = (OverlaySlider)composer.GetElement("slice-index");
         initializers.Add(() => slider.Enabled = VolumeCatalog.SliceCount(Settings) > 1);
         Label("spiral-clearance", 290, 521, 290, () =>
@@ -1463,9 +1463,9 @@ public sealed partial class OverlayDialog : GuiDialog
 
     private void BuildSymmetry()
     {
-        Switch("symmetry-markers", L10n.Get("symmetry-markers"), 0, 374, () => Settings.SymmetryMarkers, on => { Settings.SymmetryMarkers = on; dw.Changed(); }, 226);
+        Switch("symmetry-markers", L10n.Get("symmetry-markers"), 0, 374, () => Settings.SymmetryMarkers, on => { Settings.SymmetryMarkers = on; session.Changed(); }, 226);
         Drop("symmetry-direction", SymmetryControls.Sources(Settings), direction => SymmetryControls.SourceLabel(Settings, direction), Settings.Symmetry, 270, 371, 310,
-            direction => { SymmetryControls.SetSource(Settings, direction); dw.Changed(); Build(); });
+            direction => { SymmetryControls.SetSource(Settings, direction); session.Changed(); Build(); });
         composer.AddHoverText(L10n.Get("symmetry-source-hint"), Font(12), 330, B(270, 371, 310), "symmetry-source-hint");
         // With no source direction chosen, the plane is treated as vertical.
         bool vertical = SymmetryLayout.IsVertical(Settings) || Settings.Symmetry == SymmetryDirection.Off;
@@ -1480,11 +1480,11 @@ public sealed partial class OverlayDialog : GuiDialog
             {
                 // Depths must be whole numbers within range. Front and back may not both be 0.
                 if (!Parse(text, out double value) || value < minimum || value > maximum || integral && value != Math.Truncate(value))
-                { dw.Note(L10n.Get(integral ? "error-integer-range" : "error-number-range", label, Number(minimum), Number(maximum))); return; }
+                { session.Note(L10n.Get(integral ? "error-integer-range" : "error-number-range", label, Number(minimum), Number(maximum))); return; }
                 if (integral && value == 0 && (key == "symmetry-front" ? Settings.SymmetryBack : Settings.SymmetryFront) == 0)
-                { dw.Note(L10n.Get("symmetry-empty-depth")); return; }
+                { session.Note(L10n.Get("symmetry-empty-depth")); return; }
                 set(value);
-                dw.Changed();
+                session.Changed();
                 UpdateLabels();
             });
             foreach (int direction in new[] { -1, 1 })
@@ -1493,7 +1493,7 @@ public sealed partial class OverlayDialog : GuiDialog
                         // A step that would leave both depths at 0 is skipped without a message.
                         if (integral && value == 0 && (key == "symmetry-front" ? Settings.SymmetryBack : Settings.SymmetryFront) == 0) return;
                         set(value);
-                        dw.Changed();
+                        session.Changed();
                         RefreshState(); });
         }
         // The field edits half of the dimension across the plane. Example: reach 3.5 stores a
@@ -1517,40 +1517,40 @@ public sealed partial class OverlayDialog : GuiDialog
                 Settings.SymmetryDisplay = display;
                 // Details are drawn for every display mode except blocks.
                 Settings.SymmetryDetails = display != ShapeDisplay.Blocks;
-                dw.Changed();
+                session.Changed();
                 Build();
             });
         Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 205, 479, 175,
-            grid => { Settings.Granularity = grid; dw.Changed(); });
-        Switch("symmetry-reference", L10n.Get("symmetry-reference"), 397, 482, () => Settings.SymmetryReference, on => { Settings.SymmetryReference = on; dw.Changed(); }, 150);
+            grid => { Settings.Granularity = grid; session.Changed(); });
+        Switch("symmetry-reference", L10n.Get("symmetry-reference"), 397, 482, () => Settings.SymmetryReference, on => { Settings.SymmetryReference = on; session.Changed(); }, 150);
         composer.AddHoverText(L10n.Get("symmetry-display-hint"), Font(12), 340, B(0, 479, 195), "symmetry-display-hint");
         composer.AddHoverText(L10n.Get("symmetry-reference-hint"), Font(12), 300, B(397, 479, 183), "symmetry-reference-hint");
         composer.AddHoverText(L10n.Get("symmetry-precision-hint"), Font(12), 300, B(205, 479, 175), "granularity-hint");
-        Switch("symmetry-excess", L10n.Get("symmetry-excess"), 0, 516, () => Settings.SymmetryExcess, on => { Settings.SymmetryExcess = on; dw.Changed(); }, 220);
-        Switch("grid", L10n.Get("grid"), 0, 550, () => Settings.Grid, on => { Settings.Grid = on; dw.Changed(); }, 64);
+        Switch("symmetry-excess", L10n.Get("symmetry-excess"), 0, 516, () => Settings.SymmetryExcess, on => { Settings.SymmetryExcess = on; session.Changed(); }, 220);
+        Switch("grid", L10n.Get("grid"), 0, 550, () => Settings.Grid, on => { Settings.Grid = on; session.Changed(); }, 64);
         Slider("grid-opacity", 95, 550, 98, () => (int)Math.Round(Settings.GridOpacity * 100), 100, L10n.Get("grid-percent-unit"),
-            value => { Settings.GridOpacity = value / 100.0; dw.Changed(); });
+            value => { Settings.GridOpacity = value / 100.0; session.Changed(); });
         Switch("symmetry-distances", L10n.Get("symmetry-distances"), 365, 550, () => Settings.SymmetryDistances,
-            on => { Settings.SymmetryDistances = on; dw.Changed(); }, 184);
+            on => { Settings.SymmetryDistances = on; session.Changed(); }, 184);
         Button("rotate", L10n.Get("symmetry-rotate"), 0, 581, 105, () =>
         {
             // Each press turns the plane by a further 90 degrees.
             SymmetryControls.SetAngle(Settings, Settings.SymmetryAngle + 90);
-            dw.Changed();
+            session.Changed();
             Build();
         });
-        Switch("symmetry-volume", L10n.Get("symmetry-volume"), 204, 550, () => Settings.SymmetryVolume, on => { Settings.SymmetryVolume = on; dw.Changed(); }, 120);
+        Switch("symmetry-volume", L10n.Get("symmetry-volume"), 204, 550, () => Settings.SymmetryVolume, on => { Settings.SymmetryVolume = on; session.Changed(); }, 120);
         composer.AddHoverText(L10n.Get("symmetry-volume-hint"), Font(12), 320, B(204, 550, 151), "symmetry-volume-hint");
         Text(L10n.Get("vegetation"), 117, 585, 76, 12);
         Slider("vegetation-opacity", 198, 584, 115, () => (int)Math.Round(Settings.VegetationOpacity * 100), 100, "%",
-            value => { Settings.VegetationOpacity = value / 100.0; dw.Changed(); });
+            value => { Settings.VegetationOpacity = value / 100.0; session.Changed(); });
         composer.AddHoverText(L10n.Get("vegetation-hint"), Font(12), 340, B(117, 581, 196), "vegetation-hint");
         Text(L10n.Get("snow"), 326, 585, 60, 12);
         Slider("snow-opacity", 390, 584, 190, () => (int)Math.Round(Settings.SnowOpacity * 100), 100, "%",
-            value => { Settings.SnowOpacity = value / 100.0; dw.Changed(); });
+            value => { Settings.SnowOpacity = value / 100.0; session.Changed(); });
         composer.AddHoverText(L10n.Get("snow-hint"), Font(12), 340, B(326, 581, 254), "snow-hint");
         composer.AddHoverText(L10n.Get("symmetry-legend"), Font(12), 300, B(0, 513, ContentWidth), "symmetry-legend-hint");
         Label("resolution", 0, 613, ContentWidth, () =>
-            Settings.Symmetry == SymmetryDirection.Off ? L10n.Get("symmetry-choose-source") : dw.Symmetry.Status(Settings.Id), 11);
+            Settings.Symmetry == SymmetryDirection.Off ? L10n.Get("symmetry-choose-source") : session.Symmetry.Status(Settings.Id), 11);
     }
 }
