@@ -547,7 +547,7 @@ public sealed partial class OverlayDialog : GuiDialog
         double padding = 2 * GuiStyle.ElementToDialogPadding;
         // Each missing row below four reclaims 31 units. One layer gives a gap of 93, and four or
         // more give 0. The performance tab has no list, so nothing is reclaimed.
-        listGap = performance ? 0 : (4 - Math.Min(4, session.Collection.Layers.Count)) * 31;
+        listGap = performance ? 0 : (VisibleRows - Math.Min(VisibleRows, session.Collection.Layers.Count)) * 31;
         contentOffset = 0;
         bool empty = session.Collection.Layers.Count == 0;
         // The construction switch row appears only for shape layers that are not drawn Continuous, on
@@ -1064,7 +1064,7 @@ public sealed partial class OverlayDialog : GuiDialog
             {
                 // Counts must be whole numbers from 1 to int.MaxValue. Both callers run inside
                 // session.Guard, which receives the exception.
-                if (byCount && (number != Math.Truncate(number) || number is < 1 or > 2147483647))
+                if (byCount && (number != Math.Truncate(number) || number is < 1 or > int.MaxValue))
                     throw new InvalidDataException(L10n.Get("error-array"));
                 SetMeasure(byCount ? Settings.Measure with { Count = (int)number } : Settings.Measure with { Spacing = number });
             }
@@ -1095,7 +1095,7 @@ public sealed partial class OverlayDialog : GuiDialog
             string text = L10n.Get("array-summary", plan.Count, plan.Step, plan.Start);
             if (plan.Rounded(ArrayPlan.Grid(Settings))) text += L10n.Get("array-rounded", ArrayPlan.Grid(Settings));
             if (plan.MayMerge(ArrayPlan.Grid(Settings))) text += L10n.Get("array-merged");
-            if (session.Renderer.ArrayLimited) text += L10n.Get("array-limited", 256);
+            if (session.Renderer.ArrayLimited) text += L10n.Get("array-limited", ArrayPlan.DrawBudget);
             return text;
         }, 12);
     }
@@ -1121,11 +1121,11 @@ public sealed partial class OverlayDialog : GuiDialog
         }
         OverlayTheme.Panel(composer, B(-8, 85, 596, 94), false, false);
         OverlayTheme.Panel(composer, B(-8, 195, 596, 190), false, false);
-        Setting("performance-radius", 103, () => session.Collection.Performance.RenderRadius, 16, 256, 1, value => session.Collection.Performance with { RenderRadius = value });
+        Setting("performance-radius", 103, () => session.Collection.Performance.RenderRadius, PerformanceOptions.MinRadius, PerformanceOptions.MaxRadius, 1, value => session.Collection.Performance with { RenderRadius = value });
         Text(L10n.Get("performance-radius-hint"), 0, 145, ContentWidth, 12);
-        Setting("performance-budget", 212, () => session.Collection.Performance.DetailBudget, 4096, 262144, 1024, value => session.Collection.Performance with { DetailBudget = value });
+        Setting("performance-budget", 212, () => session.Collection.Performance.DetailBudget, PerformanceOptions.MinBudget, PerformanceOptions.MaxBudget, 1024, value => session.Collection.Performance with { DetailBudget = value });
         Text(L10n.Get("performance-budget-hint"), 0, 250, ContentWidth, 12);
-        Setting("performance-focus", 285, () => session.Collection.Performance.FocusRadius, 0, 32, 1, value => session.Collection.Performance with { FocusRadius = value });
+        Setting("performance-focus", 285, () => session.Collection.Performance.FocusRadius, 0, PerformanceOptions.MaxFocusRadius, 1, value => session.Collection.Performance with { FocusRadius = value });
         Text(L10n.Get("performance-focus-hint"), 0, 323, ContentWidth, 12);
         Text(L10n.Get("performance-lod-legend"), 40, 355, 540, 12);
         composer.AddStaticCustomDraw(B(0, 355, 30, 18), (ctx, _, bounds) =>
@@ -1470,9 +1470,9 @@ public sealed partial class OverlayDialog : GuiDialog
         // With no source direction chosen, the plane is treated as vertical.
         bool vertical = SymmetryLayout.IsVertical(Settings) || Settings.Symmetry == SymmetryDirection.Off;
         var basis = Geometry.Basis(Geometry.EffectiveFace(Settings));
-        double up = basis.Item3.Y;
+        double up = basis.Normal.Y;
         var normal = SymmetryFrame.Normal(Settings);
-        var along = basis.Item3.Cross(normal);
+        var along = basis.Normal.Cross(normal);
         void PlaneDepth(string key, string label, double x, double y, Func<double> get, Action<double> set, double minimum, double maximum, bool integral = false)
         {
             Text(label, x, y + 3, 113, 12);
@@ -1506,10 +1506,10 @@ public sealed partial class OverlayDialog : GuiDialog
         // The front and back labels become above and below when the face's third axis points up or
         // down.
         PlaneDepth("symmetry-front", L10n.Get(up > 0 ? "symmetry-above" : up < 0 ? "symmetry-below" : "symmetry-front"),
-            0, 443, () => Settings.SymmetryFront, value => Settings.SymmetryFront = (int)value, 0, 128, true);
+            0, 443, () => Settings.SymmetryFront, value => Settings.SymmetryFront = (int)value, 0, SymmetryLayout.MaxDepth, true);
         PlaneDepth("symmetry-back", L10n.Get(up > 0 ? "symmetry-below" : up < 0 ? "symmetry-above" : "symmetry-back"),
-            290, 443, () => Settings.SymmetryBack, value => Settings.SymmetryBack = (int)value, 0, 128, true);
-        composer.AddHoverText(L10n.Get("symmetry-depth-hint", 128), Font(12), 320, B(0, 443, ContentWidth), "symmetry-depth-hint");
+            290, 443, () => Settings.SymmetryBack, value => Settings.SymmetryBack = (int)value, 0, SymmetryLayout.MaxDepth, true);
+        composer.AddHoverText(L10n.Get("symmetry-depth-hint", SymmetryLayout.MaxDepth), Font(12), 320, B(0, 443, ContentWidth), "symmetry-depth-hint");
         Drop("symmetry-display", Enum.GetValues<ShapeDisplay>(), display => display == ShapeDisplay.Continuous ? L10n.Get("symmetry-exact") : ShapeCatalog.ModeLabel(display),
             SymmetryFrame.Display(Settings), 0, 479, 195,
             display =>
