@@ -41,7 +41,7 @@ public sealed partial class OverlayDialog
         Text(L10n.Get("orientation"), 300, 375, 95, 12);
         Drop("orientation", Enum.GetValues<PlaneOrientation>(), OrientationLabel, Settings.Orientation, 400, 371, 180,
             orientation => { Settings.Orientation = orientation; session.Changed(); RefreshState(); });
-        void Offset(string key, double x, double y, Func<Core.Overlay, int> get, Action<Core.Overlay, int> set)
+        void Offset(string key, double x, double y, Func<Overlay, int> get, Action<Overlay, int> set)
         {
             Text(L10n.Get(key), x, y + 3, 95, 12);
             Input(key, () => Number(get(Settings) / 16.0), x + 100, y, 90, text =>
@@ -71,7 +71,7 @@ public sealed partial class OverlayDialog
     }
 
     /// <summary>Edits a copy, so an invalid placement is refused before the layer changes.</summary>
-    private void EditPlacement(Action<Core.Overlay> edit)
+    private void EditPlacement(Action<Overlay> edit)
     {
         var next = Settings.Copy();
         edit(next);

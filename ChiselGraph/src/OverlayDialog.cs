@@ -238,7 +238,7 @@ public sealed partial class OverlayDialog : GuiDialog
         Switch("mirror", L10n.Get("mirror"), 205, 570, () => Settings.Mirror, on => { Settings.Mirror = on; session.Changed(); }, 154);
         if (Settings.Kind == LayerKind.Image || Settings.Display == ShapeDisplay.Chiseled)
         {
-            Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(),
+            Drop("granularity", Enum.GetValues<ChiselGrid>().OrderDescending().ToArray(),
                 grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 567, 180,
                 grid => { Settings.Granularity = grid; session.Changed(); UpdateSlice(); UpdateLabels(); });
             composer.AddHoverText(L10n.Get("granularity-hint"), Font(12), 280, B(400, 567, 180), "granularity-hint");
@@ -514,7 +514,7 @@ public sealed partial class OverlayDialog : GuiDialog
         TryOpen();
     }
 
-    private ChiselGraph.Core.Overlay Settings => session.Overlay;
+    private Overlay Settings => session.Overlay;
 
     private void FollowSelection()
     {
@@ -813,12 +813,12 @@ public sealed partial class OverlayDialog : GuiDialog
         {
             // Zero passes only when allowZero is set. Every other value must satisfy ValidSize
             // with the 256 ceiling.
-            if (!Parse(text, out double value) || (!allowZero || value != 0) && !ChiselGraph.Core.Overlay.ValidSize(value, 256)) session.Note(L10n.Get("error-number-range", label, allowZero ? "0" : "0.0625", "256"));
+            if (!Parse(text, out double value) || (!allowZero || value != 0) && !Overlay.ValidSize(value, 256)) session.Note(L10n.Get("error-number-range", label, allowZero ? "0" : "0.0625", "256"));
             else { set(value); RefreshState(); }
         });
         foreach (int direction in new[] { -1, 1 })
             StepButton(key + (direction < 0 ? "-minus" : "-plus"), direction < 0 ? "−" : "+", x + (direction < 0 ? 183 : 217), y, 28,
-                fine => { set(Core.Overlay.StepSize(get(), direction, fine, 256)); RefreshState(); });
+                fine => { set(Overlay.StepSize(get(), direction, fine, 256)); RefreshState(); });
         composer.AddHoverText(L10n.Get("size-hint"), Font(12), 300, B(x, y, 245), key + "-units");
     }
 
@@ -858,7 +858,7 @@ public sealed partial class OverlayDialog : GuiDialog
         Switch("reverse-depth", L10n.Get("line-other-side"), 290, 526, () => Settings.ReverseExtrusion, on => { Settings.ReverseExtrusion = on; session.Changed(); }, 230);
         Switch("reference", L10n.Get("reference-short"), 0, 568, () => Settings.Reference, on => { Settings.Reference = on; session.Changed(); }, 160);
         PointButton("pick-depth", L10n.Get("line-width"), 190, 565, 190, PickOperation.Depth, L10n.Get("pick-depth-hint"), () => Settings.Anchor is not null);
-        Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 565, 180,
+        Drop("granularity", Enum.GetValues<ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 565, 180,
             grid => { Settings.Granularity = grid; session.Changed(); });
         Label("line-metrics", 0, 604, ContentWidth, () => session.Renderer.GeometryNotice ?? WorldPlacement.Describe(Settings), 12);
     }
@@ -1251,7 +1251,7 @@ public sealed partial class OverlayDialog : GuiDialog
         Button("line-reverse", L10n.Get("line-reverse"), 390, 521, 190, ReverseLine);
         ThicknessControl(0, 567);
         Switch("reference", L10n.Get("reference-short"), 260, 570, () => Settings.Reference, on => { Settings.Reference = on; session.Changed(); }, 104);
-        Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 567, 180,
+        Drop("granularity", Enum.GetValues<ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 400, 567, 180,
             grid => { Settings.Granularity = grid; session.Changed(); });
         Label("line-metrics", 0, 604, ContentWidth, () => session.Renderer.GeometryNotice ?? WorldPlacement.Describe(Settings), 12);
     }
@@ -1287,7 +1287,7 @@ public sealed partial class OverlayDialog : GuiDialog
         PointRow(false, 409);
         PointRow(true, 447);
         PointSnap(0, 493, 330);
-        Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid),
+        Drop("granularity", Enum.GetValues<ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid),
             Settings.Granularity, 365, 493, 215, grid => { Settings.Granularity = grid; session.Changed(); });
         if (Settings.Kind == LayerKind.Ramp)
             PointButton("pick-depth", L10n.Get("line-width"), 0, 537, 270, PickOperation.Depth, L10n.Get("pick-depth-hint"), () => Settings.Anchor is not null);
@@ -1345,7 +1345,7 @@ public sealed partial class OverlayDialog : GuiDialog
         Switch("mirror", mirrorLabel ?? L10n.Get("mirror"), 0, 597, () => Settings.Mirror, on => { Settings.Mirror = on; session.Changed(); }, 165);
         if (Settings.Display is ShapeDisplay.Chiseled)
         {
-            Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 190, 592, 170,
+            Drop("granularity", Enum.GetValues<ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 190, 592, 170,
                 grid => { Settings.Granularity = grid; session.Changed(); UpdateSlice(); UpdateLabels(); });
         }
         Label("resolution", Settings.Display is ShapeDisplay.Chiseled ? 375 : 200, 595, Settings.Display is ShapeDisplay.Chiseled ? 205 : 380, () =>
@@ -1393,14 +1393,14 @@ public sealed partial class OverlayDialog : GuiDialog
                 RefreshState();
             });
             void Step(string suffix, int direction) => StepButton(key + suffix, direction < 0 ? "−" : "+", x + (direction < 0 ? 131 : 161), 407, 25,
-                fine => { VolumeCatalog.Resize(Settings, Core.Overlay.StepSize(axis == 0 ? Settings.Width : axis == 1 ? Settings.Height : Settings.Span, direction, fine, 256), axis); session.Changed(); UpdateSlice(); RefreshState(); });
+                fine => { VolumeCatalog.Resize(Settings, Overlay.StepSize(axis == 0 ? Settings.Width : axis == 1 ? Settings.Height : Settings.Span, direction, fine, 256), axis); session.Changed(); UpdateSlice(); RefreshState(); });
             Step("-minus", -1);
             Step("-plus", 1);
         }
         Dimension("width", L10n.Get("spiral-diameter-x"), 0, 0);
         Dimension("height", L10n.Get("spiral-diameter-y"), 1, 197);
         Dimension("span", L10n.Get("height"), 2, 394);
-        void Setting(string key, string label, double x, double y, double labelWidth, double inputWidth, Func<double> value, Action<Core.Overlay, double> change)
+        void Setting(string key, string label, double x, double y, double labelWidth, double inputWidth, Func<double> value, Action<Overlay, double> change)
         {
             Text(label, x, y + 4, labelWidth - 5, 12);
             Input(key, () => Number(value()), x + labelWidth, y, inputWidth, text =>
@@ -1520,7 +1520,7 @@ public sealed partial class OverlayDialog : GuiDialog
                 session.Changed();
                 Build();
             });
-        Drop("granularity", Enum.GetValues<ChiselGraph.Core.ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 205, 479, 175,
+        Drop("granularity", Enum.GetValues<ChiselGrid>().OrderDescending().ToArray(), grid => L10n.Get("granularity-value", (int)grid), Settings.Granularity, 205, 479, 175,
             grid => { Settings.Granularity = grid; session.Changed(); });
         Switch("symmetry-reference", L10n.Get("symmetry-reference"), 397, 482, () => Settings.SymmetryReference, on => { Settings.SymmetryReference = on; session.Changed(); }, 150);
         composer.AddHoverText(L10n.Get("symmetry-display-hint"), Font(12), 340, B(0, 479, 195), "symmetry-display-hint");
