@@ -135,10 +135,10 @@ public sealed class OverlaySlider : GuiElementControl
         if (tooltipDirty) ComposeTooltip();
         // Centres the tooltip over the handle, kept inside the slider. The outer Max stops the
         // clamp bounds inverting when the tooltip is wider than the slider.
-        double labelX = left + Math.Clamp(inset + handleDistance + (handleWidth - tooltip.Width) / 2,
+        double tooltipX = left + Math.Clamp(inset + handleDistance + (handleWidth - tooltip.Width) / 2,
             0, Math.Max(0, Bounds.InnerWidth - tooltip.Width));
         api.Render.Render2DTexturePremultipliedAlpha(tooltip.TextureId,
-            labelX, top - tooltip.Height - scaled(3) * Scale, tooltip.Width, tooltip.Height, 300);
+            tooltipX, top - tooltip.Height - scaled(3) * Scale, tooltip.Width, tooltip.Height, 300);
     }
 
     void ComposeTooltip()

@@ -316,9 +316,9 @@ public sealed partial class OverlayDialog : GuiDialog
             // A resize can lower the slice count, so the stored index is clamped before the slider
             // is reset.
             Settings.SliceIndex = Math.Clamp(Settings.SliceIndex, 0, max - 1);
-            var slice = (OverlaySlider)SingleComposer.GetElement("slice-index");
-            slice.SetValues(Settings.SliceIndex + 1, 1, Math.Max(2, max), 1, " / " + max);
-            slice.Enabled = max > 1;
+            var slider = (OverlaySlider)SingleComposer.GetElement("slice-index");
+            slider.SetValues(Settings.SliceIndex + 1, 1, Math.Max(2, max), 1, " / " + max);
+            slider.Enabled = max > 1;
         }
         finally { initializing = saved; }
     }
@@ -404,7 +404,7 @@ public sealed partial class OverlayDialog : GuiDialog
         composer.AddHoverText("", Font(12), 340, bounds.FlatCopy(), key + "-full");
         // The closure keeps the composer it was built in, so a pending refresh writes to its own
         // elements.
-        var current = composer;
+        var built = composer;
         string? previous = null;
         labels.Add(() =>
         {
@@ -413,8 +413,8 @@ public sealed partial class OverlayDialog : GuiDialog
             // shorten it.
             if (text == previous) return;
             string display = UiText.Fit(text, font, bounds.fixedWidth - 2 * scale);
-            current.GetDynamicText(key).SetNewText(display, false, false, false);
-            current.GetHoverText(key + "-full").SetNewText(text == display ? "" : text);
+            built.GetDynamicText(key).SetNewText(display, false, false, false);
+            built.GetHoverText(key + "-full").SetNewText(text == display ? "" : text);
             previous = text;
         });
     }
@@ -466,10 +466,10 @@ public sealed partial class OverlayDialog : GuiDialog
                 finally { activeInput = saved; }
             });
         }, Font(), key);
-        var field = composer;
+        var built = composer;
         // The field that raised the current edit is not rewritten, so the caret and partly typed
         // text survive the model update.
-        Action refresh = () => { if (activeInput != key) field.GetTextInput(key).SetValue(value(), true); };
+        Action refresh = () => { if (activeInput != key) built.GetTextInput(key).SetValue(value(), true); };
         controls.Add(refresh);
         initializers.Add(refresh);
     }
@@ -480,8 +480,8 @@ public sealed partial class OverlayDialog : GuiDialog
         // effects of the toggle.
         composer.AddInteractiveElement(new OverlaySwitch(capi, on => { if (!initializing) Later(() => { changed(on); RefreshState(); }); }, B(x, y, 22, 22)), key);
         Text(text, x + 31, y, width);
-        var toggle = composer;
-        Action refresh = () => toggle.GetSwitch(key).SetValue(value());
+        var built = composer;
+        Action refresh = () => built.GetSwitch(key).SetValue(value());
         controls.Add(refresh);
         initializers.Add(refresh);
     }
@@ -671,9 +671,9 @@ public sealed partial class OverlayDialog : GuiDialog
                 RefreshState();
             });
         }
-        int separatorY = performance ? 27 + 463 : empty && !adding ? 27 + 323 : 27 + 645 + constructionHeight;
-        composer.AddDynamicText("", Font(12), B(0, separatorY, ContentWidth, 18), "status");
-        composer.AddHoverText("", Font(12), 380, B(0, separatorY, ContentWidth, 18), "status-full");
+        int statusY = performance ? 27 + 463 : empty && !adding ? 27 + 323 : 27 + 645 + constructionHeight;
+        composer.AddDynamicText("", Font(12), B(0, statusY, ContentWidth, 18), "status");
+        composer.AddHoverText("", Font(12), 380, B(0, statusY, ContentWidth, 18), "status-full");
         composer.EndChildElements();
         dialog.CalcWorldBounds();
         UpdateLibrary();
@@ -1018,13 +1018,13 @@ public sealed partial class OverlayDialog : GuiDialog
                 {
                     if (!Parse(text, out double value)) { session.Note(L10n.Get("error-pick-position")); return; }
                     var other = first ? Settings.Measure.B : Settings.Measure.A;
-                    var pose = capi.World.Player.Entity.Pos;
+                    var playerPos = capi.World.Player.Entity.Pos;
                     // With neither point set, editing starts from the centre of the player's
                     // block. Example: X = 10.7 gives 10.5.
-                    Core.Point position = (current() ?? other)?.Position ?? new Core.Point(Math.Floor(pose.X) + .5, Math.Floor(pose.Y) + .5, Math.Floor(pose.Z) + .5);
+                    Core.Point position = (current() ?? other)?.Position ?? new Core.Point(Math.Floor(playerPos.X) + .5, Math.Floor(playerPos.Y) + .5, Math.Floor(playerPos.Z) + .5);
                     position = coordinate == 0 ? position with { X = value } : coordinate == 1 ? position with { Y = value } : position with { Z = value };
                     // The face comes from the existing point, then the anchor, and otherwise Up.
-                    var point = new WorldPoint(position, (current() ?? other)?.Dimension ?? pose.Dimension, current()?.Face ?? Settings.Anchor?.Face ?? Face.Up);
+                    var point = new WorldPoint(position, (current() ?? other)?.Dimension ?? playerPos.Dimension, current()?.Face ?? Settings.Anchor?.Face ?? Face.Up);
                     SetMeasure(Settings.Measure.WithPoint(first, point));
                 });
             }

@@ -1,4 +1,3 @@
-using Vintagestory.API.MathTools;
 using Cairo;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -61,11 +60,11 @@ public sealed class OverlayButton : GuiElementTextButton
         // Cairo needs at least one pixel, so fractional sizes round up. For example, 0.4 wide
         // gives 1 and 27.2 gives 28.
         int width = Math.Max(1, (int)Math.Ceiling(Bounds.OuterWidth)), height = Math.Max(1, (int)Math.Ceiling(Bounds.OuterHeight));
-        using var button = new ImageSurface(Format.Argb32, width, height);
-        using var c = new Context(button);
+        using var surface = new ImageSurface(Format.Argb32, width, height);
+        using var c = new Context(surface);
         OverlayTheme.Button(api, c, width, height, active, available, textured);
         OverlayTheme.TextLine(c, font, Text, width, height, !available ? OverlayTheme.Disabled : active ? OverlayTheme.Accent : OverlayTheme.Text);
-        generateTexture(button, ref texture);
+        generateTexture(surface, ref texture);
     }
 
     public override void RenderInteractiveElements(float deltaTime)

@@ -12,9 +12,9 @@ public static class UiText
         // Line breaks and tabs become spaces so the text is measured as a single line.
         text = text.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ').Replace('\t', ' ');
         var width = Math.Max(0, unscaledWidth * RuntimeEnv.GUIScale);
-        static bool Fits(string value, in CairoFont selected, double maximum)
+        static bool Fits(string value, CairoFont font, double maximum)
         {
-            var extents = selected.GetTextExtents(value);
+            var extents = font.GetTextExtents(value);
             return Math.Max(extents.Width + Math.Max(0, extents.XBearing), extents.XAdvance) <= maximum;
         }
         if (Fits(text, font, width)) return text;
