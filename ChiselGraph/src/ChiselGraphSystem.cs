@@ -30,7 +30,7 @@ public sealed class ChiselGraphSystem : ModSystem
     /// Always returns true, so the hotkey counts as handled even when there is no session and only
     /// a chat message is shown.
     /// </summary>
-    bool Run(System.Action<OverlaySession> action)
+    bool Run(Action<OverlaySession> action)
     {
         if (session != null) session.Guard(() => action(session));
         else api?.ShowChatMessage("[ChiselGraph] " + L10n.Get("world-not-loaded"));
@@ -45,7 +45,7 @@ public sealed class ChiselGraphSystem : ModSystem
         {
             session = new OverlaySession(api);
         }
-        catch (System.Exception error)
+        catch (Exception error)
         {
             api.Logger.Error("[ChiselGraph] {0}", error);
             api.ShowChatMessage("[ChiselGraph] " + L10n.Get("error-initialization", error.Message));

@@ -19,7 +19,7 @@ public sealed class ClientBlocks : IReadOnlyBlocks
     public bool? Occupied(BlockCell cell)
     {
         var voxels = Read(cell, false);
-        return voxels == null ? (bool?)null : !voxels.Empty;
+        return voxels == null ? null : !voxels.Empty;
     }
 
     public BlockVoxels Read(BlockCell cell, bool details) => Snapshot(cell, details)?.Voxels;

@@ -1,13 +1,5 @@
-using Cairo;
-using ChiselGraph.Core;
 using OpenTK.Graphics.OpenGL;
-using SkiaSharp;
 using System;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
-using Vintagestory.GameContent;
 
 namespace ChiselGraph;
 

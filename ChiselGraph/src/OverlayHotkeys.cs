@@ -1,10 +1,5 @@
 using ChiselGraph.Core;
-using OpenTK.Graphics.OpenGL;
-using SkiaSharp;
-using System.Buffers.Binary;
 using Vintagestory.API.Client;
-using Vintagestory.API.Common;
-using Vintagestory.GameContent;
 
 namespace ChiselGraph;
 

@@ -492,7 +492,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
       shader.Uniform("renderKind", kind); shader.Uniform("layerColor", tint);
       // The final opacity is the product of three values. For example, 0.8 layer opacity × 0.5
       // vegetation opacity × 0.7 gives 0.28.
-      shader.Uniform("opacity", (float)((double)overlay.Opacity * opacity * alpha)); api.Render.RenderMesh(content);
+      shader.Uniform("opacity", (float)(overlay.Opacity * opacity * alpha)); api.Render.RenderMesh(content);
     }
     // Normal transformed mass stays attached to the source layer. Opaque compositions reveal it
     // independently; missing and overshoot diagnostics remain separate in both views.

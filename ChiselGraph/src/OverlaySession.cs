@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ChiselGraph.Core;
-using SkiaSharp;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
 
 namespace ChiselGraph
 {
@@ -293,7 +291,7 @@ namespace ChiselGraph
         public void OrientSymmetry()
         {
             if (Overlay.Kind != LayerKind.Axes) return;
-            var view = EntityPos.GetViewVector(0, (float)Api.Input.MouseYaw);
+            var view = EntityPos.GetViewVector(0, Api.Input.MouseYaw);
             SymmetryFrame.Follow(Overlay, new Point(view.X, view.Y, view.Z));
             Changed();
         }
