@@ -12,13 +12,13 @@ public static class ImageDecoder
     public static BitmapExternal Decode(byte[] bytes)
     {
         // Rejects empty input and anything over 16 MiB before decoding.
-        if (bytes.Length == 0 || bytes.Length > 16777216) throw new InvalidDataException(L10n.Get("error-image-bytes"));
+        if (bytes.Length == 0 || bytes.Length > ImageFiles.MaxBytes) throw new InvalidDataException(L10n.Get("error-image-bytes"));
         using var data = SKData.CreateCopy(bytes);
         using var codec = SKCodec.Create(data) ?? throw new InvalidDataException(L10n.Get("error-image-decode"));
         var info = codec.Info;
         // Dimensions come from the header and are checked before pixels are allocated. At most
         // 4096 by 4096 at 4 bytes each gives 64 MiB.
-        if (info.Width < 1 || info.Height < 1 || info.Width > 4096 || info.Height > 4096) throw new InvalidDataException(L10n.Get("error-image-dimensions"));
+        if (info.Width < 1 || info.Height < 1 || info.Width > ImageFiles.MaxDimension || info.Height > ImageFiles.MaxDimension) throw new InvalidDataException(L10n.Get("error-image-dimensions"));
         var target = new SKImageInfo(info.Width, info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
         var bitmap = new SKBitmap(target);
         var result = codec.GetPixels(target, bitmap.GetPixels());

@@ -109,7 +109,7 @@ public sealed class LayerListView : WindowedListView
             Overlay layer = layers.Layers[row];
             // Rows are 31 units apart, 28 for the controls plus a 3 gap, before scaling. For
             // example, the third loaded row sits at y = 62.
-            int y = (row - firstRow) * 31;
+            int y = (row - firstRow) * RowHeight;
             Icon("eye-" + layer.Id, layer.Visible ? "chiselgraph-eye" : "chiselgraph-hidden",
                 L10n.Get("layer-toggle-hint", layer.Name), 0, y, () => toggle(layer.Id));
             Add(new GuiElementCustomDraw(api, At(34, y, 374, 28), (context, _, b) =>
@@ -261,7 +261,7 @@ public sealed class LibraryListView : WindowedListView
         for (int i = firstRow; i < firstRow + LoadedRows; i++)
         {
             var row = rows[i];
-            double y = (i - firstRow) * 31;
+            double y = (i - firstRow) * RowHeight;
             bool heading = row.Kind is null;
             if (heading)
             {

@@ -209,14 +209,14 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
     public void OnKeyDown(KeyEvent args)
     {
         if (!Active || args.Handled) return;
-        // Key 50 cancels any pick. Key 49 finishes only the depth stage of a measure pick.
-        if (args.KeyCode == 50 || (args.KeyCode == 49 && Stage == PickStage.Depth &&
+        // Escape cancels any pick. Enter finishes only the depth stage of a measure pick.
+        if (args.KeyCode == (int)GlKeys.Escape || (args.KeyCode == (int)GlKeys.Enter && Stage == PickStage.Depth &&
             operation == PickOperation.Measure))
         {
             args.Handled = true;
             // The action runs later on the main thread. The captured generation drops it if this
             // pick has ended or restarted by then.
-            var expected = generation; var finish = args.KeyCode == 49;
+            var expected = generation; var finish = args.KeyCode == (int)GlKeys.Enter;
             Api.Event.EnqueueMainThreadTask(() => session.Guard(() =>
             {
                 if (!Active || generation != expected) return;
