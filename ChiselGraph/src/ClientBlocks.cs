@@ -9,8 +9,8 @@ namespace ChiselGraph;
 
 public sealed class ClientBlocks : IReadOnlyBlocks
 {
-    readonly ICoreClientAPI dl;
-    public ClientBlocks(ICoreClientAPI api) { dl = api; }
+    readonly ICoreClientAPI api;
+    public ClientBlocks(ICoreClientAPI api) { this.api = api; }
 
     /// <summary>
     /// Null means unknown (invalid position, unloaded chunk, or chiselled block without data),
@@ -26,7 +26,7 @@ public sealed class ClientBlocks : IReadOnlyBlocks
 
     public BlockSnapshot Snapshot(BlockCell cell, bool details)
     {
-        IBlockAccessor access = dl.World.BlockAccessor;
+        IBlockAccessor access = api.World.BlockAccessor;
         var position = new BlockPos(cell.X, cell.Y, cell.Z, cell.Dimension);
         if (access == null || !access.IsValidPos(position) || access.GetChunkAtBlockPos(position) == null) return null;
         Block block = access.GetBlock(position, BlockLayersAccess.SolidBlocks);

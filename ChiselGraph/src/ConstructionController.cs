@@ -105,7 +105,7 @@ public sealed class ConstructionController : IDisposable
             if (DirectedGeometry.IsDirected(geometry)) range += Math.Sqrt(DirectedGeometry.Direction(geometry).Dot(DirectedGeometry.Direction(geometry)));
             var key = ConstructionKey.From(layer);
             ArrayPlan? plan = layer.Measure is { Repeat: true, Ready: true } ? ArrayPlan.From(layer.Measure) : null;
-            (long First, long Last, bool Any) window = plan is { } repeated ? repeated.Window(camera - (key.Plane.Origin - repeated.Position(0)), range) : (0, 0, false);
+            (long First, long Last, bool Limited) window = plan is { } repeated ? repeated.Window(camera - (key.Plane.Origin - repeated.Position(0)), range) : (0, 0, false);
             var delta = camera - key.Plane.Origin;
             // A non-repeated layer is compared by squared distance, which needs no square root.
             if (window.Last < window.First || (plan == null && delta.Dot(delta) > range * range))
@@ -135,9 +135,8 @@ public sealed class ConstructionController : IDisposable
                 {
                     // The window is inclusive: First 3 and Last 5 give 3 copies. Distinct drops
                     // identical translations so they are built once.
-                    var translations = Enumerable.Range(0, (int)(window.Last - window.First + 1))
+                    series = Enumerable.Range(0, (int)(window.Last - window.First + 1))
                         .Select(i => array.Translation(window.First + i, ArrayPlan.Grid(geometry))).Distinct().ToArray();
-                    series = translations;
                 }
                 var token = state.Cancellation.Token;
                 async Task<ConstructionTemplate> Workload()
@@ -177,13 +176,13 @@ public sealed class ConstructionController : IDisposable
                 var aim = pick != null && pick.dimension == player.Pos.Dimension ? new Point(pick.X + .5, pick.Y + .5, pick.Z + .5) : camera;
                 // Focus distance never exceeds the render radius. Without a pick it is the full
                 // radius.
-                var selected = pick == null ? performance.RenderRadius : Math.Min(performance.RenderRadius, Math.Sqrt((aim - eye).Dot(aim - eye)));
-                aim = state.Tracker.RayFocus(eye, new Point(view.X, view.Y, view.Z), selected, aim);
+                var focusDistance = pick == null ? performance.RenderRadius : Math.Min(performance.RenderRadius, Math.Sqrt((aim - eye).Dot(aim - eye)));
+                aim = state.Tracker.RayFocus(eye, new Point(view.X, view.Y, view.Z), focusDistance, aim);
                 // Snapping to block centres means movement within one block leaves the view equal
                 // and starts no rebuild.
                 var cameraCell = new Point(Math.Floor(eye.X) + .5, Math.Floor(eye.Y) + .5, Math.Floor(eye.Z) + .5);
                 aim = new Point(Math.Floor(aim.X) + .5, Math.Floor(aim.Y) + .5, Math.Floor(aim.Z) + .5);
-                var view2 = new ConstructionView(cameraCell, aim, performance.RenderRadius + 1, performance.FocusRadius, performance.DetailBudget);
+                var nextView = new ConstructionView(cameraCell, aim, performance.RenderRadius + 1, performance.FocusRadius, performance.DetailBudget);
                 if (state.MeshWork?.IsCompleted == true)
                 {
                     var meshes = state.MeshWork.GetAwaiter().GetResult();
@@ -194,16 +193,16 @@ public sealed class ConstructionController : IDisposable
                 }
                 // After an unlimited mesh the previous focus is kept, so turning the view alone
                 // does not rebuild.
-                if (state.Diagnostics?.Limited == false && state.View is { } stableView) view2 = view2 with { Focus = stableView.Focus };
+                if (state.Diagnostics?.Limited == false && state.View is { } stableView) nextView = nextView with { Focus = stableView.Focus };
                 // Only one mesh build per layer is in flight. The next starts after this one is
                 // consumed.
-                if (state.MeshWork == null && (state.Uploaded != state.Tracker.Revision || state.View != view2))
+                if (state.MeshWork == null && (state.Uploaded != state.Tracker.Revision || state.View != nextView))
                 {
                     var token = state.Cancellation.Token;
                     // PrepareMeshes runs on the tick thread; only the returned delegate runs on a
                     // worker.
-                    var build = state.Tracker.PrepareMeshes(view2, token);
-                    state.PendingView = view2; state.PendingRevision = state.Tracker.Revision;
+                    var build = state.Tracker.PrepareMeshes(nextView, token);
+                    state.PendingView = nextView; state.PendingRevision = state.Tracker.Revision;
                     async Task<ConstructionMeshes> Workload()
                     {
                         await Workers.WaitAsync(token); try { return build.Invoke(); } finally { Workers.Release(); }

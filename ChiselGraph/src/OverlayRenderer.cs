@@ -40,7 +40,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
   private bool failed;
   private bool disposed;
   private MeshRef measureMesh;
-  private (MeasureArray key, Point origin)? measureKey;
+  private (MeasureArray measure, Point origin)? measureKey;
   private MeshRef constructionMissing, constructionExcess, constructionApproximate;
   private ConstructionKey? constructionKey;
   private Point constructionOrigin;
@@ -67,7 +67,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
     constructionKey = key; constructionOrigin = meshes?.Origin ?? default;
   }
 
-  /// <summary>Draws the latest scripted construction status compared with world blocks.</summary>
+  /// <summary>Draws the latest construction status of the layer compared with world blocks.</summary>
   private void RenderConstruction()
   {
     // Draws nothing unless the installed key still matches the overlay's current key and the
@@ -76,10 +76,10 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
     if (!ConstructionKey.Active(overlay) || overlay.Opacity <= 0 || constructionKey != ConstructionKey.From(overlay) || shader == null ||
         api.World.Player.Entity.Pos.Dimension != constructionKey.Value.Dimension ||
         (constructionMissing == null && constructionExcess == null && constructionApproximate == null)) return;
-    var player = api.World.Player.Entity; var c = player.CameraPos;
+    var player = api.World.Player.Entity; var cameraPosition = player.CameraPos;
     // Removing DimensionYAdjustment puts the camera in the same coordinate space as the overlay
     // and block positions.
-    var camera = new Point(c.X, c.Y - player.Pos.DimensionYAdjustment, c.Z);
+    var camera = new Point(cameraPosition.X, cameraPosition.Y - player.Pos.DimensionYAdjustment, cameraPosition.Z);
     var previous = api.Render.CurrentActiveShader;
     using var state = new OverlayGlState();
     try {
@@ -320,11 +320,11 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
 
   private void RenderLayer(Overlay overlay, ArrayPlan? array)
   {
-    bool plane = overlay.Kind == LayerKind.Image, symmetry = overlay.Kind == LayerKind.Axes;
-    // Zero opacity still renders a plane or symmetry layer whose grid is visible.
+    bool image = overlay.Kind == LayerKind.Image, symmetry = overlay.Kind == LayerKind.Axes;
+    // Zero opacity still renders an image or symmetry layer whose grid is visible.
     if (disposed || failed || resources.Failed || !visible() || !overlay.Visible ||
-        overlay.Opacity <= 0 && (!(plane || symmetry) || !overlay.Grid || overlay.GridOpacity <= 0) ||
-        plane && texture == null || overlay.Anchor == null ||
+        overlay.Opacity <= 0 && (!(image || symmetry) || !overlay.Grid || overlay.GridOpacity <= 0) ||
+        image && texture == null || overlay.Anchor == null ||
         shader == null || shader.Disposed) return;
 
     try {
@@ -333,12 +333,12 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
 
       var cameraVec = player.CameraPos;
       var camera = new Point(cameraVec.X, cameraVec.Y - player.Pos.DimensionYAdjustment, cameraVec.Z);
-      var plane0 = Geometry.Create(overlay);
+      var plane = Geometry.Create(overlay);
       bool directed = DirectedGeometry.IsDirected(overlay);
       bool volume = VolumeCatalog.IsVolume(overlay.Kind) || directed;
       bool rotated = !directed && ShapeRotation.Active(overlay);
       (Point Min, Point Max)? bounds = directed ? DirectedGeometry.Bounds(overlay) : rotated ? ShapeRotation.Bounds(overlay) : null;
-      Point boundsOrigin = directed ? DirectedGeometry.Origin(overlay) : plane0.Origin;
+      Point boundsOrigin = directed ? DirectedGeometry.Origin(overlay) : plane.Origin;
       // Returns a squared distance, to be compared with (RenderRange + 1)². For directed or
       // rotated shapes it is the distance to the local bounding box and is 0 when the eye is
       // inside it. Rotated shapes first project the eye onto the plane axes.
@@ -346,21 +346,21 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
         if (directed || rotated) {
           var relative = eye - boundsOrigin;
           Point local = directed ? relative
-            : new Point(relative.Dot(plane0.Right), relative.Dot(plane0.Up), relative.Dot(plane0.Normal));
+            : new Point(relative.Dot(plane.Right), relative.Dot(plane.Up), relative.Dot(plane.Normal));
           var outsideVector = local - new Point(Math.Clamp(local.X, bounds.Value.Min.X, bounds.Value.Max.X),
             Math.Clamp(local.Y, bounds.Value.Min.Y, bounds.Value.Max.Y),
             Math.Clamp(local.Z, bounds.Value.Min.Z, bounds.Value.Max.Z));
           return outsideVector.Dot(outsideVector);
         }
         if (symmetry && overlay.Symmetry != SymmetryDirection.Off) return SymmetryFrame.DistanceSquared(overlay, eye);
-        return volume ? plane0.DistanceSquared(eye, overlay.Span) : plane0.DistanceSquared(eye);
+        return volume ? plane.DistanceSquared(eye, overlay.Span) : plane.DistanceSquared(eye);
       }
       // Find only repeat translations that can affect this frame. A ten-million-cell array
       // therefore costs the same small constant amount as a single overlay near the clipping plane.
       (long First, long Last, bool Limited) window;
       if (array is { } arrayPlan) {
         var arrayDisplacement = arrayPlan.Position(0);
-        var fromFirst = camera - (plane0.Origin - arrayDisplacement);
+        var fromFirst = camera - (plane.Origin - arrayDisplacement);
         // The reach is padded by the layer's own size so copies whose origin is out of range but
         // whose body is in range are still found. For example, range 96 with width 4, height 3 and
         // span 2 gives 107.
@@ -373,11 +373,11 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
       if (window.Last < window.First
           || array == null && Distance(camera) > (RenderRange + 1) * (RenderRange + 1)) return;
       // Until the shape meshes are ready this frame draws nothing for a shaped layer.
-      if (!plane && !UpdateShape(overlay)) return;
-      var pixelated = plane ? UpdatePixelization(overlay) : null;
+      if (!image && !UpdateShape(overlay)) return;
+      var pixelated = image ? UpdatePixelization(overlay) : null;
       var voxelGrid = VoxelGrid.From(overlay);
-      if (plane || symmetry && overlay.Grid && shapeVolumeGrid == null) {
-        // The unit quad is uploaded once and reused. Planes draw it, and the symmetry grid falls
+      if (image || symmetry && overlay.Grid && shapeVolumeGrid == null) {
+        // The unit quad is uploaded once and reused. Images draw it, and the symmetry grid falls
         // back to it when there is no volume grid mesh.
         mesh ??= api.Render.UploadMesh(QuadMeshUtil.GetCustomQuadModelData(0f, 0f, 0f, 1f, 1f));
       }
@@ -396,7 +396,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
         shader.Uniform("showGrid", overlay.Grid ? 1 : 0);
         shader.Uniform("gridOpacity", (float)overlay.GridOpacity);
         shader.Uniform("pixelated", pixelated != null ? 1 : 0);
-        if (plane) shader.BindTexture2D("imageTex", (pixelated ?? texture).TextureId, 0);
+        if (image) shader.BindTexture2D("imageTex", (pixelated ?? texture).TextureId, 0);
 
         // 24-bit color is #rrggbb. Opacity remains separate for straightforward UI slider reuse.
         uint color = Convert.ToUInt32(overlay.Color, 16);
@@ -410,14 +410,14 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
           // the translation culls each copy by its own distance.
           if (previousTranslation == translation || Distance(camera - translation) > (RenderRange + 1) * (RenderRange + 1)) continue;
           previousTranslation = translation; ArrayRendered++;
-          FillModel(model, plane0, camera - translation);
+          FillModel(model, plane, camera - translation);
           shader.UniformMatrix("modelMatrix", model);
           shader.Uniform("opacity", (float)overlay.Opacity);
           shader.Uniform("layerColor", tint);
-          shader.Uniform("renderKind", plane ? 0 : 1);
+          shader.Uniform("renderKind", image ? 0 : 1);
           shader.Uniform("voxelSize", new Vec2f((float)voxelGrid.Width, (float)voxelGrid.Height));
           shader.Uniform("gridPhase", new Vec2f((float)voxelGrid.PhaseU, (float)voxelGrid.PhaseV));
-          if (plane) api.Render.RenderMesh(mesh);
+          if (image) api.Render.RenderMesh(mesh);
           else {
             if (symmetry && shapeExtent != null) {
               // The extent is drawn at 22% of the layer opacity. Opacity is then restored for the
@@ -486,7 +486,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
     // A zero or negative group opacity skips the whole group.
     if (opacity <= 0) return;
     bool reveal = SymmetryFrame.Display(overlay) == ShapeDisplay.Continuous;
-    void draw(int index, int kind, Vec3f tint, double alpha)
+    void Draw(int index, int kind, Vec3f tint, double alpha)
     {
       var content = symmetryMeshes[start + index]; if (content == null) return;
       shader.Uniform("renderKind", kind); shader.Uniform("layerColor", tint);
@@ -497,11 +497,11 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
     // Normal transformed mass stays attached to the source layer. Opaque compositions reveal it
     // independently; missing and overshoot diagnostics remain separate in both views.
     if (!reveal) {
-      draw(0, 2, new Vec3f(((color >> 16) & 255) / 255f, ((color >> 8) & 255) / 255f, (color & 255) / 255f), .7);
-      if (overlay.SymmetryExcess) draw(1, 2, new Vec3f(1, .62f, .22f), .75);
+      Draw(0, 2, new Vec3f(((color >> 16) & 255) / 255f, ((color >> 8) & 255) / 255f, (color & 255) / 255f), .7);
+      if (overlay.SymmetryExcess) Draw(1, 2, new Vec3f(1, .62f, .22f), .75);
     }
-    if (SymmetryFrame.Exact(overlay)) draw(3, 1, new Vec3f(.93f, .91f, .83f), reveal ? .8 : .35);
-    draw(2, 1, new Vec3f(1, .94f, .78f), .65);
+    if (SymmetryFrame.Exact(overlay)) Draw(3, 1, new Vec3f(.93f, .91f, .83f), reveal ? .8 : .35);
+    Draw(2, 1, new Vec3f(1, .94f, .78f), .65);
   }
 
   /// <summary>Writes a row-major local model matrix. Origin is camera-relative to limit precision loss.</summary>
@@ -554,7 +554,7 @@ public sealed class OverlayRenderer : IRenderer, IDisposable
     // that block changes, not on every small camera movement.
     var origin = new Point(Math.Floor(playerCamera.X), Math.Floor(playerCamera.Y), Math.Floor(playerCamera.Z));
     var key = (measure, origin);
-    if (measureKey is not { } cached || cached.key != measure || cached.origin != origin) {
+    if (measureKey is not { } cached || cached.measure != measure || cached.origin != origin) {
       // The replacement is uploaded before the old mesh is disposed. An empty guide leaves
       // measureMesh null, and nothing is drawn.
       var replacement = Upload(MeasureGuide.Build(measure, origin, 98));

@@ -81,10 +81,10 @@ public sealed class SymmetryController : IDisposable
     {
         if (disposed) return;
         var player = api.World.Player.Entity;
-        var point = player.CameraPos;
+        var cameraPosition = player.CameraPos;
         // Removes the dimension's vertical offset before the 97-block distance test against layer
         // anchors.
-        var camera = new Point(point.X, point.Y - player.Pos.DimensionYAdjustment, point.Z);
+        var camera = new Point(cameraPosition.X, cameraPosition.Y - player.Pos.DimensionYAdjustment, cameraPosition.Z);
         var active = collection.Layers.Where(l => collection.Visible && l.Visible && l.Opacity > 0 &&
                 l.Kind == LayerKind.Axes && l.SymmetryMarkers && l.Symmetry != SymmetryDirection.Off &&
                 l.Anchor?.Dimension == player.Pos.Dimension &&
@@ -116,7 +116,7 @@ public sealed class SymmetryController : IDisposable
         // Returns only after draining, so the queue still empties while no layer is active.
         if (active.Length == 0) return;
         int remaining = ScanBudget;
-        var edited = api.World.Player.CurrentBlockSelection?.Position is { } pick
+        var aimed = api.World.Player.CurrentBlockSelection?.Position is { } pick
             ? new BlockCell(pick.X, pick.Y, pick.Z, pick.dimension) : (BlockCell?)null;
         int examined = 0;
         for (int n = 0; n < active.Length && remaining > 0; n++)
@@ -128,12 +128,12 @@ public sealed class SymmetryController : IDisposable
             if (state.Failed) continue;
             try
             {
-                if (edited is BlockCell p) state.Tracker.Notify(p);
+                if (aimed is BlockCell p) state.Tracker.Notify(p);
                 // Splits what is left evenly over the remaining layers. For example, 2048 over 3
                 // layers gives 682 to the first, and it is never below 1.
                 int budget = Math.Max(1, remaining / (active.Length - n));
                 remaining -= state.Tracker.Update(blocks, budget);
-                var preferred = edited is BlockCell pos ? state.Tracker.SourceFor(pos) : null;
+                var preferred = aimed is BlockCell pos ? state.Tracker.SourceFor(pos) : null;
                 if (preferred is null && Environment.TickCount64 - changedAt < 2500 && lastChanged is BlockCell recent)
                     preferred = state.Tracker.SourceFor(recent);
                 // Only the selected layer highlights a preferred source.

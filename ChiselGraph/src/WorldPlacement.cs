@@ -144,10 +144,10 @@ public sealed class WorldPlacement(OverlaySession session, OverlayShader shader)
         if (source.Id != session.Collection.SelectedId ||
             (first is { } saved && saved.Dimension != Api.World.Player.Entity.Pos.Dimension)) { Cancel(false); return; }
         var target = Target();
-        var noun = Measuring ? Stage == PickStage.Origin ? "measure-pick-a" : "measure-pick-b"
+        var labelKey = Measuring ? Stage == PickStage.Origin ? "measure-pick-a" : "measure-pick-b"
             : Stage switch { PickStage.Origin => "pick-origin", PickStage.Destination => "pick-destination",
                 _ => source.Kind == LayerKind.Ramp ? "line-width" : "pick-depth" };
-        var action = L10n.Get(noun);
+        var action = L10n.Get(labelKey);
         Hint = L10n.Get(Stage == PickStage.Depth && operation == PickOperation.Measure ? "pick-hud-depth"
             : "pick-hud", action, session.PlaceKey);
         var detail = L10n.Get("pick-target", source.PlacementCellsPerBlock);
