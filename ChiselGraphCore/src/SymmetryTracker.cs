@@ -306,7 +306,7 @@ public sealed class SymmetryTracker : ISymmetryTracker
     internal static void Digits(SpatialMesh into, string text, Point start)
     {
         int[] digits = [63, 6, 91, 79, 102, 109, 125, 7, 127, 111];
-        (Point, Point)[] segments =
+        (Point From, Point To)[] segments =
         [
             (new(0, .2, 0), new(.08, .2, 0)), (new(.08, .2, 0), new(.08, .1, 0)), (new(.08, .1, 0), new(.08, 0, 0)),
             (new(0, 0, 0), new(.08, 0, 0)), (new(0, .1, 0), new(0, 0, 0)), (new(0, .2, 0), new(0, .1, 0)),
@@ -318,7 +318,7 @@ public sealed class SymmetryTracker : ISymmetryTracker
             else
             {
                 int segmentsLit = item == 'b' ? 124 : digits[item - '0'];
-                for (int i = 0; i < 7; i++) if ((segmentsLit & (1 << i)) != 0) into.Line(start + segments[i].Item1, start + segments[i].Item2, .012, false);
+                for (int i = 0; i < 7; i++) if ((segmentsLit & (1 << i)) != 0) into.Line(start + segments[i].From, start + segments[i].To, .012, false);
             }
             // A '.' advances 0.04 and every other character advances 0.12.
             start += new Point(item == '.' ? .04 : .12, 0, 0);
