@@ -3,7 +3,6 @@ namespace ChiselGraph;
 using System;
 using System.IO;
 using ChiselGraph.Core;
-using SkiaSharp;
 using System.Runtime.InteropServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
